@@ -1,0 +1,67 @@
+using Microsoft.Xrm.Sdk;
+using System;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace Torvarix.Crm.Common
+{
+    /// <summary>
+    /// Names an event-log record from its error code and message.
+    /// </summary>
+    public class EventLog : IPlugin
+    {
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            if (serviceProvider == null)
+            {
+                throw new InvalidPluginExecutionException("ServiceProvider is missing.");
+            }
+
+            ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            tracingService.Trace(Assembly.GetExecutingAssembly().FullName);
+
+            IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+
+            if (context.InputParameters.ContainsKey("Target") == false)
+            {
+                return;
+            }
+
+            Entity inputParameter = (Entity)context.InputParameters["Target"];
+            string localLogName = string.Empty;
+
+            // The error code prefix is left out when the entry type is the 946410002 option; a
+            // record without an entry type still gets the code.
+            if ((
+                    !(
+                        inputParameter.Contains("donau_entrytype") &&
+                        ((OptionSetValue)inputParameter["donau_entrytype"]).Value == 946410002
+                    )
+                )
+                &&
+                inputParameter.Contains("donau_errorcode_int")
+            )
+            {
+                // A null code still adds the " - " separator, giving " - message".
+                localLogName =
+                    localLogName +
+                    inputParameter["donau_errorcode_int"]?.ToString() + " - ";
+            }
+
+            if (inputParameter.Contains("donau_message_str"))
+            {
+                localLogName =
+                    localLogName +
+                    inputParameter["donau_message_str"]?.ToString();
+            }
+
+            // Same 200-character cap as the configuration text: 197 characters plus "...".
+            if (localLogName.Length > 200)
+                localLogName =
+                    localLogName.Substring(0, 197) + "...";
+
+            inputParameter["donau_name"] = localLogName;
+            context.InputParameters["Target"] = inputParameter;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Xml.Linq;
+
+namespace Torvarix.Crm.DatevInterface.DatevOnline
+{
+    public class AdditionalInfoHeader
+    {
+        public string Type { get; set; }
+
+        public string Content { get; set; }
+
+        public XElement ToXml()
+        {
+            XNamespace ns = "http://xml.datev.de/bedi/tps/invoice/v030";
+            // Both attributes are always written, even when Type or Content is null.
+            return new XElement(ns + "additional_info_header",
+                new XAttribute("type", Type),
+                new XAttribute("content", Content));
+        }
+    }
+}

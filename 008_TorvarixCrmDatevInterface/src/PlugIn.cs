@@ -1,0 +1,125 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.Crm.Sdk.Messages;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace Torvarix.Crm.DatevInterface
+{
+    /// <summary>
+    /// Handles only a synchronous post-operation RetrieveMultiple on donau_datevinterface; every
+    /// other registration returns without doing anything.
+    /// </summary>
+    public class PlugIn : IPlugin
+    {
+        /// <summary>
+        /// Replaced on every Execute call, so one plug-in instance shared across calls also shares
+        /// this field between them.
+        /// </summary>
+        private Tools _tools;
+
+        // Entry point for custom business logic execution
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            if (serviceProvider == null)
+                throw new ArgumentNullException("serviceProvider");
+
+            _tools = new Tools(serviceProvider);
+
+            // These guards run before Init and outside the try, so a call that does not match
+            // never touches the cache or the log.
+            if (_tools.ServiceContext.PlugInContext.PrimaryEntityName != "donau_datevinterface")
+                return;
+            if (_tools.ServiceContext.PlugInContext.MessageName != "RetrieveMultiple")
+                return;
+            if (_tools.ServiceContext.PlugInContext.Stage != 40) // Post operation 
+                return;
+            if (_tools.ServiceContext.PlugInContext.Mode != 0) // Synchr. 
+                return;
+
+            _tools.Init();
+            
+            try
+            {
+                _tools.Trace("PlugIn.Execute - Start");
+
+                var parameterString = string.Empty;
+                
+                switch (_tools.ServiceContext.PlugInContext.InputParameters["Query"])
+                {
+                    case QueryExpression query:
+                        _tools.Trace("PlugIn.Execute - Request is QueryExpression");
+                        // Only a query that selects exactly the single column donau_automation
+                        // counts as an export request; any other QueryExpression is left to the
+                        // platform.
+                        if (query.ColumnSet.AllColumns == false
+                            && query.ColumnSet.Columns.Count == 1
+                            && query.ColumnSet.Columns[0] == "donau_automation")
+                        {
+                            // The first condition on donau_automation with a string as its first
+                            // value supplies the parameters; later matches are ignored.
+                            foreach (ConditionExpression condition in query.Criteria.Conditions.Where(condition => condition.AttributeName == "donau_automation" && condition.Values.Count > 0 && condition.Values[0] is string))
+                            {
+                                parameterString = (string) condition.Values[0];
+                                break;
+                            }
+                        }
+                        else
+                            return;
+                        break;
+
+                    case FetchExpression fetch:
+                        _tools.Trace("PlugIn.Execute - Request is FetchExpression: " + fetch.Query);
+
+                        var xml = XElement.Parse(fetch.Query);
+                        var xAttributes = xml.Descendants("attribute").ToList();
+
+                        // Any requested attribute other than donau_automation makes this a normal
+                        // fetch, so the plug-in returns and leaves the result untouched.
+                        if (xAttributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
+                            return;
+
+                        var conditions = xml.Descendants("condition").ToList();
+                        // Null when no condition names donau_automation, which the blank check
+                        // below handles.
+                        parameterString = conditions.Where(item => item.Attribute("attribute")?.Value == "donau_automation").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
+
+                        break;
+                }
+
+                _tools.Trace("PlugIn.Execute - parameterString: " + parameterString);
+
+                // Null, empty or whitespace parameters end the call quietly without an export and
+                // without a log entry.
+                if (string.IsNullOrWhiteSpace(parameterString))
+                {
+                    _tools.Trace("PlugIn.Execute - Parameters missing");
+                    _tools.Trace("PlugIn.Execute - Ende");
+                    return;
+                }
+
+                _tools.Trace("PlugIn.Execute - Initializing Export");
+                var parameter = _tools.ParseParameters(parameterString, _tools.ServiceContext.PlugInContext);
+                var dv = new ExportManager(_tools);
+
+                _tools.Trace("PlugIn.Execute - Process Export");
+                // The export XML is serialized without indentation and handed back to the caller
+                // through the query result.
+                _tools.ReturnText(dv.Process(parameter).ToString(SaveOptions.DisableFormatting), _tools.ServiceContext.PlugInContext);
+
+                _tools.Trace("PlugIn.Execute - Ende");
+                _tools.WriteLogEntry(0, "TraceLog", string.Empty, Types.EventLogEntryType.Information);
+            }
+            catch (Exception ex)
+            {
+                // The exception is traced and logged, then rethrown unchanged so the platform
+                // still reports the failure to the caller.
+                _tools.Trace(ex.ToString());
+                _tools.WriteLogEntry(1000, ex.Message, ex.StackTrace);
+                throw;
+            }
+        }
+    }
+}
