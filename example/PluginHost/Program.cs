@@ -1,0 +1,284 @@
+// The host example: plays the CRM server's part for one plug-in on a JSON scenario, with
+// FakeXrmEasy as the organization. It seeds the records, builds the execution context,
+// runs the plug-in and prints the parameters and the organization's records as JSON.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
+using FakeXrmEasy.Plugins;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace PluginHost
+{
+    public class HostResult
+    {
+        public IXrmFakedContext Organization;
+        public XrmFakedPluginExecutionContext Context;
+        public string Error;
+        public JsonObject Output;
+    }
+
+    public static class Host
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: PluginHost scenario.json");
+                return 2;
+            }
+
+            var result = Run(File.ReadAllText(args[0]));
+            Console.WriteLine(result.Output.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            if (result.Error == null)
+            {
+                return 0;
+            }
+
+            Console.Error.WriteLine(result.Error);
+            return 1;
+        }
+
+        public static HostResult Run(string scenarioJson)
+        {
+            var scenario = JsonNode.Parse(scenarioJson).AsObject();
+            var entityNames = new SortedSet<string>();
+            var builder = MiddlewareBuilder.New()
+                .AddCrud()
+                .AddFakeMessageExecutors()
+                .Use(next => (organization, request) =>
+                {
+                    if (request is CreateRequest create)
+                    {
+                        entityNames.Add(create.Target.LogicalName);
+                    }
+                    return next(organization, request);
+                })
+                .UseCrud()
+                .UseMessages()
+                .SetLicense(FakeXrmEasyLicense.RPL_1_5);
+            var organization = builder.Build();
+
+            var records = ((JsonArray)scenario["records"] ?? new JsonArray()).Select(ToEntity).ToList();
+            records.ForEach(record => entityNames.Add(record.LogicalName));
+            organization.Initialize(records);
+
+            var context = organization.GetDefaultPluginContext();
+            FillContext(context, scenario);
+            context.Mode = (int?)scenario["mode"] ?? 0;
+            context.PrimaryEntityId = context.InputParameters.TryGetValue("Target", out var target)
+                ? (target as Entity)?.Id ?? (target as EntityReference)?.Id ?? Guid.Empty
+                : Guid.Empty;
+            foreach (var image in (JsonObject)scenario["preImages"] ?? new JsonObject())
+            {
+                context.PreEntityImages[image.Key] = ToEntity(image.Value);
+            }
+            foreach (var image in (JsonObject)scenario["postImages"] ?? new JsonObject())
+            {
+                context.PostEntityImages[image.Key] = ToEntity(image.Value);
+            }
+
+            // A post-operation RetrieveMultiple carries the result of the core operation.
+            if (context.MessageName == "RetrieveMultiple" && context.Stage == 40 && !context.OutputParameters.Contains("BusinessEntityCollection"))
+            {
+                var query = (QueryBase)context.InputParameters["Query"];
+                context.OutputParameters["BusinessEntityCollection"] = organization.GetOrganizationService().RetrieveMultiple(query);
+            }
+
+            var result = new HostResult { Organization = organization, Context = context };
+            try
+            {
+                var type = Type.GetType((string)scenario["plugin"], true);
+                var withConfiguration = type.GetConstructor(new[] { typeof(string), typeof(string) });
+                var plugin = withConfiguration != null
+                    ? (IPlugin)withConfiguration.Invoke(new object[] { (string)scenario["unsecureConfiguration"], (string)scenario["secureConfiguration"] })
+                    : (IPlugin)Activator.CreateInstance(type);
+                // The trace goes where a server keeps its log, apart from the result.
+                var output = Console.Out;
+                Console.SetOut(Console.Error);
+                try
+                {
+                    organization.ExecutePluginWith(context, plugin);
+                }
+                finally
+                {
+                    Console.SetOut(output);
+                }
+            }
+            catch (InvalidPluginExecutionException ex)
+            {
+                result.Error = ex.Message;
+            }
+            catch (Exception ex)
+            {
+                result.Error = "Unexpected exception from plug-in (Execute): " + ex.GetType().FullName + ": " + ex.Message;
+            }
+
+            var recordsOut = new JsonObject();
+            foreach (var name in entityNames)
+            {
+                recordsOut[name] = new JsonArray(organization.CreateQuery(name).ToList().Select(FromEntity).ToArray());
+            }
+            result.Output = new JsonObject
+            {
+                ["inputParameters"] = FromParameters(context.InputParameters),
+                ["outputParameters"] = FromParameters(context.OutputParameters),
+                ["sharedVariables"] = FromParameters(context.SharedVariables),
+                ["records"] = recordsOut,
+            };
+            return result;
+        }
+
+        static void FillContext(XrmFakedPluginExecutionContext context, JsonObject scenario)
+        {
+            context.MessageName = (string)scenario["message"] ?? context.MessageName;
+            context.Stage = (int?)scenario["stage"] ?? context.Stage;
+            context.PrimaryEntityName = (string)scenario["primaryEntity"] ?? context.PrimaryEntityName;
+            FillParameters(context.InputParameters, scenario["inputParameters"]);
+            FillParameters(context.OutputParameters, scenario["outputParameters"]);
+            FillParameters(context.SharedVariables, scenario["sharedVariables"]);
+            if (scenario["parentContext"] is JsonObject parent)
+            {
+                var parentContext = new XrmFakedPluginExecutionContext
+                {
+                    InputParameters = new ParameterCollection(),
+                    OutputParameters = new ParameterCollection(),
+                    SharedVariables = new ParameterCollection(),
+                    PreEntityImages = new EntityImageCollection(),
+                    PostEntityImages = new EntityImageCollection(),
+                    UserId = context.UserId,
+                    InitiatingUserId = context.InitiatingUserId,
+                    OrganizationId = context.OrganizationId,
+                    OrganizationName = context.OrganizationName,
+                };
+                FillContext(parentContext, parent);
+                context.ParentContext = parentContext;
+            }
+        }
+
+        static void FillParameters(ParameterCollection parameters, JsonNode values)
+        {
+            foreach (var value in (JsonObject)values ?? new JsonObject())
+            {
+                parameters[value.Key] = ToValue(value.Value);
+            }
+        }
+
+        public static Entity ToEntity(JsonNode node)
+        {
+            var entity = new Entity((string)node["logicalName"]);
+            if (node["id"] != null)
+            {
+                entity.Id = Guid.Parse((string)node["id"]);
+            }
+            foreach (var attribute in (JsonObject)node["attributes"] ?? new JsonObject())
+            {
+                entity[attribute.Key] = ToValue(attribute.Value);
+            }
+            foreach (var related in (JsonObject)node["related"] ?? new JsonObject())
+            {
+                entity.RelatedEntities[new Relationship(related.Key)] = new EntityCollection(((JsonArray)related.Value).Select(ToEntity).ToList());
+            }
+            return entity;
+        }
+
+        public static object ToValue(JsonNode node)
+        {
+            switch (node)
+            {
+                case null:
+                    return null;
+                case JsonValue value when value.GetValueKind() == JsonValueKind.String:
+                    return (string)value;
+                case JsonValue value when value.GetValueKind() == JsonValueKind.Number:
+                    return value.TryGetValue<int>(out var whole) ? whole : (object)(double)value;
+                case JsonValue value:
+                    return (bool)value;
+            }
+
+            var (kind, inner) = node.AsObject().Single();
+            switch (kind)
+            {
+                case "option": return new OptionSetValue((int)inner);
+                case "money": return new Money((decimal)inner);
+                case "decimal": return decimal.Parse((string)inner, CultureInfo.InvariantCulture);
+                case "double": return (double)inner;
+                case "date": return DateTime.Parse((string)inner, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+                case "guid": return Guid.Parse((string)inner);
+                case "ref": return new EntityReference((string)inner["entity"], Guid.Parse((string)inner["id"])) { Name = (string)inner["name"] };
+                case "entity": return ToEntity(inner);
+                case "entities": return new EntityCollection(((JsonArray)inner).Select(ToEntity).ToList());
+                case "fetch": return new FetchExpression((string)inner);
+                default: throw new ArgumentException("Unknown value kind: " + kind);
+            }
+        }
+
+        static JsonObject FromParameters(ParameterCollection parameters)
+        {
+            var json = new JsonObject();
+            foreach (var parameter in parameters)
+            {
+                json[parameter.Key] = FromValue(parameter.Value);
+            }
+            return json;
+        }
+
+        public static JsonNode FromEntity(Entity entity)
+        {
+            var attributes = new JsonObject();
+            foreach (var attribute in entity.Attributes)
+            {
+                attributes[attribute.Key] = FromValue(attribute.Value);
+            }
+            var json = new JsonObject { ["logicalName"] = entity.LogicalName, ["id"] = entity.Id.ToString(), ["attributes"] = attributes };
+            if (entity.RelatedEntities.Count > 0)
+            {
+                var related = new JsonObject();
+                foreach (var relationship in entity.RelatedEntities)
+                {
+                    related[relationship.Key.SchemaName] = new JsonArray(relationship.Value.Entities.Select(FromEntity).ToArray());
+                }
+                json["related"] = related;
+            }
+            return json;
+        }
+
+        public static JsonNode FromValue(object value)
+        {
+            switch (value)
+            {
+                case null: return null;
+                case string text: return text;
+                case int number: return number;
+                case bool flag: return flag;
+                case OptionSetValue option: return new JsonObject { ["option"] = option.Value };
+                case Money money: return new JsonObject { ["money"] = money.Value };
+                case decimal number: return new JsonObject { ["decimal"] = number.ToString(CultureInfo.InvariantCulture) };
+                case double number: return new JsonObject { ["double"] = number };
+                case DateTime date: return new JsonObject { ["date"] = date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) };
+                case Guid id: return new JsonObject { ["guid"] = id.ToString() };
+                case EntityReference reference:
+                    var json = new JsonObject { ["entity"] = reference.LogicalName, ["id"] = reference.Id.ToString() };
+                    if (reference.Name != null)
+                    {
+                        json["name"] = reference.Name;
+                    }
+                    return new JsonObject { ["ref"] = json };
+                case Entity entity: return new JsonObject { ["entity"] = FromEntity(entity) };
+                case EntityCollection collection: return new JsonObject { ["entities"] = new JsonArray(collection.Entities.Select(FromEntity).ToArray()) };
+                case FetchExpression fetch: return new JsonObject { ["fetch"] = fetch.Query };
+                default: return value.ToString();
+            }
+        }
+    }
+}
