@@ -16,6 +16,7 @@ using FakeXrmEasy.Middleware.Messages;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 
 namespace PluginHost
@@ -39,7 +40,7 @@ namespace PluginHost
             }
 
             var result = Run(File.ReadAllText(args[0]));
-            Console.WriteLine(result.Output.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            Console.WriteLine(result.Output.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
             if (result.Error == null)
             {
                 return 0;
@@ -53,6 +54,7 @@ namespace PluginHost
         {
             var scenario = JsonNode.Parse(scenarioJson).AsObject();
             var entityNames = new SortedSet<string>();
+            var messages = (JsonObject)scenario["messages"] ?? new JsonObject();
             var builder = MiddlewareBuilder.New()
                 .AddCrud()
                 .AddFakeMessageExecutors()
@@ -62,7 +64,7 @@ namespace PluginHost
                     {
                         entityNames.Add(create.Target.LogicalName);
                     }
-                    return next(organization, request);
+                    return Answer(organization, request, messages) ?? next(organization, request);
                 })
                 .UseCrud()
                 .UseMessages()
@@ -71,11 +73,21 @@ namespace PluginHost
 
             var records = ((JsonArray)scenario["records"] ?? new JsonArray()).Select(ToEntity).ToList();
             records.ForEach(record => entityNames.Add(record.LogicalName));
+            records.Where(record => record.Id == Guid.Empty).ToList().ForEach(record => record.Id = Guid.NewGuid());
             organization.Initialize(records);
+            var metadata = ((JsonArray)scenario["metadata"] ?? new JsonArray()).Select(ToEntityMetadata).ToList();
+            if (metadata.Count > 0)
+            {
+                organization.InitializeMetadata(metadata);
+            }
 
             var context = organization.GetDefaultPluginContext();
             FillContext(context, scenario);
             context.Mode = (int?)scenario["mode"] ?? 0;
+            if (scenario["userId"] != null)
+            {
+                context.UserId = context.InitiatingUserId = Guid.Parse((string)scenario["userId"]);
+            }
             context.PrimaryEntityId = context.InputParameters.TryGetValue("Target", out var target)
                 ? (target as Entity)?.Id ?? (target as EntityReference)?.Id ?? Guid.Empty
                 : Guid.Empty;
@@ -137,6 +149,92 @@ namespace PluginHost
                 ["records"] = recordsOut,
             };
             return result;
+        }
+
+        /// <summary>
+        /// Answers the messages FakeXrmEasy does not run: RetrieveAllEntities from the seeded
+        /// metadata, and any message the scenario gives a response for under "messages".
+        /// </summary>
+        static OrganizationResponse Answer(IXrmFakedContext organization, OrganizationRequest request, JsonObject messages)
+        {
+            if (messages[request.RequestName] is JsonObject results)
+            {
+                var responseType = typeof(RetrieveAllEntitiesResponse).Assembly.GetType("Microsoft.Xrm.Sdk.Messages." + request.RequestName + "Response")
+                    ?? typeof(Microsoft.Crm.Sdk.Messages.WhoAmIResponse).Assembly.GetType("Microsoft.Crm.Sdk.Messages." + request.RequestName + "Response");
+                var response = responseType != null ? (OrganizationResponse)Activator.CreateInstance(responseType) : new OrganizationResponse();
+                response.ResponseName = request.RequestName;
+                foreach (var result in results)
+                {
+                    response.Results[result.Key] = result.Value is JsonObject { Count: 1 } typed && typed.ContainsKey("base64")
+                        ? Convert.FromBase64String((string)typed["base64"])
+                        : ToValue(result.Value);
+                }
+                return response;
+            }
+
+            if (request is RetrieveAllEntitiesRequest)
+            {
+                var response = new RetrieveAllEntitiesResponse();
+                response.Results["EntityMetadata"] = organization.CreateMetadataQuery().ToArray();
+                return response;
+            }
+
+            return null;
+        }
+
+        static readonly Dictionary<string, Func<AttributeMetadata>> AttributeTypes = new Dictionary<string, Func<AttributeMetadata>>
+        {
+            ["String"] = () => new StringAttributeMetadata(),
+            ["Memo"] = () => new MemoAttributeMetadata(),
+            ["Picklist"] = () => new PicklistAttributeMetadata(),
+            ["Integer"] = () => new IntegerAttributeMetadata(),
+            ["Decimal"] = () => new DecimalAttributeMetadata(),
+            ["Double"] = () => new DoubleAttributeMetadata(),
+            ["Money"] = () => new MoneyAttributeMetadata(),
+            ["Boolean"] = () => new BooleanAttributeMetadata(),
+            ["DateTime"] = () => new DateTimeAttributeMetadata(),
+            ["Lookup"] = () => new LookupAttributeMetadata(),
+            ["Uniqueidentifier"] = () => new UniqueIdentifierAttributeMetadata(),
+        };
+
+        static EntityMetadata ToEntityMetadata(JsonNode node)
+        {
+            var metadata = new EntityMetadata
+            {
+                LogicalName = (string)node["logicalName"],
+                MetadataId = node["metadataId"] != null ? Guid.Parse((string)node["metadataId"]) : Guid.NewGuid(),
+                IsCustomizable = new BooleanManagedProperty((bool?)node["isCustomizable"] ?? true),
+                DisplayName = ToLabel(node["displayName"]),
+                Description = ToLabel(node["description"]),
+            };
+            SetSealed(metadata, nameof(EntityMetadata.ObjectTypeCode), (int?)node["objectTypeCode"]);
+            SetSealed(metadata, nameof(EntityMetadata.PrimaryIdAttribute), (string)node["primaryIdAttribute"] ?? metadata.LogicalName + "id");
+            var attributes = ((JsonArray)node["attributes"] ?? new JsonArray()).Select(attribute =>
+            {
+                var attributeMetadata = AttributeTypes[(string)attribute["type"]]();
+                attributeMetadata.LogicalName = (string)attribute["logicalName"];
+                attributeMetadata.DisplayName = ToLabel(attribute["displayName"]);
+                SetSealed(attributeMetadata, nameof(AttributeMetadata.EntityLogicalName), metadata.LogicalName);
+                return attributeMetadata;
+            }).ToArray();
+            SetSealed(metadata, nameof(EntityMetadata.Attributes), attributes);
+            return metadata;
+        }
+
+        static void SetSealed(object target, string property, object value)
+        {
+            target.GetType().GetProperty(property).SetValue(target, value);
+        }
+
+        /// <summary>A label from {"1033": "text", …}; the first language is the user's.</summary>
+        static Label ToLabel(JsonNode node)
+        {
+            if (node == null)
+            {
+                return null;
+            }
+            var labels = node.AsObject().Select(item => new LocalizedLabel((string)item.Value, int.Parse(item.Key))).ToArray();
+            return new Label(labels.FirstOrDefault(), labels);
         }
 
         static void FillContext(XrmFakedPluginExecutionContext context, JsonObject scenario)
@@ -219,6 +317,13 @@ namespace PluginHost
                 case "entity": return ToEntity(inner);
                 case "entities": return new EntityCollection(((JsonArray)inner).Select(ToEntity).ToList());
                 case "fetch": return new FetchExpression((string)inner);
+                case "query":
+                    var query = new QueryExpression((string)inner["entity"]) { ColumnSet = new ColumnSet(((JsonArray)inner["columns"]).Select(column => (string)column).ToArray()) };
+                    foreach (var condition in (JsonArray)inner["conditions"] ?? new JsonArray())
+                    {
+                        query.Criteria.AddCondition((string)condition[0], Enum.Parse<ConditionOperator>((string)condition[1]), ((JsonArray)condition).Skip(2).Select(ToValue).ToArray());
+                    }
+                    return query;
                 default: throw new ArgumentException("Unknown value kind: " + kind);
             }
         }
@@ -277,6 +382,9 @@ namespace PluginHost
                 case Entity entity: return new JsonObject { ["entity"] = FromEntity(entity) };
                 case EntityCollection collection: return new JsonObject { ["entities"] = new JsonArray(collection.Entities.Select(FromEntity).ToArray()) };
                 case FetchExpression fetch: return new JsonObject { ["fetch"] = fetch.Query };
+                case QueryExpression query:
+                    var conditions = query.Criteria.Conditions.Select(condition => (JsonNode)new JsonArray(new[] { condition.AttributeName, condition.Operator.ToString() }.Select(text => (JsonNode)text).Concat(condition.Values.Select(FromValue)).ToArray()));
+                    return new JsonObject { ["query"] = new JsonObject { ["entity"] = query.EntityName, ["columns"] = new JsonArray(query.ColumnSet.Columns.Select(column => (JsonNode)column).ToArray()), ["conditions"] = new JsonArray(conditions.ToArray()) } };
                 default: return value.ToString();
             }
         }

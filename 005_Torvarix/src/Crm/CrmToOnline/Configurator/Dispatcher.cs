@@ -6,6 +6,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
+using static Torvarix.Crm.DatevInterface.Configurator.Plugin;
 
 namespace Torvarix.Crm.CrmToOnline.Configurator
 {

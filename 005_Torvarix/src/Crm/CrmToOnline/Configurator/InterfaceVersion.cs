@@ -61,14 +61,12 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
 
         public static bool operator ==(InterfaceVersion v1, InterfaceVersion v2)
         {
-            if (ReferenceEquals(v1, null)) return false;
-            return v1.Equals(v2);
+            return ReferenceEquals(v1, null) ? ReferenceEquals(v2, null) : v1.Equals(v2);
         }
 
         public static bool operator !=(InterfaceVersion v1, InterfaceVersion v2)
         {
-            if (ReferenceEquals(v1, null)) return true;
-            return !v1.Equals(v2);
+            return !(v1 == v2);
         }
 
         public override bool Equals(object obj)

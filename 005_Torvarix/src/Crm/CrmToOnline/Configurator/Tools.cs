@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Security;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using static Torvarix.Crm.DatevInterface.Configurator.Plugin;
 
 // ReSharper disable once CheckNamespace
 namespace Torvarix.Crm.CrmToOnline.Configurator
