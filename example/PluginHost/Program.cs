@@ -64,6 +64,14 @@ namespace PluginHost
                     {
                         entityNames.Add(create.Target.LogicalName);
                     }
+                    if (request.RequestName == "AddSolutionComponent")
+                    {
+                        entityNames.Add("solutioncomponent");
+                    }
+                    if (request.RequestName == "BulkDelete")
+                    {
+                        entityNames.Add("bulkdeleteoperation");
+                    }
                     return Answer(organization, request, messages) ?? next(organization, request);
                 })
                 .UseCrud()
@@ -172,6 +180,85 @@ namespace PluginHost
                 return response;
             }
 
+            if (request is ExecuteMultipleRequest multiple)
+            {
+                var items = new ExecuteMultipleResponseItemCollection();
+                var service = organization.GetOrganizationService();
+                for (var index = 0; index < multiple.Requests.Count; index++)
+                {
+                    try
+                    {
+                        var itemResponse = service.Execute(multiple.Requests[index]);
+                        if (multiple.Settings.ReturnResponses)
+                        {
+                            items.Add(new ExecuteMultipleResponseItem { RequestIndex = index, Response = itemResponse });
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        items.Add(new ExecuteMultipleResponseItem { RequestIndex = index, Fault = new OrganizationServiceFault { Message = ex.Message } });
+                        if (!multiple.Settings.ContinueOnError)
+                        {
+                            break;
+                        }
+                    }
+                }
+                var response = new ExecuteMultipleResponse();
+                response.Results["Responses"] = items;
+                response.Results["IsFaulted"] = items.Any(item => item.Fault != null);
+                return response;
+            }
+
+            // The server keeps a submitted bulk delete as a bulkdeleteoperation row.
+            if (request.RequestName == "BulkDelete")
+            {
+                var job = new Entity("bulkdeleteoperation", Guid.NewGuid())
+                {
+                    ["name"] = request["JobName"],
+                    ["isrecurring"] = !string.IsNullOrEmpty((string)request["RecurrencePattern"]),
+                    ["recurrencepattern"] = request["RecurrencePattern"],
+                    ["nextrun"] = request["StartDateTime"],
+                };
+                organization.AddEntity(job);
+                var response = new OrganizationResponse { ResponseName = request.RequestName };
+                response.Results["JobId"] = job.Id;
+                return response;
+            }
+
+            if (request is RetrieveEntityRequest retrieveEntity)
+            {
+                var response = new RetrieveEntityResponse();
+                response.Results["EntityMetadata"] = organization.CreateMetadataQuery()
+                    .First(item => item.LogicalName == retrieveEntity.LogicalName || (retrieveEntity.MetadataId != Guid.Empty && item.MetadataId == retrieveEntity.MetadataId));
+                return response;
+            }
+
+            // A solution component is a row of solutioncomponent, in the solution of the unique name.
+            if (request.RequestName == "AddSolutionComponent" || request.RequestName == "RemoveSolutionComponent")
+            {
+                var solutionId = organization.CreateQuery("solution").First(solution => (string)solution["uniquename"] == (string)request["SolutionUniqueName"]).Id;
+                var components = organization.CreateQuery("solutioncomponent").ToList()
+                    .Where(component => component.GetAttributeValue<EntityReference>("solutionid")?.Id == solutionId && component.GetAttributeValue<Guid>("objectid") == (Guid)request["ComponentId"]).ToList();
+                if (request.RequestName == "RemoveSolutionComponent")
+                {
+                    components.ForEach(component => organization.DeleteEntity(component.ToEntityReference()));
+                    return new OrganizationResponse { ResponseName = request.RequestName };
+                }
+                var added = components.FirstOrDefault() ?? new Entity("solutioncomponent", Guid.NewGuid())
+                {
+                    ["solutionid"] = new EntityReference("solution", solutionId),
+                    ["objectid"] = (Guid)request["ComponentId"],
+                    ["componenttype"] = new OptionSetValue((int)request["ComponentType"]),
+                };
+                if (components.Count == 0)
+                {
+                    organization.AddEntity(added);
+                }
+                var addResponse = new OrganizationResponse { ResponseName = request.RequestName };
+                addResponse.Results["id"] = added.Id;
+                return addResponse;
+            }
+
             if (request is RetrieveAllEntitiesRequest)
             {
                 var response = new RetrieveAllEntitiesResponse();
@@ -187,6 +274,8 @@ namespace PluginHost
             ["String"] = () => new StringAttributeMetadata(),
             ["Memo"] = () => new MemoAttributeMetadata(),
             ["Picklist"] = () => new PicklistAttributeMetadata(),
+            ["State"] = () => new StateAttributeMetadata(),
+            ["Status"] = () => new StatusAttributeMetadata(),
             ["Integer"] = () => new IntegerAttributeMetadata(),
             ["Decimal"] = () => new DecimalAttributeMetadata(),
             ["Double"] = () => new DoubleAttributeMetadata(),
@@ -209,7 +298,9 @@ namespace PluginHost
             };
             SetSealed(metadata, nameof(EntityMetadata.ObjectTypeCode), (int?)node["objectTypeCode"]);
             SetSealed(metadata, nameof(EntityMetadata.PrimaryIdAttribute), (string)node["primaryIdAttribute"] ?? metadata.LogicalName + "id");
-            var attributes = ((JsonArray)node["attributes"] ?? new JsonArray()).Select(attribute =>
+            // The primary key is an attribute of every entity.
+            var attributes = ((JsonArray)node["attributes"] ?? new JsonArray()).Prepend(new JsonObject { ["logicalName"] = metadata.PrimaryIdAttribute, ["type"] = "Uniqueidentifier" })
+                .GroupBy(attribute => (string)attribute["logicalName"]).Select(group => group.Last()).Select(attribute =>
             {
                 var attributeMetadata = AttributeTypes[(string)attribute["type"]]();
                 attributeMetadata.LogicalName = (string)attribute["logicalName"];

@@ -1,6 +1,6 @@
 using System.Linq;
-using System.Security;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using Microsoft.Xrm.Sdk;
 using PluginHost;
 
@@ -9,15 +9,20 @@ namespace Torvarix.Tests
     /// <summary>Runs configurator requests (RetrieveMultiple of donau_automation) through the host example.</summary>
     public static class Configurator
     {
-        /// <summary>The scenario with its request's method (and inner XML) replaced.</summary>
+        /// <summary>The scenario with its request's method and inner XML replaced.</summary>
         public static JsonObject WithMethod(this JsonObject scenario, string method, string body = null)
         {
-            var fetch = (string)scenario["inputParameters"]["Query"]["fetch"];
-            var start = fetch.IndexOf("method=&quot;") + "method=&quot;".Length;
-            var end = fetch.IndexOf("' />", start);
-            var component = fetch.Substring(0, start);
-            var request = body == null ? "/>" : ">" + body + "</Execute>";
-            scenario["inputParameters"]["Query"]["fetch"] = component + method + "&quot;" + SecurityElement.Escape(request) + fetch.Substring(end);
+            var fetch = XElement.Parse((string)scenario["inputParameters"]["Query"]["fetch"]);
+            var condition = fetch.Descendants("condition").First();
+            var request = XElement.Parse((string)condition.Attribute("value"));
+            request.SetAttributeValue("method", method);
+            request.RemoveNodes();
+            if (body != null)
+            {
+                request.Add(XElement.Parse("<body>" + body + "</body>").Nodes());
+            }
+            condition.SetAttributeValue("value", request.ToString(SaveOptions.DisableFormatting));
+            scenario["inputParameters"]["Query"]["fetch"] = fetch.ToString(SaveOptions.DisableFormatting);
             return scenario;
         }
 
@@ -27,5 +32,8 @@ namespace Torvarix.Tests
             var rows = (EntityCollection)result.Context.OutputParameters["BusinessEntityCollection"];
             return rows.Entities.FirstOrDefault()?.GetAttributeValue<string>("donau_automation");
         }
+
+        /// <summary>The organization's records of one entity.</summary>
+        public static Entity[] Records(this HostResult result, string entityName) => result.Organization.CreateQuery(entityName).ToArray();
     }
 }

@@ -1,6 +1,5 @@
 #region Using Directives
 
-using Torvarix.Crm.WordInterface.Configurator.Helpers;
 using Torvarix.Crm.WordInterface.Configurator.Library;
 
 using Microsoft.Crm.Sdk.Messages;
