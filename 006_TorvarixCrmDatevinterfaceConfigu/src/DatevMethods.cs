@@ -42,7 +42,8 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 ["donau_emailcreate_bit"] = true,
                 ["donau_notecreate_bit"] = true,
                 ["donau_emailsubject_str"] = StringResources.GetEmailSubject(languageCode),
-                ["donau_emailbody_str"] = StringResources.GetEmailBody(languageCode)
+                ["donau_emailbody_str"] = StringResources.GetEmailBody(languageCode),
+                ["donau_exporttype_opt"] = new OptionSetValue((int)ExportType.Booking)
             };
             // Runs as the system service, so the records do not depend on the calling user's
             // rights.
@@ -58,7 +59,6 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 ["donau_fetchxml_str"] = "<fetch><entity name='invoice' ><attribute name='datedelivered' /><attribute name='invoicenumber' /><attribute name='name' /><filter><condition attribute='statuscode' operator='not-in' ><value>3</value><value>7</value></condition><condition attribute='datedelivered' operator='on-or-after' value='2025-12-01T00:00:00' /><condition attribute='datedelivered' operator='on-or-before' value='2025-12-31T00:00:00' /></filter><order attribute='datedelivered' /><link-entity name='transactioncurrency' from='transactioncurrencyid' to='transactioncurrencyid' alias='Currency' ><attribute name='isocurrencycode' /></link-entity><link-entity name='invoicedetail' from='invoiceid' to='invoiceid' alias='Detail' ><attribute name='extendedamount' /><attribute name='lineitemnumber' /><attribute name='invoicedetailid' /><filter><condition attribute='extendedamount' operator='neq' value='0' /></filter></link-entity></entity></fetch>",
                 ["donau_query_type_opt"] = new OptionSetValue((int)ExportQueryType.Invoice),
                 ["donau_datevinterfaceid"] = new EntityReference("donau_datevinterface", demoConfigId),
-                ["donau_exporttype_opt"] = new OptionSetValue((int)ExportType.Booking),
                 ["donau_correlation_attribute_str"] = "Detail.invoicedetailid"
             };
             // Every mapping below points to this query id.
@@ -72,7 +72,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 ["donau_datev_attribute_categorie_opt"] = new OptionSetValue((int)DatevAttributeCategorie.Mandatory),
                 ["donau_datev_attribute_opt"] = new OptionSetValue((int)DatevAttributeEnum.Booking_ReceiptDate),
                 ["donau_datev_attribute_name_str"] = "Buchungssatz - Belegdatum",
-                ["donau_default_value_str"] = "10001"
+                ["donau_crm_attribute_name_str"] = "datedelivered"
             };
             context.OrganizationServiceSystem.Create(invoiceAttribute1);
 
@@ -83,7 +83,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 ["donau_datev_attribute_categorie_opt"] = new OptionSetValue((int)DatevAttributeCategorie.Mandatory),
                 ["donau_datev_attribute_opt"] = new OptionSetValue((int)DatevAttributeEnum.Booking_AccountNumber),
                 ["donau_datev_attribute_name_str"] = "Buchungssatz - Konto",
-                ["donau_crm_attribute_name_str"] = "datedelivered"
+                ["donau_default_value_str"] = "10001"
             };
             context.OrganizationServiceSystem.Create(invoiceAttribute2);
 

@@ -54,12 +54,12 @@ namespace Torvarix.Crm.Datevinterface.Configuration
 
         public static bool operator == (InterfaceVersion v1, InterfaceVersion v2)
         {
-            return (ReferenceEquals(v1, null)==false) && v1.Equals(v2);
+            return ReferenceEquals(v1, null) ? ReferenceEquals(v2, null) : v1.Equals(v2);
         }
 
         public static bool operator != (InterfaceVersion v1, InterfaceVersion v2)
         {
-            return (ReferenceEquals(v1, null)) || (v1.Equals(v2) == false);
+            return !(v1 == v2);
         }
 
         public override bool Equals(object obj)
