@@ -3,6 +3,7 @@ namespace Torvarix.Crm.DatevInterface
     using System;
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Query;
+    using static Torvarix.Crm.DatevInterface.Types;
 
     /// <summary>
     /// Entry point of the Datev export custom API; runs only for the export message on
@@ -104,7 +105,7 @@ namespace Torvarix.Crm.DatevInterface
             }
             catch (Exception e)
             {
-                _tools.WriteLogEntry(1000, e.Message, e.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+                _tools.WriteLogEntry(1000, e.Message, e.StackTrace, EventLogEntryType.Error);
                 _tools.ServiceContext.CrmOrganizationService.Update(new Entity(entityReference.LogicalName,
                     entityReference.Id)
                 {
@@ -118,7 +119,7 @@ namespace Torvarix.Crm.DatevInterface
             }
 
             // Runs after both success and failure, because the catch does not rethrow.
-            _tools.WriteLogEntry(0, "TraceLog", string.Empty, System.Diagnostics.EventLogEntryType.Information);
+            _tools.WriteLogEntry(0, "TraceLog", string.Empty, EventLogEntryType.Information);
         }
     }
 }

@@ -2,6 +2,7 @@ namespace Torvarix.Crm.DatevInterface
 {
     using System;
     using Microsoft.Xrm.Sdk;
+    using static Torvarix.Crm.DatevInterface.Types;
 
     /// <summary>
     /// Settings of one Datev interface record, read by ExportManager.GetDatevInterface and used for

@@ -10,6 +10,7 @@ namespace Torvarix.Crm.DatevInterface
     using Microsoft.Xrm.Sdk.Messages;
     using Microsoft.Xrm.Sdk.Query;
     using Microsoft.Xrm.Sdk.Client;
+    using static Torvarix.Crm.DatevInterface.Types;
 
     /// <summary>
     /// Manager to Export Datev Accounting-Stapel and Stammdaten 

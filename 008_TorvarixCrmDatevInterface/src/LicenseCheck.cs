@@ -1,6 +1,7 @@
 namespace Torvarix.Crm.DatevInterface
 {
     using System.Text;
+    using static Torvarix.Crm.DatevInterface.Types;
 
     /// <summary>
     /// One licence condition on an attribute value; ToString lists its fields line by line for

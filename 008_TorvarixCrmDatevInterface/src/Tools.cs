@@ -3,6 +3,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
+using ConditionOperator = Microsoft.Xrm.Sdk.Query.ConditionOperator;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,6 +12,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using static Torvarix.Crm.DatevInterface.Types;
 
 namespace Torvarix.Crm.DatevInterface
 {
@@ -553,6 +555,15 @@ namespace Torvarix.Crm.DatevInterface
                 objectArray[kvp.Key] = kvp.Value.GetTextValue( record);
             }
             return objectArray;
+        }
+
+        /// <summary>
+        /// Computes an arithmetic formula text such as "10*2.5" or "(100-3)/2" with the expression
+        /// engine of System.Data; numbers are written with "." as decimal separator.
+        /// </summary>
+        public static decimal EvaluateFormula(string formula)
+        {
+            return Convert.ToDecimal(new System.Data.DataTable().Compute(formula, null), CultureInfo.InvariantCulture);
         }
 
     }

@@ -102,6 +102,18 @@ namespace Torvarix.Tests
         }
 
         [Fact]
+        public void CreateDemoRecord_RecordsExportThroughTheDatevInterface()
+        {
+            var result = Scenario.Run("006-demo-export.json");
+
+            Assert.Equal(3, result.Records("donau_datev_export").Single()["donau_record_count_int"]);
+            var note = result.Records("annotation").Single(annotation => ((string)annotation["filename"]).StartsWith("EXTF_Buchungsstapel_"));
+            var lines = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(Convert.FromBase64String((string)note["documentbody"])).Split('\n');
+            Assert.StartsWith("1200,00;\"S\";\"EUR\";;;\"\";10001;0;\"\";0512;\"RE-2025-0\";\"\";;\"Beratung RE-2025-0-01\";", lines[2]);
+            Assert.StartsWith("150,00;\"H\";", lines[4]);
+        }
+
+        [Fact]
         public void UpdateCleanup_KeepsTheNewestPluginAndRemovesTheOldEntry()
         {
             var result = Scenario.Run("006-updatecleanup.json");

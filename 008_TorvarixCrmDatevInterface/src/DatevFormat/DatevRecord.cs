@@ -401,13 +401,13 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
             foreach (EntityReference item in References)
             {
                 Guid recordId = Guid.NewGuid();
-                protocolRecordsQueue.Enqueue(new Entity("talsaro_datevprotocol", recordId)
+                protocolRecordsQueue.Enqueue(new Entity("donau_datevprotocol", recordId)
                     {
-                        ["talsaro_name"] = string.Format(
+                        ["donau_name"] = string.Format(
                             "{0} - {1:s}", protocolName, DateTime.UtcNow),
-                        ["talsaro_entitaetsname_str"] = item.LogicalName,
-                        ["talsaro_entitaetsid_str"] = item.Id.ToString(),
-                        ["talsaro_datev_exportid"] = datevExportReference,
+                        ["donau_entitaetsname_str"] = item.LogicalName,
+                        ["donau_entitaetsid_str"] = item.Id.ToString(),
+                        ["donau_datev_exportid"] = datevExportReference,
                     });
 
                 protocolRecordsQueue.Enqueue(
@@ -418,7 +418,7 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
                                 $"{protocolName} - {item.LogicalName} - {item.Id}.csv",
                             ["isdocument"] = true,
                             ["objectid"] =
-                                new EntityReference("talsaro_datevprotocol", recordId),
+                                new EntityReference("donau_datevprotocol", recordId),
                             ["subject"] =
                                 $"{DateTime.Now.ToString(CultureInfo.InvariantCulture)} - {protocolName} - {item.LogicalName} - {item.Id}.csv",
                         });

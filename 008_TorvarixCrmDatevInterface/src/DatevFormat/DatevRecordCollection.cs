@@ -47,10 +47,8 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
                     object correlationValue = datevQuery.GetValue(DatevAttributeType.CorrelationValue, record);
                     if (!recordDictionary.ContainsKey(correlationValue))
                     {
-                        // A plain DatevRecord is created and cast to T; for any derived T this
-                        // cast throws.
-                        T item = (T)new DatevRecord(Tools);
-                        item.Update(datevQuery, record);
+                        // Each record type is built from its first query row, as the booking batch does.
+                        T item = (T)Activator.CreateInstance(typeof(T), datevQuery, record, Tools);
                         _records.Add(item);
                         recordDictionary.Add(correlationValue, item);
                     }
@@ -112,7 +110,7 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
                                     {
                                         Filename = fileName,
                                         RecordCount = this.Count,
-                                        Bytes = Encoding.Default.GetBytes(this.ToString()),
+                                        Bytes = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(this.ToString()),
                                     };
             return result;
         }

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 using Microsoft.Xrm.Sdk;
+using static Torvarix.Crm.DatevInterface.Types;
 
 namespace Torvarix.Crm.DatevInterface.DatevOnline
 {

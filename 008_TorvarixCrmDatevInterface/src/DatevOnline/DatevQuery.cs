@@ -334,7 +334,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 // the service returns the same page again and the loop would not end while
                 // MoreRecords stays true. Example: after page 1 returns MoreRecords, the next
                 // request carries the returned cookie and page="2".
-                pagingCookieAttribute.Value = entityCollection.PagingCookie;
+                pagingCookieAttribute.Value = entityCollection.PagingCookie ?? string.Empty;
                 page++;
                 pageAttribute.Value = page.ToString();
             }

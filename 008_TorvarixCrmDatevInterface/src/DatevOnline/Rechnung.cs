@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Torvarix.Crm.DatevInterface.Constants;
-using Torvarix.Crm.DatevInterface.Helper;
 using Microsoft.Xrm.Sdk;
 using System.Xml.Linq;
 
