@@ -269,15 +269,15 @@ namespace Torvarix.Crm.DatevInterface
         }
 
         /// <summary>
-        /// Loads the active queries of the interface; query types below 946450000 are excluded by
-        /// the fetch condition.
+        /// Loads the active queries of the interface for its export type: the online export takes
+        /// the query types below 946450000, the CSV export those from 946450000 on.
         /// </summary>
         private List<DatevQuery> GetDatevQueries(DatevInterfaceInfos datevInterfaceInfos, Parameters parameters)
         {
             var fetchXml = $"<fetch mapping='logical' version='1.0'><entity name='donau_datevquery'><all-attributes /><filter>"
                            + $"<condition attribute='statecode' operator='eq' value='0' />"
                            + $"<condition attribute='donau_datevinterfaceid' operator='eq' value='{parameters.DatevId}' />"
-                           + $"<condition attribute='donau_query_type_opt' operator='ge' value='946450000' /></filter></entity></fetch>";
+                           + $"<condition attribute='donau_query_type_opt' operator='{(datevInterfaceInfos.ExportType == ExportType.Online ? "lt" : "ge")}' value='946450000' /></filter></entity></fetch>";
 
             var queryRecords = _tools.ServiceContext.CrmOrganizationService.RetrieveMultiple(new FetchExpression(fetchXml));
             var querys = new List<DatevQuery>();

@@ -105,9 +105,9 @@ namespace Torvarix.Crm.DatevInterface
                 var dv = new ExportManager(_tools);
 
                 _tools.Trace("PlugIn.Execute - Process Export");
-                // The export XML is serialized without indentation and handed back to the caller
-                // through the query result.
-                _tools.ReturnText(dv.Process(parameter).ToString(SaveOptions.DisableFormatting), _tools.ServiceContext.PlugInContext);
+                // The number of exported records is handed back to the caller through the query
+                // result.
+                _tools.ReturnText(dv.Process(parameter).ToString(), _tools.ServiceContext.PlugInContext);
 
                 _tools.Trace("PlugIn.Execute - Ende");
                 _tools.WriteLogEntry(0, "TraceLog", string.Empty, Types.EventLogEntryType.Information);
@@ -117,7 +117,7 @@ namespace Torvarix.Crm.DatevInterface
                 // The exception is traced and logged, then rethrown unchanged so the platform
                 // still reports the failure to the caller.
                 _tools.Trace(ex.ToString());
-                _tools.WriteLogEntry(1000, ex.Message, ex.StackTrace);
+                _tools.WriteLogEntry(1000, ex.Message, ex.StackTrace, Types.EventLogEntryType.Error);
                 throw;
             }
         }

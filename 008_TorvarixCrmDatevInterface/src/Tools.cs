@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using System.Xml.Linq;
 using static Torvarix.Crm.DatevInterface.Types;
 
 namespace Torvarix.Crm.DatevInterface
@@ -555,6 +556,46 @@ namespace Torvarix.Crm.DatevInterface
                 objectArray[kvp.Key] = kvp.Value.GetTextValue( record);
             }
             return objectArray;
+        }
+
+        /// <summary>
+        /// Reads the parameters of an export request (the value of the donau_automation condition),
+        /// an element such as &lt;execute&gt; with the children startdate, enddate, password,
+        /// nickname, accountingnumber, datevid, protocol and username; without username the calling
+        /// user's name is taken.
+        /// </summary>
+        public Parameters ParseParameters(string parameterString, IPluginExecutionContext context)
+        {
+            var request = XElement.Parse(parameterString);
+
+            return new Parameters
+            {
+                StartDate = DateTime.Parse((string)request.Element("startdate"), CultureInfo.InvariantCulture),
+                EndDate = DateTime.Parse((string)request.Element("enddate"), CultureInfo.InvariantCulture),
+                Password = (string)request.Element("password"),
+                NickName = (string)request.Element("nickname"),
+                AccountingNumber = (string)request.Element("accountingnumber"),
+                DatevId = Guid.Parse((string)request.Element("datevid")),
+                Protocol = (bool?)request.Element("protocol") ?? false,
+                UserName = (string)request.Element("username") ?? CrmUser.FullName
+            };
+        }
+
+        /// <summary>
+        /// Returns the text through the CRM pipeline: it is written into donau_automation of the
+        /// first returned row, adding an empty row of the primary entity when there is none.
+        /// </summary>
+        public void ReturnText(string text, IPluginExecutionContext context)
+        {
+            EntityCollection records = (EntityCollection)context.OutputParameters["BusinessEntityCollection"];
+
+            if (records.Entities.Count == 0)
+            {
+                records.Entities.Add(new Entity(context.PrimaryEntityName));
+            }
+
+            records.Entities.First().Attributes.Add("donau_automation", text);
+            context.OutputParameters["BusinessEntityCollection"] = records;
         }
 
         /// <summary>

@@ -184,13 +184,13 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             {
                 foreach (Entity entity in query.CrmResults.Entities)
                 {
-                    // Every entity becomes an invoice, including duplicates, but only the first
-                    // with a given correlation value receives child records.
+                    // Only the first entity with a given correlation value becomes an invoice and
+                    // receives child records; later rows of the same invoice are skipped.
                     Rechnung xmlRechnung = new Rechnung(query, entity, _tools);
-                    Rechnungen.Add(xmlRechnung);
                     object correlationValue = query.GetValue(DatevAttributeType.CorrelationValue, entity);
                     if (!rechnungMitCorrelation.ContainsKey(correlationValue))
                     {
+                        Rechnungen.Add(xmlRechnung);
                         rechnungMitCorrelation.Add(correlationValue, xmlRechnung);
                     }
                     else
