@@ -1,4 +1,4 @@
-using Torvarix.Crm.DatevInterface.Configurator.Plugin;
+using static Torvarix.Crm.DatevInterface.Configurator.Plugin;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
@@ -69,7 +69,7 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 
             try
             {
-                var request = (HttpWebRequest)HttpWebRequest.Create("https://update.vendor.example/DownloadSolution.aspx?interfaceCode=" + interfaceCode.ToString() + "&version=" + version?.ToString() + "&deploymenttype=" + Tools.GetDeploymentType(context).ToString());
+                var request = (HttpWebRequest)HttpWebRequest.Create((Environment.GetEnvironmentVariable("TORVARIX_UPDATE_DOWNLOAD") ?? "https://update.vendor.example/DownloadSolution.aspx") + "?interfaceCode=" + interfaceCode.ToString() + "&version=" + version?.ToString() + "&deploymenttype=" + Tools.GetDeploymentType(context).ToString());
                 var response = (HttpWebResponse)request.GetResponse();
 
                 using (var output = response.GetResponseStream())

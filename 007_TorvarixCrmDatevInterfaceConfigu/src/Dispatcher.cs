@@ -14,15 +14,16 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 		{
 			get
 			{
-				if (_licenseService == null)
-				{
-					_licenseService = new LicenseServiceClient(new WS2007HttpBinding(SecurityMode.None), new EndpointAddress("http://update.licensing.example/LicenseService.svc"));
-					_licenseService.Open();
-				}
-
-				if (_licenseService.State != CommunicationState.Opened && _licenseService.State != CommunicationState.Opening)
+				// An aborted client cannot be opened again, so a client that is not open is replaced.
+				if (_licenseService != null && _licenseService.State != CommunicationState.Opened && _licenseService.State != CommunicationState.Opening)
 				{
 					_licenseService.Abort();
+					_licenseService = null;
+				}
+
+				if (_licenseService == null)
+				{
+					_licenseService = new LicenseServiceClient(new WS2007HttpBinding(SecurityMode.None), new EndpointAddress(Environment.GetEnvironmentVariable("TORVARIX_LICENSE_SERVICE") ?? "http://update.licensing.example/LicenseService.svc"));
 					_licenseService.Open();
 				}
 

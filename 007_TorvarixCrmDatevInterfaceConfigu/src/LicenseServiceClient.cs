@@ -21,18 +21,6 @@ namespace Torvarix.Crm.DatevInterface.Configurator {
 		public LicenseServiceClient() {
 		}
 		
-		public LicenseServiceClient(string endpointConfigurationName) : 
-				base(endpointConfigurationName) {
-		}
-		
-		public LicenseServiceClient(string endpointConfigurationName, string remoteAddress) : 
-				base(endpointConfigurationName, remoteAddress) {
-		}
-		
-		public LicenseServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-				base(endpointConfigurationName, remoteAddress) {
-		}
-		
 		public LicenseServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
 				base(binding, remoteAddress) {
 		}
