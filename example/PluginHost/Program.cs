@@ -72,7 +72,7 @@ namespace PluginHost
                     {
                         entityNames.Add("bulkdeleteoperation");
                     }
-                    return Answer(organization, request, messages) ?? next(organization, request);
+                    return AliasLinkedAttributes(request, Answer(organization, request, messages) ?? next(organization, request));
                 })
                 .UseCrud()
                 .UseMessages()
@@ -267,6 +267,34 @@ namespace PluginHost
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// The server returns an attribute of a link-entity that has an alias of its own under that
+        /// alias; FakeXrmEasy keeps the link's name, so the host renames it.
+        /// </summary>
+        static OrganizationResponse AliasLinkedAttributes(OrganizationRequest request, OrganizationResponse response)
+        {
+            if (request is RetrieveMultipleRequest { Query: FetchExpression fetch } && response is RetrieveMultipleResponse retrieved)
+            {
+                var aliased = System.Xml.Linq.XElement.Parse(fetch.Query).Descendants("link-entity")
+                    .SelectMany(link => link.Elements("attribute").Where(attribute => attribute.Attribute("alias") != null)
+                        .Select(attribute => (Entity: (string)link.Attribute("name"), Name: (string)attribute.Attribute("name"), Alias: (string)attribute.Attribute("alias"))))
+                    .ToList();
+                foreach (var record in retrieved.EntityCollection.Entities)
+                {
+                    foreach (var (entity, name, alias) in aliased)
+                    {
+                        var key = record.Attributes.FirstOrDefault(item => item.Key != alias && item.Value is AliasedValue value && value.EntityLogicalName == entity && value.AttributeLogicalName == name).Key;
+                        if (key != null)
+                        {
+                            record[alias] = record[key];
+                            record.Attributes.Remove(key);
+                        }
+                    }
+                }
+            }
+            return response;
         }
 
         static readonly Dictionary<string, Func<AttributeMetadata>> AttributeTypes = new Dictionary<string, Func<AttributeMetadata>>

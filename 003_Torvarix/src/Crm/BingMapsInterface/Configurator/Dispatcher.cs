@@ -31,16 +31,17 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
         {
             get
             {
+                // An aborted client cannot be opened again, so a client that is not open is replaced.
+                if (_licenseService != null && _licenseService.State != CommunicationState.Opened && _licenseService.State != CommunicationState.Opening)
+                {
+                    _licenseService.Abort();
+                    _licenseService = null;
+                }
                 if (_licenseService == null)
                 {
                     var binding = new WS2007HttpBinding(SecurityMode.None);
-                    var endpointAddress = new EndpointAddress("http://update.licensing.example/LicenseService.svc");
+                    var endpointAddress = new EndpointAddress(Environment.GetEnvironmentVariable("TORVARIX_LICENSE_SERVICE") ?? "http://update.licensing.example/LicenseService.svc");
                     _licenseService = new LicenseServiceClient(binding, endpointAddress);
-                    _licenseService.Open();
-                }
-                if (_licenseService.State != CommunicationState.Opened && _licenseService.State != CommunicationState.Opening)
-                {
-                    _licenseService.Abort();
                     _licenseService.Open();
                 }
                 return _licenseService;

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
-using Torvarix.Crm.BingMapsInterface.Configurator.Plugin;
+using static Torvarix.Crm.BingMapsInterface.Configurator.Plugin;
 
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
