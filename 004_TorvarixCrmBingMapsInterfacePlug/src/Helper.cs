@@ -757,6 +757,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                     applicationConfig.Value = 946410004;
                     configuration["donau_application_opt"] = applicationConfig;
                     configuration["donau_name"] = "Bing Maps Id";
+                    configuration["donau_datatype_opt"] = new OptionSetValue(946410000);
                     configuration["donau_value_str"] = bingId;
 
                     try
@@ -1311,7 +1312,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                                     "<entity name='donau_configuration'>" +
                                     "<attribute name='donau_application_optname' />" +
                                     "<filter >" +
-                                    "<condition value='&lt;cwirequest&gt;&lt;requesttype&gt;RunLocationUpdate&lt;/requesttype&gt;&lt;entity&gt;" + entityName + "&lt;/entity&gt;&lt;page&gt;" + iPage.ToString() + "&lt;/page&gt;&lt;/cwirequest&gt;' attribute='donau_application_optname' operator='eq' />" +
+                                    "<condition value='&lt;cbirequest&gt;&lt;requesttype&gt;RunLocationUpdate&lt;/requesttype&gt;&lt;entity&gt;" + entityName + "&lt;/entity&gt;&lt;page&gt;" + iPage.ToString() + "&lt;/page&gt;&lt;/cbirequest&gt;' attribute='donau_application_optname' operator='eq' />" +
                                     "</filter>" +
                                     "</entity>" +
                                     "</fetch>";
@@ -1982,6 +1983,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
             applicationConfig.Value = 946410004;
             configEntity["donau_application_opt"] = applicationConfig;
             configEntity["donau_name"] = "Bing Maps Config";
+            configEntity["donau_datatype_opt"] = new OptionSetValue(946410000);
             configEntity["donau_value_str"] = @"<BingMapsConfig>
 	                                                <FieldDefinition>
 		                                                <systemuser>
@@ -2175,7 +2177,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
             if (!String.IsNullOrEmpty(bingKey))
             {
                 TraceLog.Trace("Bing Id geladen.", 3, TracingCategories.Controllflow);
-                string queryUrl = "https://dev.virtualearth.net/REST/v1/Locations?q=" + Uri.EscapeDataString(searchAddress) + "&o=xml&key=" + bingKey;
+                string queryUrl = (Environment.GetEnvironmentVariable("TORVARIX_BING_MAPS") ?? "https://dev.virtualearth.net/REST/v1/Locations") + "?q=" + Uri.EscapeDataString(searchAddress) + "&o=xml&key=" + bingKey;
                 xmlResponse.Load(queryUrl);
                 TraceLog.Trace("Responsse XML:" + Environment.NewLine + xmlResponse.OuterXml, 3, TracingCategories.Controllflow);
 

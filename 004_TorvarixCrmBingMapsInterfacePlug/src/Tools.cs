@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using Torvarix.Crm.BingMapsInterface.PlugIn.Extensions;
 using Torvarix.Crm.BingMapsInterface.PlugIn.Types;
 using Torvarix.Crm.FetchXml;
 using Microsoft.Crm.Sdk.Messages;

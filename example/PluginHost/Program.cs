@@ -55,6 +55,7 @@ namespace PluginHost
             var scenario = JsonNode.Parse(scenarioJson).AsObject();
             var entityNames = new SortedSet<string>();
             var messages = (JsonObject)scenario["messages"] ?? new JsonObject();
+            var steps = (JsonArray)scenario["steps"] ?? new JsonArray();
             var builder = MiddlewareBuilder.New()
                 .AddCrud()
                 .AddFakeMessageExecutors()
@@ -72,7 +73,15 @@ namespace PluginHost
                     {
                         entityNames.Add("bulkdeleteoperation");
                     }
-                    return AliasLinkedAttributes(request, Answer(organization, request, messages) ?? next(organization, request));
+                    DefaultLinkFrom(request);
+                    // The server takes the id of an update from the primary key attribute too.
+                    if (request is UpdateRequest { Target: { Id: var id } updated } && id == Guid.Empty && updated.GetAttributeValue<Guid?>(updated.LogicalName + "id") is Guid key)
+                    {
+                        updated.Id = key;
+                    }
+                    var response = AliasLinkedAttributes(request, Answer(organization, request, messages) ?? next(organization, request));
+                    RunSteps(organization, steps, request, response);
+                    return response;
                 })
                 .UseCrud()
                 .UseMessages()
@@ -118,11 +127,7 @@ namespace PluginHost
             var result = new HostResult { Organization = organization, Context = context };
             try
             {
-                var type = Type.GetType((string)scenario["plugin"], true);
-                var withConfiguration = type.GetConstructor(new[] { typeof(string), typeof(string) });
-                var plugin = withConfiguration != null
-                    ? (IPlugin)withConfiguration.Invoke(new object[] { (string)scenario["unsecureConfiguration"], (string)scenario["secureConfiguration"] })
-                    : (IPlugin)Activator.CreateInstance(type);
+                var plugin = CreatePlugin(scenario);
                 // The trace goes where a server keeps its log, apart from the result.
                 var output = Console.Out;
                 Console.SetOut(Console.Error);
@@ -270,19 +275,43 @@ namespace PluginHost
         }
 
         /// <summary>
+        /// The server joins a link-entity without "from" on the primary key of the linked entity;
+        /// FakeXrmEasy needs it written out.
+        /// </summary>
+        static void DefaultLinkFrom(OrganizationRequest request)
+        {
+            if (request is RetrieveMultipleRequest { Query: FetchExpression fetch } retrieve)
+            {
+                var query = System.Xml.Linq.XElement.Parse(fetch.Query);
+                var links = query.Descendants("link-entity").Where(link => link.Attribute("from") == null).ToList();
+                links.ForEach(link => link.SetAttributeValue("from", (string)link.Attribute("name") + "id"));
+                if (links.Count > 0)
+                {
+                    retrieve.Query = new FetchExpression(query.ToString());
+                }
+            }
+        }
+
+        /// <summary>
         /// The server returns an attribute of a link-entity that has an alias of its own under that
-        /// alias; FakeXrmEasy keeps the link's name, so the host renames it.
+        /// alias, and the row's primary key; FakeXrmEasy keeps the link's name and leaves the key
+        /// out, so the host mends both.
         /// </summary>
         static OrganizationResponse AliasLinkedAttributes(OrganizationRequest request, OrganizationResponse response)
         {
-            if (request is RetrieveMultipleRequest { Query: FetchExpression fetch } && response is RetrieveMultipleResponse retrieved)
+            if (request is RetrieveMultipleRequest retrieve && response is RetrieveMultipleResponse retrieved)
             {
-                var aliased = System.Xml.Linq.XElement.Parse(fetch.Query).Descendants("link-entity")
+                var aliased = (retrieve.Query is FetchExpression fetch ? System.Xml.Linq.XElement.Parse(fetch.Query).Descendants("link-entity") : Enumerable.Empty<System.Xml.Linq.XElement>())
                     .SelectMany(link => link.Elements("attribute").Where(attribute => attribute.Attribute("alias") != null)
                         .Select(attribute => (Entity: (string)link.Attribute("name"), Name: (string)attribute.Attribute("name"), Alias: (string)attribute.Attribute("alias"))))
                     .ToList();
                 foreach (var record in retrieved.EntityCollection.Entities)
                 {
+                    // The server returns the primary key of each row, asked for or not.
+                    if (record.Id != Guid.Empty && !record.Contains(record.LogicalName + "id"))
+                    {
+                        record[record.LogicalName + "id"] = record.Id;
+                    }
                     foreach (var (entity, name, alias) in aliased)
                     {
                         var key = record.Attributes.FirstOrDefault(item => item.Key != alias && item.Value is AliasedValue value && value.EntityLogicalName == entity && value.AttributeLogicalName == name).Key;
@@ -354,6 +383,44 @@ namespace PluginHost
             }
             var labels = node.AsObject().Select(item => new LocalizedLabel((string)item.Value, int.Parse(item.Key))).ToArray();
             return new Label(labels.FirstOrDefault(), labels);
+        }
+
+        /// <summary>The plug-in of a scenario or step, with its configuration where it takes one.</summary>
+        static IPlugin CreatePlugin(JsonNode registration)
+        {
+            var type = Type.GetType((string)registration["plugin"], true);
+            var withConfiguration = type.GetConstructor(new[] { typeof(string), typeof(string) });
+            return withConfiguration != null
+                ? (IPlugin)withConfiguration.Invoke(new object[] { (string)registration["unsecureConfiguration"], (string)registration["secureConfiguration"] })
+                : (IPlugin)Activator.CreateInstance(type);
+        }
+
+        /// <summary>
+        /// Runs the post-operation steps the scenario registers ("steps": plugin, message,
+        /// primaryEntity) on a request a plug-in sends, as the server's pipeline does.
+        /// </summary>
+        static void RunSteps(IXrmFakedContext organization, JsonArray steps, OrganizationRequest request, OrganizationResponse response)
+        {
+            var entityName = (request.Parameters.TryGetValue("Query", out var query) ? (query as QueryExpression)?.EntityName ?? (query is FetchExpression fetch ? (string)System.Xml.Linq.XElement.Parse(fetch.Query).Element("entity")?.Attribute("name") : null) : null)
+                ?? (request.Parameters.TryGetValue("Target", out var target) ? (target as Entity)?.LogicalName ?? (target as EntityReference)?.LogicalName : null);
+            foreach (var step in steps.Where(step => (string)step["message"] == request.RequestName && (string)step["primaryEntity"] == entityName))
+            {
+                var context = organization.GetDefaultPluginContext();
+                context.MessageName = request.RequestName;
+                context.Stage = 40;
+                context.PrimaryEntityName = entityName;
+                context.Depth = 2;
+                foreach (var parameter in request.Parameters)
+                {
+                    context.InputParameters[parameter.Key] = parameter.Value;
+                }
+                foreach (var result in response.Results)
+                {
+                    // The pipeline names the result of a RetrieveMultiple BusinessEntityCollection.
+                    context.OutputParameters[result.Key == "EntityCollection" ? "BusinessEntityCollection" : result.Key] = result.Value;
+                }
+                organization.ExecutePluginWith(context, CreatePlugin(step));
+            }
         }
 
         static void FillContext(XrmFakedPluginExecutionContext context, JsonObject scenario)

@@ -266,6 +266,7 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
             {
                 configuration["donau_application_opt"] = new OptionSetValue(interfaceCode);
                 configuration["donau_name"] = "LicenceKey";
+                configuration["donau_datatype_opt"] = new OptionSetValue(946410000);
                 context.OrganizationServiceSystem.Create(configuration);
             }
 
