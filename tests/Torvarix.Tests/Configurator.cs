@@ -26,6 +26,16 @@ namespace Torvarix.Tests
             return scenario;
         }
 
+        /// <summary>The scenario with a part of the request in its fetch condition replaced.</summary>
+        public static JsonObject ReplaceRequest(this JsonObject scenario, string part, string replacement)
+        {
+            var fetch = XElement.Parse((string)scenario["inputParameters"]["Query"]["fetch"]);
+            var condition = fetch.Descendants("condition").First();
+            condition.SetAttributeValue("value", ((string)condition.Attribute("value")).Replace(part, replacement));
+            scenario["inputParameters"]["Query"]["fetch"] = fetch.ToString(SaveOptions.DisableFormatting);
+            return scenario;
+        }
+
         /// <summary>The answer written into donau_automation of the first returned row, or null.</summary>
         public static string Answer(this HostResult result)
         {
