@@ -4,8 +4,6 @@ using System.Xml.Linq;
 
 using Microsoft.Xrm.Sdk.Query;
 
-using Torvarix.Crm.DatevInterface.Configurator;
-
 namespace Torvarix.Crm.CrmToOnline.Configurator
 {
     /// <summary>
