@@ -233,18 +233,18 @@ namespace Torvarix.Crm.Datevinterface.Configuration
             }
 
             // The outer joins return one row per image, so a step with several images appears
-            // several times here.
-            foreach (Entity assembly in oldAssemblies.Entities.Where(assembly =>
-                assembly.Contains("Step.sdkmessageprocessingstepid")))
+            // several times here; each id is deleted once.
+            foreach (Guid stepId in oldAssemblies.Entities.Where(assembly =>
+                assembly.Contains("Step.sdkmessageprocessingstepid"))
+                .Select(assembly => (Guid) ((AliasedValue) assembly["Step.sdkmessageprocessingstepid"]).Value).Distinct())
             {
-                context.OrganizationServiceSystem.Delete("sdkmessageprocessingstep",
-                    (Guid) ((AliasedValue) assembly["Step.sdkmessageprocessingstepid"]).Value);
+                context.OrganizationServiceSystem.Delete("sdkmessageprocessingstep", stepId);
             }
 
-            foreach (Entity assembly in oldAssemblies.Entities.Where(assembly =>
-                assembly.Contains("pluginassemblyid")))
+            foreach (Guid assemblyId in oldAssemblies.Entities.Where(assembly =>
+                assembly.Contains("pluginassemblyid")).Select(assembly => (Guid) assembly["pluginassemblyid"]).Distinct())
             {
-                context.OrganizationServiceSystem.Delete("pluginassembly", (Guid) assembly["pluginassemblyid"]);
+                context.OrganizationServiceSystem.Delete("pluginassembly", assemblyId);
             }
         }
 
@@ -267,9 +267,10 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                     (Guid) ((AliasedValue) step["Image.sdkmessageprocessingstepimageid"]).Value);
             }
 
-            foreach (Entity step in steps.Entities.Where(step => step.Contains("sdkmessageprocessingstepid")))
+            foreach (Guid stepId in steps.Entities.Where(step => step.Contains("sdkmessageprocessingstepid"))
+                .Select(step => (Guid) step["sdkmessageprocessingstepid"]).Distinct())
             {
-                context.OrganizationServiceSystem.Delete("sdkmessageprocessingstep", (Guid) step["sdkmessageprocessingstepid"]);
+                context.OrganizationServiceSystem.Delete("sdkmessageprocessingstep", stepId);
             }
         }
 

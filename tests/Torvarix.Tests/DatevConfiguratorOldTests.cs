@@ -74,8 +74,10 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("007-updatecleanup.json");
 
+            Assert.Null(result.Error);
             Assert.Equal(2, Assert.Single(result.Records("pluginassembly"))["minor"]);
             Assert.Equal("export 6.2", Assert.Single(result.Records("sdkmessageprocessingstep"))["name"]);
+            Assert.Equal("image 4", Assert.Single(result.Records("sdkmessageprocessingstepimage"))["name"]);
         }
 
         [Fact]

@@ -123,6 +123,7 @@ namespace Torvarix.Tests
             Assert.Equal("Torvarix.Crm.DatevInterface.Plugin", assembly["name"]);
             Assert.Equal(2, assembly["minor"]);
             Assert.Equal("export 6.2", Assert.Single(result.Records("sdkmessageprocessingstep"))["name"]);
+            Assert.Equal("image 4", Assert.Single(result.Records("sdkmessageprocessingstepimage"))["name"]);
         }
 
         [Fact]

@@ -329,14 +329,14 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
                 context.OrganizationService.Delete("sdkmessageprocessingstepimage", (Guid)((AliasedValue)assembly["Image.sdkmessageprocessingstepimageid"]).Value);
             }
 
-            foreach (Entity assembly in assemblies.Entities.Where(assembly => assembly.Contains("Step.sdkmessageprocessingstepid")))
+            foreach (Guid stepId in assemblies.Entities.Where(assembly => assembly.Contains("Step.sdkmessageprocessingstepid")).Select(assembly => (Guid)((AliasedValue)assembly["Step.sdkmessageprocessingstepid"]).Value).Distinct())
             {
-                context.OrganizationService.Delete("sdkmessageprocessingstep", (Guid)((AliasedValue)assembly["Step.sdkmessageprocessingstepid"]).Value);
+                context.OrganizationService.Delete("sdkmessageprocessingstep", stepId);
             }
 
-            foreach (Entity assembly in assemblies.Entities.Where(assembly => assembly.Contains("pluginassemblyid")))
+            foreach (Guid assemblyId in assemblies.Entities.Where(assembly => assembly.Contains("pluginassemblyid")).Select(assembly => (Guid)assembly["pluginassemblyid"]).Distinct())
             {
-                context.OrganizationService.Delete("pluginassembly", (Guid)assembly["pluginassemblyid"]);
+                context.OrganizationService.Delete("pluginassembly", assemblyId);
             }
         }
 
@@ -355,9 +355,9 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
                 context.OrganizationService.Delete("sdkmessageprocessingstepimage", (Guid)((AliasedValue)step["Image.sdkmessageprocessingstepimageid"]).Value);
             }
 
-            foreach (Entity step in steps.Entities.Where(step => step.Contains("sdkmessageprocessingstepid")))
+            foreach (Guid stepId in steps.Entities.Where(step => step.Contains("sdkmessageprocessingstepid")).Select(step => (Guid)step["sdkmessageprocessingstepid"]).Distinct())
             {
-                context.OrganizationService.Delete("sdkmessageprocessingstep", (Guid)step["sdkmessageprocessingstepid"]);
+                context.OrganizationService.Delete("sdkmessageprocessingstep", stepId);
             }
         }
 
