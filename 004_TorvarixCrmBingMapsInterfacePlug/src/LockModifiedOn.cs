@@ -8,8 +8,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 {
     /// <summary>
     /// Registered by the entity data update on Update of a map entity, pre-operation, synchronous,
-    /// filtered on latitude and longitude, with the pre-image "PreImage": an update that writes only
-    /// the coordinates keeps the record's modifiedon and modifiedby.
+    /// filtered on latitude and longitude: an update that writes only the coordinates keeps the
+    /// record's modifiedon and modifiedby.
     /// </summary>
     public class LockModifiedOn : IPlugin
     {
@@ -33,11 +33,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                     return;
                 }
 
-                // The stamps come from the pre-image where it holds them, else from the stored record.
-                var preImage = context.PreEntityImages.Contains("PreImage") ? context.PreEntityImages["PreImage"] : null;
-                var stored = preImage != null && preImage.Contains("modifiedon") && preImage.Contains("modifiedby")
-                    ? preImage
-                    : service.Retrieve(context.PrimaryEntityName, target.Id, new ColumnSet("modifiedon", "modifiedby"));
+                // The stamps come from the stored record; the step's pre-image holds only the coordinates.
+                var stored = service.Retrieve(context.PrimaryEntityName, target.Id, new ColumnSet("modifiedon", "modifiedby"));
                 target["modifiedon"] = stored["modifiedon"];
                 target["modifiedby"] = stored["modifiedby"];
             }

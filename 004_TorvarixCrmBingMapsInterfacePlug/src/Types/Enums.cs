@@ -50,4 +50,11 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn.Types
         Guid,
         IdCollection
     }
+
+    /// <summary>
+    /// The kind of a document template, as TemplateDocument traces it.
+    /// </summary>
+    public enum TemplateType
+    {
+    }
 }
