@@ -12,7 +12,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("001-configuration.json");
 
-            Assert.Null(result.Error);
             Assert.Equal("12.50", result.Target()["donau_displayfield_str"]);
         }
 
@@ -61,7 +60,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("001-eventlog.json");
 
-            Assert.Null(result.Error);
             Assert.Equal("5013 - Configuration could not be loaded.", result.Target()["donau_name"]);
         }
 

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Microsoft.Xrm.Sdk;
 using PluginHost;
+using Xunit;
 
 namespace Torvarix.Tests
 {
@@ -36,9 +37,10 @@ namespace Torvarix.Tests
             return scenario;
         }
 
-        /// <summary>The answer written into donau_automation of the first returned row, or null.</summary>
+        /// <summary>The answer in donau_automation of the first returned row, or null, from a run without error.</summary>
         public static string Answer(this HostResult result)
         {
+            Assert.Null(result.Error);
             var rows = (EntityCollection)result.Context.OutputParameters["BusinessEntityCollection"];
             return rows.Entities.FirstOrDefault()?.GetAttributeValue<string>("donau_automation");
         }

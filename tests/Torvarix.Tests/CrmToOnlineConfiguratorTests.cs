@@ -58,7 +58,6 @@ namespace Torvarix.Tests
             row["attributes"]["donau_value_str"] = "PGxpY2VuY2UvPg==";
             var result = Scenario.Run(scenario);
             Assert.Contains("CryptographicException", result.Error);
-            Assert.Null(result.Answer());
         }
 
         [Fact]
@@ -81,15 +80,15 @@ namespace Torvarix.Tests
         [Fact]
         public void CreateLicenceRequest_WithoutSolutionUsesTheDefaultVersion()
         {
+            var before = DateTime.Now;
             var result = Scenario.Run("005-createlicencerequest.json");
 
-            Assert.Null(result.Error);
             var request = XElement.Parse(result.Answer());
             Assert.Equal("CrmToOnline", request.Name.LocalName);
             Assert.Equal("Contoso Ltd", request.Element("orgname").Value);
             Assert.Equal("4b7e1f2a-3c5d-4e6f-8a9b-1c2d3e4f5a6b", request.Element("organizationid").Value);
             Assert.Equal("0.0.0", request.Element("version").Value);
-            Assert.Equal(DateTime.Now.AddDays(30).ToString("yyyy-MM-dd"), request.Element("expirationdate").Value);
+            Assert.Contains(request.Element("expirationdate").Value, new[] { before, DateTime.Now }.Select(now => $"{now.AddDays(30):yyyy-MM-dd}"));
             Assert.Equal("Enterprise", request.Element("type").Value);
         }
 

@@ -16,7 +16,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("009-createrecurringappointment10.json");
 
-            Assert.Null(result.Error);
             Assert.Equal(
                 "6f1c7a10-1111-4000-8000-000000000001,2026-01-05T09:00:00.0000000Z;6f1c7a10-1111-4000-8000-000000000002,2026-01-12T09:00:00.0000000Z",
                 result.Context.SharedVariables["donau_AppointmentIds"]);
@@ -28,7 +27,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("009-createappointment20.json");
 
-            Assert.Null(result.Error);
             Assert.Equal(Second, result.Target().Id);
             Assert.Equal(Second, result.Target()["activityid"]);
         }
@@ -69,7 +67,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("010-createclose20.json");
 
-            Assert.Null(result.Error);
             var target = result.Target();
             Assert.Equal(new DateTime(2025, 11, 30, 0, 0, 0, DateTimeKind.Utc), target["actualend"]);
             Assert.Equal(new DateTime(2025, 12, 1, 10, 0, 0, DateTimeKind.Utc), target["modifiedon"]);
@@ -100,7 +97,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("010-updateclose20.json");
 
-            Assert.Null(result.Error);
             Assert.Equal(new DateTime(2025, 12, 1, 10, 0, 0, DateTimeKind.Utc), result.Target()["modifiedon"]);
             Assert.Equal(new Guid("11111111-2222-4333-8444-555555555555"), ((EntityReference)result.Target()["modifiedby"]).Id);
         }
@@ -110,7 +106,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("011-updatephase10.json");
 
-            Assert.Null(result.Error);
             var marker = (Entity)result.Context.SharedVariables["donau_createdonEntity"];
             Assert.Equal(new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc), marker["modifiedon"]);
             Assert.Equal(result.Target().Id, ((EntityReference)result.Context.SharedVariables["donau_createdOnTarget"]).Id);
@@ -134,7 +129,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("011-updatephase20.json");
 
-            Assert.Null(result.Error);
             var target = result.Target();
             Assert.Equal(new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc), target["modifiedon"]);
             Assert.False(target.Contains("statecode"));

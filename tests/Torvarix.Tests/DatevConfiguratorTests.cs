@@ -104,7 +104,11 @@ namespace Torvarix.Tests
         [Fact]
         public void CreateDemoRecord_RecordsExportThroughTheDatevInterface()
         {
-            var result = Scenario.Run("006-demo-export.json");
+            var made = Scenario.Run("006-createdemorecord.json").Output["records"].AsObject().Where(entity => entity.Key.StartsWith("donau_datev")).ToDictionary();
+            var scenario = Scenario.Load("006-demo-export.json");
+            scenario["records"] = new JsonArray(scenario["records"].AsArray().Where(record => !made.ContainsKey((string)record["logicalName"])).Concat(made.Values.SelectMany(rows => rows.AsArray())).Select(record => record.DeepClone()).ToArray());
+            scenario["records"].AsArray().Single(record => (string)record["logicalName"] == "donau_datev_export")["attributes"]["donau_datevinterfaceid"]["ref"]["id"] = (string)made["donau_datevinterface"][0]["id"];
+            var result = Scenario.Run(scenario);
 
             Assert.Equal(3, result.Records("donau_datev_export").Single()["donau_record_count_int"]);
             var note = result.Records("annotation").Single(annotation => ((string)annotation["filename"]).StartsWith("EXTF_Buchungsstapel_"));

@@ -33,6 +33,11 @@ namespace Torvarix.Tests
             Assert.Null(result.Error);
             var lines = File(result, "EXTF_Buchungsstapel_2025-12_");
             Assert.Equal(5, lines.Length);
+            var header = lines[0].Split(';');
+            Assert.Equal(new[] { "\"EXTF\"", "510", "21", "\"Buchungsstapel\"", "7" }, header.Take(5));
+            Assert.Equal(new[] { "1234567", "12345", "20250101", "4", "20251201", "20251231", "\"DATEV Export\"", "\"AA\"", "1", "0", "0" }, header.Skip(10).Take(11));
+            Assert.Equal("\"Anna Admin\"", header[8]);
+            Assert.Equal("\"2025-12\"", header.Last());
             Assert.StartsWith("Umsatz (ohne Soll-/Haben - Kennzeichen);Soll-/Haben-Kennzeichen;WKZ Umsatz;", lines[1]);
             Assert.StartsWith("1200,00;\"S\";\"EUR\";;;\"\";10001;8400;\"\";0512;\"RE-2025-0\";\"\";;\"Beratung 1\";", lines[2]);
             Assert.StartsWith("80,50;\"S\";", lines[3]);
@@ -47,17 +52,6 @@ namespace Torvarix.Tests
             Assert.StartsWith("EXTF_Buchungsstapel_2025-12_", (string)Assert.Single(result.Records("activitymimeattachment"))["filename"]);
             Assert.Equal(3, result.Records("donau_datevprotocol").Length);
             Assert.All(result.Records("donau_datevprotocol"), protocol => Assert.Equal(export.Id, protocol.GetAttributeValue<EntityReference>("donau_datev_exportid").Id));
-        }
-
-        [Fact]
-        public void Header_CarriesTheInterfaceAndPeriod()
-        {
-            var header = File(Scenario.Run("008-buchungsstapel.json"), "EXTF_Buchungsstapel")[0].Split(';');
-
-            Assert.Equal(new[] { "\"EXTF\"", "510", "21", "\"Buchungsstapel\"", "7" }, header.Take(5));
-            Assert.Equal(new[] { "1234567", "12345", "20250101", "4", "20251201", "20251231", "\"DATEV Export\"", "\"AA\"", "1", "0", "0" }, header.Skip(10).Take(11));
-            Assert.Equal("\"Anna Admin\"", header[8]);
-            Assert.Equal("\"2025-12\"", header.Last());
         }
 
         [Fact]

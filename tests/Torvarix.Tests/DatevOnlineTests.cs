@@ -114,7 +114,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("008-retrievemultiple.json");
 
-            Assert.Null(result.Error);
             Assert.Equal("3", result.Answer());
             var note = Assert.Single(result.Records("annotation"));
             Assert.StartsWith("EXTF_Buchungsstapel_2025-12_", (string)note["filename"]);
@@ -126,7 +125,6 @@ namespace Torvarix.Tests
         {
             var result = Scenario.Run("008-retrievemultiple-other.json");
 
-            Assert.Null(result.Error);
             Assert.Equal("DATEV Export", ((EntityCollection)result.Context.OutputParameters["BusinessEntityCollection"]).Entities.Single()["donau_name_str"]);
             Assert.Null(result.Answer());
             Assert.Empty(result.Records("annotation"));

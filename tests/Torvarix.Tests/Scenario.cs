@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json.Nodes;
 using Microsoft.Xrm.Sdk;
 using PluginHost;
+using Xunit;
 
 namespace Torvarix.Tests
 {
@@ -30,7 +31,12 @@ namespace Torvarix.Tests
 
         public static HostResult Run(string name) => Run(Load(name));
 
-        public static Entity Target(this HostResult result) => (Entity)result.Context.InputParameters["Target"];
+        /// <summary>The target entity, from a run without error.</summary>
+        public static Entity Target(this HostResult result)
+        {
+            Assert.Null(result.Error);
+            return (Entity)result.Context.InputParameters["Target"];
+        }
 
         /// <summary>The attributes of the scenario's target entity, to change before a run.</summary>
         public static JsonObject TargetAttributes(this JsonObject scenario) => scenario["inputParameters"]["Target"]["entity"]["attributes"].AsObject();
