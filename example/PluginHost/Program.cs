@@ -73,14 +73,16 @@ namespace PluginHost
                     {
                         entityNames.Add("bulkdeleteoperation");
                     }
-                    DefaultLinkFrom(request);
+                    // A fetch query is read once, for the link defaults, the aliases and the steps.
+                    var fetchXml = request.Parameters.TryGetValue("Query", out var query) && query is FetchExpression fetch ? System.Xml.Linq.XElement.Parse(fetch.Query) : null;
+                    DefaultLinkFrom(request, fetchXml);
                     // The server takes the id of an update from the primary key attribute too.
                     if (request is UpdateRequest { Target: { Id: var id } updated } && id == Guid.Empty && updated.GetAttributeValue<Guid?>(updated.LogicalName + "id") is Guid key)
                     {
                         updated.Id = key;
                     }
-                    var response = AliasLinkedAttributes(request, Answer(organization, request, messages) ?? next(organization, request));
-                    RunSteps(organization, steps, request, response);
+                    var response = AliasLinkedAttributes(request, fetchXml, Answer(organization, request, messages) ?? next(organization, request));
+                    RunSteps(organization, steps, request, fetchXml, response);
                     return response;
                 })
                 .UseCrud()
@@ -278,11 +280,10 @@ namespace PluginHost
         /// The server joins a link-entity without "from" on the primary key of the linked entity;
         /// FakeXrmEasy needs it written out.
         /// </summary>
-        static void DefaultLinkFrom(OrganizationRequest request)
+        static void DefaultLinkFrom(OrganizationRequest request, System.Xml.Linq.XElement query)
         {
-            if (request is RetrieveMultipleRequest { Query: FetchExpression fetch } retrieve)
+            if (request is RetrieveMultipleRequest { Query: FetchExpression } retrieve)
             {
-                var query = System.Xml.Linq.XElement.Parse(fetch.Query);
                 var links = query.Descendants("link-entity").Where(link => link.Attribute("from") == null).ToList();
                 links.ForEach(link => link.SetAttributeValue("from", (string)link.Attribute("name") + "id"));
                 if (links.Count > 0)
@@ -297,11 +298,11 @@ namespace PluginHost
         /// alias, and the row's primary key; FakeXrmEasy keeps the link's name and leaves the key
         /// out, so the host mends both.
         /// </summary>
-        static OrganizationResponse AliasLinkedAttributes(OrganizationRequest request, OrganizationResponse response)
+        static OrganizationResponse AliasLinkedAttributes(OrganizationRequest request, System.Xml.Linq.XElement fetchXml, OrganizationResponse response)
         {
-            if (request is RetrieveMultipleRequest retrieve && response is RetrieveMultipleResponse retrieved)
+            if (request is RetrieveMultipleRequest && response is RetrieveMultipleResponse retrieved)
             {
-                var aliased = (retrieve.Query is FetchExpression fetch ? System.Xml.Linq.XElement.Parse(fetch.Query).Descendants("link-entity") : Enumerable.Empty<System.Xml.Linq.XElement>())
+                var aliased = (fetchXml?.Descendants("link-entity") ?? Enumerable.Empty<System.Xml.Linq.XElement>())
                     .SelectMany(link => link.Elements("attribute").Where(attribute => attribute.Attribute("alias") != null)
                         .Select(attribute => (Entity: (string)link.Attribute("name"), Name: (string)attribute.Attribute("name"), Alias: (string)attribute.Attribute("alias"))))
                     .ToList();
@@ -399,9 +400,9 @@ namespace PluginHost
         /// Runs the post-operation steps the scenario registers ("steps": plugin, message,
         /// primaryEntity) on a request a plug-in sends, as the server's pipeline does.
         /// </summary>
-        static void RunSteps(IXrmFakedContext organization, JsonArray steps, OrganizationRequest request, OrganizationResponse response)
+        static void RunSteps(IXrmFakedContext organization, JsonArray steps, OrganizationRequest request, System.Xml.Linq.XElement fetchXml, OrganizationResponse response)
         {
-            var entityName = (request.Parameters.TryGetValue("Query", out var query) ? (query as QueryExpression)?.EntityName ?? (query is FetchExpression fetch ? (string)System.Xml.Linq.XElement.Parse(fetch.Query).Element("entity")?.Attribute("name") : null) : null)
+            var entityName = (request.Parameters.TryGetValue("Query", out var query) ? (query as QueryExpression)?.EntityName ?? (string)fetchXml?.Element("entity")?.Attribute("name") : null)
                 ?? (request.Parameters.TryGetValue("Target", out var target) ? (target as Entity)?.LogicalName ?? (target as EntityReference)?.LogicalName : null);
             foreach (var step in steps.Where(step => (string)step["message"] == request.RequestName && (string)step["primaryEntity"] == entityName))
             {
