@@ -557,7 +557,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                             userView["layoutxml"] = "";
                         }
 
-                        Guid viewId = service.Create(userView);
+                        // Without hits the view would have no query; the answer then carries no view.
+                        Guid viewId = iCounter > 0 ? service.Create(userView) : Guid.Empty;
 
                         Response returnData = null;
                         returnData = new Response();
@@ -704,6 +705,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                 catch (Exception ex)
                 {
                     TraceLog.Trace("Plugin.UpdateBingId Bing Id konnte nicht in Organisation hinterlegt werden: " + ex.Message, 3, TracingCategories.Controllflow);
+                    organization.Attributes.Remove("bingmapsapikey");
                 }
             }
 
@@ -834,7 +836,9 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                 List<string> passView = new List<string>();
                 GeoAddress passEntityAttribute = GetGeoAttributes(passEntity, passEntityConfig, ref passView);
 
-                Entity entityObject = service.Retrieve(passEntity, new Guid(passEntityID), new ColumnSet(true));
+                //**** Der angefragte Datensatz mit den Rechten des Aufrufers
+                var userService = factory.CreateOrganizationService(context.UserId);
+                Entity entityObject = userService.Retrieve(passEntity, new Guid(passEntityID), new ColumnSet(true));
 
                 GeoLocation passGeo = GetLocationREST(entityObject, passEntityAttribute, service);
 
@@ -847,7 +851,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                         updateEntity[entityID] = new Guid(passEntityID);
                         updateEntity[passEntityAttribute.geoLatitude] = passGeo.Latitude;
                         updateEntity[passEntityAttribute.geoLongitude] = passGeo.Longitude;
-                        service.Update(updateEntity);
+                        userService.Update(updateEntity);
                     }
 
                     Response returnData = new Response();
@@ -1011,6 +1015,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                 returnCollection.Entities.Add(data);
                 tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> PlugIn.UpdateNavbars-RetrieveForms&Steps:" + ex.Message);
                 TraceLog.Trace("PlugIn.UpdateNavbars-RetrieveForms&Steps: " + ex.Message, 1, TracingCategories.Parameters);
+                return;
             }
 
             #endregion
@@ -1205,7 +1210,9 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
             query.PageInfo.Count = pageSize;
             query.PageInfo.PageNumber = iPage;
             query.PageInfo.PagingCookie = null;
-            EntityCollection col = service.RetrieveMultiple(query);
+            //**** Die angefragten Datensätze mit den Rechten des Aufrufers
+            var userService = factory.CreateOrganizationService(context.UserId);
+            EntityCollection col = userService.RetrieveMultiple(query);
 
             if (col.Entities.Count > 0)
             {
@@ -1226,7 +1233,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                                 updateEntity[entityID] = new Guid(passEntityID);
                                 updateEntity[geoAddress.geoLatitude] = passGeo.Latitude;
                                 updateEntity[geoAddress.geoLongitude] = passGeo.Longitude;
-                                service.Update(updateEntity);
+                                userService.Update(updateEntity);
 
                                 TraceLog.Trace("PlugIn.UpdateLocationPage-UpdateEntityData: Update erfolgreich (" + passName + " - " + passEntityID + ")", 3, TracingCategories.Parameters);
                             }
@@ -1592,14 +1599,14 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
                     Entity newStep = new Entity("sdkmessageprocessingstep");
                     newStep["configuration"] = null;
-                    newStep["eventhandler"] = new EntityReference("pluginassembly", (Guid)pluginAssembly["plugintypeid"]);
+                    newStep["eventhandler"] = new EntityReference("plugintype", (Guid)pluginAssembly["plugintypeid"]);
                     newStep["name"] = "BingMapsPlugin.BingMaps: " + sdkMessageName + " of " + sdkFilterMessage["primaryobjecttypecode"];
                     OptionSetValue mode = new OptionSetValue();
                     mode.Value = 1;
                     newStep["mode"] = mode;
                     newStep["rank"] = 1;
                     EntityReference plugintype_id = new EntityReference();
-                    plugintype_id.LogicalName = "sdkmessagefilter";
+                    plugintype_id.LogicalName = "plugintype";
                     plugintype_id.Id = (Guid)pluginAssembly["plugintypeid"];
                     newStep["plugintypeid"] = plugintype_id;
                     EntityReference sdkmessage = new EntityReference();
@@ -1743,14 +1750,14 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
                 Entity newStep = new Entity("sdkmessageprocessingstep");
                 newStep["configuration"] = null;
-                newStep["eventhandler"] = new EntityReference("pluginassembly", (Guid)pluginAssembly["plugintypeid"]);
+                newStep["eventhandler"] = new EntityReference("plugintype", (Guid)pluginAssembly["plugintypeid"]);
                 newStep["name"] = "LockModifiedOnStep";
                 OptionSetValue mode = new OptionSetValue();
                 mode.Value = 0;
                 newStep["mode"] = mode;
                 newStep["rank"] = 1;
                 EntityReference plugintype_id = new EntityReference();
-                plugintype_id.LogicalName = "sdkmessagefilter";
+                plugintype_id.LogicalName = "plugintype";
                 plugintype_id.Id = (Guid)pluginAssembly["plugintypeid"];
                 newStep["plugintypeid"] = plugintype_id;
                 EntityReference sdkmessage = new EntityReference();
@@ -1854,7 +1861,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                 geoDistanceType = "string",
                 geoLatitude = "address1_latitude",
                 geoLongitude = "address1_longitude",
-                geoLink = "address1_longitude"
+                geoLink = "lead"
             };
 
             if (config != null && config.Attributes.Contains("donau_value_str"))
@@ -2311,6 +2318,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
             catch (Exception ex)
             {
                 TraceLog.Trace("PlugIn.GetAllFetch: " + ex.Message, 1, TracingCategories.Controllflow);
+                throw;
             }
 
             return results;
@@ -2347,6 +2355,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
             catch (Exception ex)
             {
                 TraceLog.Trace("PlugIn.GetAllQuery: " + ex.Message, 1, TracingCategories.Controllflow);
+                throw;
             }
 
             return results;

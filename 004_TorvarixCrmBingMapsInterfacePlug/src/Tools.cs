@@ -143,8 +143,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
         }
 
         /// <summary>
-        /// Errors are turned into plug-in exceptions only when the user service exists. Otherwise
-        /// they are swallowed, and the object stays partly set up.
+        /// Errors are turned into plug-in exceptions when the user service exists. Otherwise they
+        /// are thrown as they are.
         /// </summary>
         public Tools(IOrganizationService crmOrganizationService)
         {
@@ -168,6 +168,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                 {
                     throw ParseError(ex);
                 }
+                throw;
             }
         }
 
@@ -1640,8 +1641,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
         {
             var linkEntity = entity as LinkEntity;
             var keyName = MetadataCache.GetKeyAttributeName(entity.EntityName);
-            // An entity that already selects all columns or its key adds no merge attribute. So
-            // the merge key can be made only of keys that were added here.
+            // An entity that already selects all columns or its key needs no added column, but its
+            // key is a merge attribute all the same.
             if (!entity.ColumnSet.IsAllAttributes && !entity.ColumnSet.Contains(keyName))
             {
                 if (linkEntity != null)
@@ -1654,8 +1655,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                     splitFetch1.Entity.ColumnSet.Add(keyName);
                     splitFetch2.Entity.ColumnSet.Add(keyName);
                 }
-                mergeAttributes.Add(((linkEntity != null ? linkEntity.LinkAlias : string.Empty) + @"." + keyName).TrimStart('.'));
             }
+            mergeAttributes.Add(((linkEntity != null ? linkEntity.LinkAlias : string.Empty) + @"." + keyName).TrimStart('.'));
 
             // Entities below the split point differ between the two copies, so their keys cannot
             // be used for the join. Recursion stops at the split entity. With an empty split alias

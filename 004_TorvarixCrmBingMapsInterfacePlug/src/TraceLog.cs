@@ -15,14 +15,18 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
     {
         /// <summary>
         /// Entries at or below this level are kept; 0 after static construction, so level-0 entries
-        /// pass the level check.
+        /// pass the level check. Like the category set and the buffer, it is kept per thread, so
+        /// executions running at the same time do not share one log.
         /// </summary>
+        [field: ThreadStatic]
         public static Int32 TracingLevel { get; private set; }
         /// <summary>
         /// Bit flags; an entry is kept only if its category shares at least one bit with this set,
         /// so None drops everything.
         /// </summary>
+        [field: ThreadStatic]
         public static TracingCategories TracingCategories { get; private set; }
+        [ThreadStatic]
         private static StringBuilder _traceLog;
 
 
@@ -115,9 +119,8 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
         /// <returns>the tracelog</returns>
         public static string GetTraceLog()
         {
-            // The buffer is static, so this returns everything traced since the last Init across
-            // all callers.
-            return _traceLog.ToString();
+            // Everything this thread traced since its last Init; a thread without Init has none.
+            return _traceLog != null ? _traceLog.ToString() : String.Empty;
         }
     }
 }

@@ -25,6 +25,13 @@ namespace Torvarix.Tests
 
         static JsonArray Records(JsonObject scenario) => scenario["records"].AsArray();
 
+        /// <summary>A created step runs its plug-in type: both its handler and its type refer to it.</summary>
+        static void RunsThePluginType(Entity step)
+        {
+            Assert.Equal("plugintype", step.GetAttributeValue<EntityReference>("plugintypeid").LogicalName);
+            Assert.Equal("plugintype", step.GetAttributeValue<EntityReference>("eventhandler").LogicalName);
+        }
+
         [Fact]
         public void AreaExecute_WithoutEnterpriseLicenceAnswersNoFullVersion()
         {
@@ -76,6 +83,7 @@ namespace Torvarix.Tests
             var steps = result.Records("sdkmessageprocessingstep").Select(step => (string)step["name"]).OrderBy(name => name);
             Assert.Equal(new[] { "BingMapsPlugin.BingMaps: Create of 1", "BingMapsPlugin.BingMaps: Create of 4", "BingMapsPlugin.BingMaps: Update of 1", "BingMapsPlugin.BingMaps: Update of 4" }, steps);
             Assert.Equal(4, result.Records("sdkmessageprocessingstepimage").Count(image => (string)image["name"] == "Image"));
+            Assert.All(result.Records("sdkmessageprocessingstep"), RunsThePluginType);
         }
 
         [Fact]
@@ -86,6 +94,7 @@ namespace Torvarix.Tests
             var step = Assert.Single(result.Records("sdkmessageprocessingstep"));
             Assert.Equal(20, step.GetAttributeValue<OptionSetValue>("stage").Value);
             Assert.Equal("address1_latitude,address1_longitude", step["filteringattributes"]);
+            RunsThePluginType(step);
             Assert.Equal("PreImage", Assert.Single(result.Records("sdkmessageprocessingstepimage"))["name"]);
 
             // With the plug-in registered on the page requests, they geocode the accounts.
@@ -119,6 +128,21 @@ namespace Torvarix.Tests
             Assert.Null(notRequest.Error);
             Assert.Empty(((EntityCollection)notRequest.Context.OutputParameters["BusinessEntityCollection"]).Entities);
             Assert.Empty(notRequest.Records("donau_eventlog"));
+        }
+
+        [Fact]
+        public void TraceLog_IsKeptPerExecution()
+        {
+            var categories = Torvarix.Crm.BingMapsInterface.PlugIn.Types.TracingCategories.Controllflow;
+            Torvarix.Crm.BingMapsInterface.PlugIn.TraceLog.Init(3, categories);
+            Torvarix.Crm.BingMapsInterface.PlugIn.TraceLog.Trace("first execution", 3, categories);
+
+            // A second execution starts on another thread while the first one still traces.
+            var other = new System.Threading.Thread(() => Torvarix.Crm.BingMapsInterface.PlugIn.TraceLog.Init(3, categories));
+            other.Start();
+            other.Join();
+
+            Assert.Contains("first execution", Torvarix.Crm.BingMapsInterface.PlugIn.TraceLog.GetTraceLog());
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn.Types
         /// Key = logical attributeName
         /// Value = the attribute value
         /// </summary>
-        protected readonly Dictionary<string, ResultField> _content = new Dictionary<string, ResultField>();
+        protected Dictionary<string, ResultField> _content = new Dictionary<string, ResultField>();
 
 
 
@@ -195,13 +195,14 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn.Types
         public FetchResult Merge(FetchResult result)
         {
             var merged = (FetchResult)MemberwiseClone();
+            merged._content = new Dictionary<string, ResultField>(_content);
 
             //merge all attributes of the new result into the old result if nessesary
             var missingAttributes = result._content.Where(attribute => merged._content.ContainsKey(attribute.Key) == false);
             foreach (var attribute in missingAttributes)
                 merged._content.Add(attribute.Key, attribute.Value);
 
-            return this;
+            return merged;
         }
 
 
@@ -249,13 +250,13 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn.Types
 
 
         /// <summary>
-        /// Uses the dictionary's reference hash, so equal results by Equals may hash differently.
+        /// Built from the field names, which results that are equal by Equals share.
         /// </summary>
         public override int GetHashCode()
         {
             if (_content == null)
                 return 0;
-            return _content.GetHashCode();
+            return _content.Keys.Aggregate(0, (hash, key) => hash ^ key.GetHashCode());
         }
 
 
