@@ -57,14 +57,16 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 					var parameters = XElement.Parse(fetchExpression.Query);
 					var attributes = parameters.Descendants("attribute").ToList();
 
-					if (attributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
+					if (!attributes.Any() || attributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
 					{
 						return;
 					}
 
-					parameterString = parameters.Descendants("condition").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
+					parameterString = parameters.Descendants("condition").Where(item => item.Attribute("attribute")?.Value == "donau_automation").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
 
 					break;
+				default:
+					return;
 			}
 
 			if (string.IsNullOrWhiteSpace(parameterString))

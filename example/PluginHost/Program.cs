@@ -511,6 +511,13 @@ namespace PluginHost
                         query.Criteria.AddCondition((string)condition[0], Enum.Parse<ConditionOperator>((string)condition[1]), ((JsonArray)condition).Skip(2).Select(ToValue).ToArray());
                     }
                     return query;
+                case "queryByAttribute":
+                    var byAttribute = new QueryByAttribute((string)inner["entity"]) { ColumnSet = new ColumnSet(true) };
+                    foreach (var pair in (JsonArray)inner["attributes"])
+                    {
+                        byAttribute.AddAttributeValue((string)pair[0], ToValue(pair[1]));
+                    }
+                    return byAttribute;
                 default: throw new ArgumentException("Unknown value kind: " + kind);
             }
         }

@@ -120,6 +120,7 @@ namespace Torvarix.Tests
         {
             Assert.Null(Scenario.Run("003-othercomponent.json").Answer());
             Assert.Null(Scenario.Run("003-nomethod.json").Answer());
+            Assert.All(Scenario.Load("003-test.json").WithOrdinaryQueries(), ordinary => Assert.Null(Scenario.Run(ordinary).Answer()));
 
             var scenario = Scenario.Load("003-test.json");
             scenario["inputParameters"]["Query"] = new JsonObject { ["fetch"] = "<fetch><entity name='donau_configuration'><attribute name='donau_automation' /><filter><condition attribute='donau_automation' operator='eq' value='&lt;Execute component=\"Torvarix.Crm.BingMapsInterface.Configurator\" method=\"TEST\"/&gt;' /><condition attribute='statecode' operator='eq' value='0' /></filter></entity></fetch>" };

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -35,6 +36,25 @@ namespace Torvarix.Tests
             condition.SetAttributeValue("value", ((string)condition.Attribute("value")).Replace(part, replacement));
             scenario["inputParameters"]["Query"]["fetch"] = fetch.ToString(SaveOptions.DisableFormatting);
             return scenario;
+        }
+
+        /// <summary>
+        /// The scenario with ordinary retrieves of the configuration entity in place of its request:
+        /// all attributes without and with a filter, and a query by attribute.
+        /// </summary>
+        public static IEnumerable<JsonObject> WithOrdinaryQueries(this JsonObject scenario)
+        {
+            foreach (var query in new[]
+            {
+                """{ "fetch": "<fetch><entity name='donau_configuration'><all-attributes /></entity></fetch>" }""",
+                """{ "fetch": "<fetch><entity name='donau_configuration'><all-attributes /><filter><condition attribute='donau_name' operator='eq' value='LicenceKey' /></filter></entity></fetch>" }""",
+                """{ "queryByAttribute": { "entity": "donau_configuration", "attributes": [ [ "donau_name", "LicenceKey" ] ] } }""",
+            })
+            {
+                var ordinary = scenario.DeepClone().AsObject();
+                ordinary["inputParameters"]["Query"] = JsonNode.Parse(query);
+                yield return ordinary;
+            }
         }
 
         /// <summary>The answer in donau_automation of the first returned row, or null, from a run without error.</summary>

@@ -110,6 +110,7 @@ namespace Torvarix.Tests
         {
             Assert.Null(Scenario.Run("005-othercomponent.json").Answer());
             Assert.Null(Scenario.Run(Scenario.Load("005-test.json").WithMethod("UNKNOWN")).Answer());
+            Assert.All(Scenario.Load("005-test.json").WithOrdinaryQueries(), ordinary => Assert.Null(Scenario.Run(ordinary).Answer()));
 
             var scenario = Scenario.Load("005-test.json");
             scenario["inputParameters"]["Query"] = JsonNode.Parse("""{ "query": { "entity": "donau_configuration", "columns": [ "donau_name", "donau_automation" ] } }""");

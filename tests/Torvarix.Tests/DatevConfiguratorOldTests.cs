@@ -136,6 +136,7 @@ namespace Torvarix.Tests
         public void Request_OtherComponentsAndQueriesAreLeftAlone()
         {
             Assert.Null(Scenario.Run("007-othercomponent.json").Answer());
+            Assert.All(Scenario.Load("007-test.json").WithOrdinaryQueries(), ordinary => Assert.Null(Scenario.Run(ordinary).Answer()));
 
             var scenario = Scenario.Load("007-test.json");
             scenario["outputParameters"] = JsonNode.Parse("""{ "BusinessEntityCollection": { "entities": [] } }""");

@@ -27,7 +27,7 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
             string solution = string.Empty;
             try
             {
-                string url = (Environment.GetEnvironmentVariable("TORVARIX_UPDATE_DOWNLOAD") ?? "http://update.vendor.example/DownloadSolution.aspx") + "?interfaceCode=" + interfaceCode.ToString()
+                string url = (Environment.GetEnvironmentVariable("TORVARIX_UPDATE_DOWNLOAD") ?? "https://update.vendor.example/DownloadSolution.aspx") + "?interfaceCode=" + interfaceCode.ToString()
                     + "&version=" + (version == null ? null : version.ToString())
                     + "&deploymenttype=" + Tools.GetDeploymentType(context).ToString();
 

@@ -82,7 +82,7 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
             {
                 var xml = XElement.Parse(fe.Query);
                 var attributes = xml.Descendants("attribute").ToList();
-                if (attributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
+                if (!attributes.Any() || attributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
                 {
                     return;
                 }
@@ -92,6 +92,10 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
                     return;
                 }
                 configurationName = conditions.Select(item => item.Attribute("value")?.Value).FirstOrDefault();
+            }
+            else
+            {
+                return;
             }
 
             if (string.IsNullOrWhiteSpace(configurationName))

@@ -58,13 +58,15 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
 
                 case FetchExpression fetchExpression:
                     var fetch = XElement.Parse(fetchExpression.Query);
-                    if (fetch.Descendants("attribute").Any(item => item.Attribute("name")?.Value != "donau_automation"))
+                    if (!fetch.Descendants("attribute").Any() || fetch.Descendants("attribute").Any(item => item.Attribute("name")?.Value != "donau_automation"))
                     {
                         return;
                     }
 
-                    parameterString = fetch.Descendants("condition").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
+                    parameterString = fetch.Descendants("condition").Where(item => item.Attribute("attribute")?.Value == "donau_automation").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
                     break;
+                default:
+                    return;
             }
 
             if (string.IsNullOrWhiteSpace(parameterString))
