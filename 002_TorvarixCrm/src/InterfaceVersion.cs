@@ -31,7 +31,7 @@ namespace Torvarix.Crm
         {
             Major = version.Major;
             Minor = version.Minor;
-            Build = version.Build;
+            Build = Math.Max(version.Build, 0);
         }
 
         public InterfaceVersion(string version) : this(new Version(version)) { }

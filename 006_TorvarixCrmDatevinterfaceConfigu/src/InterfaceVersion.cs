@@ -9,13 +9,13 @@ namespace Torvarix.Crm.Datevinterface.Configuration
     {
         [System.Runtime.Serialization.DataMemberAttribute()]
         // ReSharper disable once InconsistentNaming
-        public int Build { get; }
+        public int Build { get; private set; }
 
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public int Major { get; }
+        public int Major { get; private set; }
 
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public int Minor { get; }
+        public int Minor { get; private set; }
 
         public System.Runtime.Serialization.ExtensionDataObject ExtensionData { get; set; }
 
@@ -27,7 +27,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
         {
             Major = version.Major;
             Minor = version.Minor;
-            Build = version.Build;
+            Build = Math.Max(version.Build, 0);
         }
 
         public InterfaceVersion(string version) : this(new Version(version)) { }

@@ -92,7 +92,7 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 		{
 			this.Major = version.Major;
 			this.Minor = version.Minor;
-			this.Build = version.Build;
+			this.Build = Math.Max(version.Build, 0);
 		}
 
 		public InterfaceVersion(string version) : this(new Version(version))

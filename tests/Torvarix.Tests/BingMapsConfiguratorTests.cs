@@ -81,7 +81,12 @@ namespace Torvarix.Tests
         [Fact]
         public void GetVersion_GivesTheInstalledSolutionVersion()
         {
-            Assert.Equal("2.4.1", Scenario.Run("003-getversion.json").Answer());
+            var scenario = Scenario.Load("003-getversion.json");
+            Assert.Equal("2.4.1", Scenario.Run(scenario).Answer());
+
+            // A version of major and minor only has build 0.
+            scenario["records"][0]["attributes"]["version"] = "2.4";
+            Assert.Equal("2.4.0", Scenario.Run(scenario).Answer());
         }
 
         [Fact]

@@ -27,6 +27,10 @@ namespace Torvarix.Tests
             var scenario = Scenario.Load("005-getversion.json");
             Assert.Equal("2.1.3", Scenario.Run(scenario).Answer());
 
+            // A version of major and minor only has build 0.
+            scenario["records"][0]["attributes"]["version"] = "2.1";
+            Assert.Equal("2.1.0", Scenario.Run(scenario).Answer());
+
             scenario["records"][0]["attributes"]["uniquename"] = "othersolution";
             Assert.Equal("0.0.0", Scenario.Run(scenario).Answer());
         }

@@ -20,7 +20,12 @@ namespace Torvarix.Tests
         [Fact]
         public void GetVersion_GivesTheInstalledSolutionVersion()
         {
-            Assert.Equal("4.0.0", Scenario.Run("007-getversion.json").Answer());
+            var scenario = Scenario.Load("007-getversion.json");
+            Assert.Equal("4.0.0", Scenario.Run(scenario).Answer());
+
+            // A version of major and minor only has build 0.
+            scenario["records"][0]["attributes"]["version"] = "4.1";
+            Assert.Equal("4.1.0", Scenario.Run(scenario).Answer());
         }
 
         [Fact]

@@ -35,7 +35,12 @@ namespace Torvarix.Tests
         [Fact]
         public void GetVersion_GivesTheInstalledSolutionVersion()
         {
-            Assert.Equal("4.2.1", Result(Scenario.Run("006-getversion.json")));
+            var scenario = Scenario.Load("006-getversion.json");
+            Assert.Equal("4.2.1", Result(Scenario.Run(scenario)));
+
+            // A version of major and minor only has build 0.
+            scenario["records"][0]["attributes"]["version"] = "4.2";
+            Assert.Equal("4.2.0", Result(Scenario.Run(scenario)));
         }
 
         [Fact]

@@ -33,7 +33,12 @@ namespace Torvarix.Tests
         [Fact]
         public void GetVersion_GivesTheInstalledSolutionVersion()
         {
-            Assert.Equal("3.4.5", Scenario.Run("002-getversion.json").Answer());
+            var scenario = Scenario.Load("002-getversion.json");
+            Assert.Equal("3.4.5", Scenario.Run(scenario).Answer());
+
+            // A version of major and minor only has build 0.
+            scenario["records"][0]["attributes"]["version"] = "3.4";
+            Assert.Equal("3.4.0", Scenario.Run(scenario).Answer());
         }
 
         [Fact]
