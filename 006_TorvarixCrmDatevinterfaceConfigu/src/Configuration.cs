@@ -89,8 +89,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
         public void SaveConfiguration(IOrganizationService crmService)
         {
             // Each pass saves only dirty entries whose parent is clean, so a chain of depth n
-            // needs n passes. If Save leaves an entry dirty, or parents form a cycle, the loop
-            // never ends.
+            // needs n passes. If parents form a cycle, the loop never ends.
             while (this.IsDirty)
             {
                 // We can't update the child item, until all parent items are updated, since

@@ -143,6 +143,8 @@ namespace Torvarix.Crm.Datevinterface.Configuration
             {
                 CrmId = crmService.Create(crmEntity);
             }
+            // The saved value is no longer a pending change.
+            IsDirty = false;
         }
 
         private void Init(Entity configRecord)

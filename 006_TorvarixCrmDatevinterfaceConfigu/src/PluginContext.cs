@@ -209,8 +209,10 @@ namespace Torvarix.Crm.Datevinterface.Configuration
             var logResponse = (ExecuteMultipleResponse)OrganizationServiceSystem.Execute(logRequest);
 
             // Only one request is sent, so the first response belongs to the event log create. If
-            // that create failed, Response is null and this line throws.
-            var eventLogId = ((CreateResponse)logResponse.Responses.First().Response).id;
+            // that create failed, Response is null and the Fault tells why: the note then stands
+            // alone and carries the fault's message.
+            var logItem = logResponse.Responses.First();
+            var eventLogId = logItem.Response != null ? ((CreateResponse)logItem.Response).id : Guid.Empty;
 
             using (var stream = new MemoryStream())
             {
@@ -240,7 +242,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                         writer.Write(traceLog);
                     }
                 }
-                CreateFileAttatchment(stream.ToArray(), "TraceFile" + extension, DateTime.Now + " - TraceFile", string.Empty, new EntityReference("donau_eventlog", eventLogId));
+                CreateFileAttatchment(stream.ToArray(), "TraceFile" + extension, DateTime.Now + " - TraceFile", logItem.Fault?.Message ?? string.Empty, eventLogId != Guid.Empty ? new EntityReference("donau_eventlog", eventLogId) : null);
             }
         }
 

@@ -30,6 +30,13 @@ namespace Torvarix.Tests
             var log = Assert.Single(result.Records("donau_eventlog"));
             Assert.Equal(946410001, log.GetAttributeValue<OptionSetValue>("donau_source_opt").Value);
             Assert.Contains("\"method\"", TraceFile(result));
+
+            // Without its event-log record the trace note stands alone and tells why.
+            var failed = Scenario.Run(Scenario.Load("006-test.json").WithFailingEventLog());
+            Assert.Equal("Successful", Result(failed));
+            var alone = Assert.Single(failed.Records("annotation"));
+            Assert.False(alone.Contains("objectid"));
+            Assert.Contains("MissingPlugin", (string)alone["notetext"]);
         }
 
         [Fact]

@@ -38,6 +38,13 @@ namespace Torvarix.Tests
             return (Entity)result.Context.InputParameters["Target"];
         }
 
+        /// <summary>The scenario with a step on the event-log create whose plug-in fails to load, so that create fails.</summary>
+        public static JsonObject WithFailingEventLog(this JsonObject scenario)
+        {
+            scenario["steps"] = JsonNode.Parse("""[ { "plugin": "Torvarix.Tests.MissingPlugin, Torvarix.Tests", "message": "Create", "primaryEntity": "donau_eventlog" } ]""");
+            return scenario;
+        }
+
         /// <summary>The attributes of the scenario's target entity, to change before a run.</summary>
         public static JsonObject TargetAttributes(this JsonObject scenario) => scenario["inputParameters"]["Target"]["entity"]["attributes"].AsObject();
     }

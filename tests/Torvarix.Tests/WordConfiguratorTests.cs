@@ -28,6 +28,13 @@ namespace Torvarix.Tests
             Assert.Equal("TraceFile.txt", note["filename"]);
             Assert.Equal(log.Id, note.GetAttributeValue<EntityReference>("objectid").Id);
             Assert.Contains("\"Start\"", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string)note["documentbody"])));
+
+            // Without its event-log record the trace note stands alone and tells why.
+            var failed = Scenario.Run(Scenario.Load("002-test.json").WithFailingEventLog());
+            Assert.Equal("Successful", failed.Answer());
+            var alone = Assert.Single(failed.Records("annotation"));
+            Assert.False(alone.Contains("objectid"));
+            Assert.Contains("MissingPlugin", (string)alone["notetext"]);
         }
 
         [Fact]

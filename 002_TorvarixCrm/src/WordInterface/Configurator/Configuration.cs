@@ -81,8 +81,8 @@ namespace Torvarix.Crm.WordInterface.Configurator
 		public void SaveConfiguration(IOrganizationService crmService)
 		{
 			// Saves parents before children: an entry is written only when its parent is clean.
-			// Loops until nothing is dirty, so it never ends if Save leaves an entry dirty or a
-			// parent cycle keeps every entry waiting.
+			// Loops until nothing is dirty, so it never ends if a parent cycle keeps every entry
+			// waiting.
 			while (this.IsDirty)
 				foreach (var ce in this.Entries.Where(configurationEntry => configurationEntry.IsDirty && (configurationEntry.Parent == null || !configurationEntry.Parent.IsDirty)))
 					ce.Save(crmService);

@@ -107,6 +107,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
                 crmService.Update(configurationRecord);
             else
                 CrmId = crmService.Create(configurationRecord);
+            IsDirty = false;
         }
 
         private void Init(Entity configRecord)

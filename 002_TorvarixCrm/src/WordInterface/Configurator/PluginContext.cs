@@ -298,9 +298,10 @@ namespace Torvarix.Crm.WordInterface.Configurator
             };
             var createResponses = (ExecuteMultipleResponse) OrganizationServiceSystem.Execute(createMultipleRequest);
             // ReturnResponses is true only so the new record's id can be read here for the note's
-            // regarding link. With ContinueOnError a failed create has no Response, and this line
-            // then throws.
-            var logId = ((CreateResponse) createResponses.Responses.First().Response).id;
+            // regarding link. With ContinueOnError a failed create has no Response but a Fault; the
+            // note then stands alone and carries the fault's message.
+            var createResponse = createResponses.Responses.First();
+            var logId = createResponse.Response != null ? ((CreateResponse) createResponse.Response).id : Guid.Empty;
 
             using (var memoryStream = new MemoryStream())
             {
@@ -332,8 +333,8 @@ namespace Torvarix.Crm.WordInterface.Configurator
                 }
 
                 CreateFileAttatchment(memoryStream.ToArray(), "TraceFile" + fileName,
-                    DateTime.Now + " - TraceFile", string.Empty,
-                    new EntityReference("donau_eventlog", logId));
+                    DateTime.Now + " - TraceFile", createResponse.Fault?.Message ?? string.Empty,
+                    logId != Guid.Empty ? new EntityReference("donau_eventlog", logId) : null);
             }
         }
 

@@ -223,9 +223,9 @@ namespace Torvarix.Crm.WordInterface.Configurator
 
             if (pluginAssemblies.Entities.Count > 0 && pluginAssemblies.Entities.First().Contains("isolationmode"))
             {
-                // An isolation mode value of 1 is treated as sandbox; any other value, and a
-                // missing assembly record, count as Online.
-                return ((OptionSetValue)pluginAssemblies.Entities.First().Attributes["isolationmode"]).Value == 1 ? DeploymentType.Sandbox : DeploymentType.Online;
+                // An isolation mode value of 1 (none) means on-premises; any other value (2,
+                // sandbox), and a missing assembly record, count as Online.
+                return ((OptionSetValue)pluginAssemblies.Entities.First().Attributes["isolationmode"]).Value == 1 ? DeploymentType.OnPremises : DeploymentType.Online;
             }
             else
             {
