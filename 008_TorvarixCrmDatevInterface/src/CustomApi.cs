@@ -11,8 +11,6 @@ namespace Torvarix.Crm.DatevInterface
     /// </summary>
     public class CustomApi : IPlugin
     {
-        private Tools _tools;
-
         public void Execute(IServiceProvider serviceProvider)
         {
             if (serviceProvider == null)
@@ -20,40 +18,40 @@ namespace Torvarix.Crm.DatevInterface
                 throw new ArgumentNullException(nameof(serviceProvider));
             }
 
-            // A fresh Tools instance on every call, because plugin instances can be reused across
-            // executions and must not keep per-call state.
-            _tools = new Tools(serviceProvider);
+            // A fresh Tools instance on every call, held only by this call, because plugin
+            // instances can be reused across executions and must not keep per-call state.
+            var tools = new Tools(serviceProvider);
 
             //Ensure, Entity is Datev Export
-            if (_tools.ServiceContext.PlugInContext.PrimaryEntityName != "donau_datev_export")
+            if (tools.ServiceContext.PlugInContext.PrimaryEntityName != "donau_datev_export")
             {
                 return;
             }
 
             //Pipeline = Main,  Stage = MainOperation, Mode = Synchron
-            if (_tools.ServiceContext.PlugInContext.MessageName != "donau_api_datevinterface_export")
+            if (tools.ServiceContext.PlugInContext.MessageName != "donau_api_datevinterface_export")
             {
                 return;
             }
 
             // Stage 30 is the main operation stage; other stages return without doing anything.
-            if (_tools.ServiceContext.PlugInContext.Stage != 30)
+            if (tools.ServiceContext.PlugInContext.Stage != 30)
             {
                 return;
             }
 
             // Mode 0 is synchronous; asynchronous executions are ignored.
-            if (_tools.ServiceContext.PlugInContext.Mode != 0)
+            if (tools.ServiceContext.PlugInContext.Mode != 0)
             {
                 return;
             }
 
-            _tools.Init();
+            tools.Init();
 
-            var entityReference = new EntityReference(_tools.ServiceContext.PlugInContext.PrimaryEntityName, _tools.ServiceContext.PlugInContext.PrimaryEntityId);
+            var entityReference = new EntityReference(tools.ServiceContext.PlugInContext.PrimaryEntityName, tools.ServiceContext.PlugInContext.PrimaryEntityId);
             // All columns are read because credentials, date range, owner and interface reference
             // all come from this record.
-            var datevExportRecord = _tools.ServiceContext.CrmOrganizationService.Retrieve(entityReference.LogicalName, entityReference.Id, new ColumnSet(true));
+            var datevExportRecord = tools.ServiceContext.CrmOrganizationService.Retrieve(entityReference.LogicalName, entityReference.Id, new ColumnSet(true));
 
             var password = datevExportRecord.GetAttributeValue<string>("donau_password_str");
             var nickName = datevExportRecord.GetAttributeValue<string>("donau_nickname_str");
@@ -77,7 +75,7 @@ namespace Torvarix.Crm.DatevInterface
             // status and the error text, and the API call itself still succeeds.
             try
             {
-                var exportManager = new ExportManager(_tools);
+                var exportManager = new ExportManager(tools);
 
                 var recordCount = exportManager.Process(new Parameters
                 {
@@ -94,7 +92,7 @@ namespace Torvarix.Crm.DatevInterface
 
                 // Closes the record as completed; recordCount is the sum over the CSV files, or
                 // the invoice count for the online archive.
-                _tools.ServiceContext.CrmOrganizationService.Update(new Entity(entityReference.LogicalName,
+                tools.ServiceContext.CrmOrganizationService.Update(new Entity(entityReference.LogicalName,
                     entityReference.Id)
                 {
                     ["donau_record_count_int"] = recordCount,
@@ -105,8 +103,8 @@ namespace Torvarix.Crm.DatevInterface
             }
             catch (Exception e)
             {
-                _tools.WriteLogEntry(1000, e.Message, e.StackTrace, EventLogEntryType.Error);
-                _tools.ServiceContext.CrmOrganizationService.Update(new Entity(entityReference.LogicalName,
+                tools.WriteLogEntry(1000, e.Message, e.StackTrace, EventLogEntryType.Error);
+                tools.ServiceContext.CrmOrganizationService.Update(new Entity(entityReference.LogicalName,
                     entityReference.Id)
                 {
                     ["donau_error_message_str"] = e.Message,
@@ -115,11 +113,11 @@ namespace Torvarix.Crm.DatevInterface
                 });
                 // Attaches the trace log to the failed export record so the cause can be read
                 // without server logs.
-                _tools.CreateTraceLogAttachment(entityReference);
+                tools.CreateTraceLogAttachment(entityReference);
             }
 
             // Runs after both success and failure, because the catch does not rethrow.
-            _tools.WriteLogEntry(0, "TraceLog", string.Empty, EventLogEntryType.Information);
+            tools.WriteLogEntry(0, "TraceLog", string.Empty, EventLogEntryType.Information);
         }
     }
 }

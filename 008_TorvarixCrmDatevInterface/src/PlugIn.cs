@@ -14,43 +14,38 @@ namespace Torvarix.Crm.DatevInterface
     /// </summary>
     public class PlugIn : IPlugin
     {
-        /// <summary>
-        /// Replaced on every Execute call, so one plug-in instance shared across calls also shares
-        /// this field between them.
-        /// </summary>
-        private Tools _tools;
-
         // Entry point for custom business logic execution
         public void Execute(IServiceProvider serviceProvider)
         {
             if (serviceProvider == null)
                 throw new ArgumentNullException("serviceProvider");
 
-            _tools = new Tools(serviceProvider);
+            // Held only by this call, so calls sharing one plug-in instance keep their own.
+            var tools = new Tools(serviceProvider);
 
             // These guards run before Init and outside the try, so a call that does not match
             // never touches the cache or the log.
-            if (_tools.ServiceContext.PlugInContext.PrimaryEntityName != "donau_datevinterface")
+            if (tools.ServiceContext.PlugInContext.PrimaryEntityName != "donau_datevinterface")
                 return;
-            if (_tools.ServiceContext.PlugInContext.MessageName != "RetrieveMultiple")
+            if (tools.ServiceContext.PlugInContext.MessageName != "RetrieveMultiple")
                 return;
-            if (_tools.ServiceContext.PlugInContext.Stage != 40) // Post operation 
+            if (tools.ServiceContext.PlugInContext.Stage != 40) // Post operation 
                 return;
-            if (_tools.ServiceContext.PlugInContext.Mode != 0) // Synchr. 
+            if (tools.ServiceContext.PlugInContext.Mode != 0) // Synchr. 
                 return;
 
-            _tools.Init();
+            tools.Init();
             
             try
             {
-                _tools.Trace("PlugIn.Execute - Start");
+                tools.Trace("PlugIn.Execute - Start");
 
                 var parameterString = string.Empty;
                 
-                switch (_tools.ServiceContext.PlugInContext.InputParameters["Query"])
+                switch (tools.ServiceContext.PlugInContext.InputParameters["Query"])
                 {
                     case QueryExpression query:
-                        _tools.Trace("PlugIn.Execute - Request is QueryExpression");
+                        tools.Trace("PlugIn.Execute - Request is QueryExpression");
                         // Only a query that selects exactly the single column donau_automation
                         // counts as an export request; any other QueryExpression is left to the
                         // platform.
@@ -71,7 +66,7 @@ namespace Torvarix.Crm.DatevInterface
                         break;
 
                     case FetchExpression fetch:
-                        _tools.Trace("PlugIn.Execute - Request is FetchExpression: " + fetch.Query);
+                        tools.Trace("PlugIn.Execute - Request is FetchExpression: " + fetch.Query);
 
                         var xml = XElement.Parse(fetch.Query);
                         var xAttributes = xml.Descendants("attribute").ToList();
@@ -89,35 +84,35 @@ namespace Torvarix.Crm.DatevInterface
                         break;
                 }
 
-                _tools.Trace("PlugIn.Execute - parameterString: " + parameterString);
+                tools.Trace("PlugIn.Execute - parameterString: " + parameterString);
 
                 // Null, empty or whitespace parameters end the call quietly without an export and
                 // without a log entry.
                 if (string.IsNullOrWhiteSpace(parameterString))
                 {
-                    _tools.Trace("PlugIn.Execute - Parameters missing");
-                    _tools.Trace("PlugIn.Execute - Ende");
+                    tools.Trace("PlugIn.Execute - Parameters missing");
+                    tools.Trace("PlugIn.Execute - Ende");
                     return;
                 }
 
-                _tools.Trace("PlugIn.Execute - Initializing Export");
-                var parameter = _tools.ParseParameters(parameterString, _tools.ServiceContext.PlugInContext);
-                var dv = new ExportManager(_tools);
+                tools.Trace("PlugIn.Execute - Initializing Export");
+                var parameter = tools.ParseParameters(parameterString, tools.ServiceContext.PlugInContext);
+                var dv = new ExportManager(tools);
 
-                _tools.Trace("PlugIn.Execute - Process Export");
+                tools.Trace("PlugIn.Execute - Process Export");
                 // The number of exported records is handed back to the caller through the query
                 // result.
-                _tools.ReturnText(dv.Process(parameter).ToString(), _tools.ServiceContext.PlugInContext);
+                tools.ReturnText(dv.Process(parameter).ToString(), tools.ServiceContext.PlugInContext);
 
-                _tools.Trace("PlugIn.Execute - Ende");
-                _tools.WriteLogEntry(0, "TraceLog", string.Empty, Types.EventLogEntryType.Information);
+                tools.Trace("PlugIn.Execute - Ende");
+                tools.WriteLogEntry(0, "TraceLog", string.Empty, Types.EventLogEntryType.Information);
             }
             catch (Exception ex)
             {
                 // The exception is traced and logged, then rethrown unchanged so the platform
                 // still reports the failure to the caller.
-                _tools.Trace(ex.ToString());
-                _tools.WriteLogEntry(1000, ex.Message, ex.StackTrace, Types.EventLogEntryType.Error);
+                tools.Trace(ex.ToString());
+                tools.WriteLogEntry(1000, ex.Message, ex.StackTrace, Types.EventLogEntryType.Error);
                 throw;
             }
         }

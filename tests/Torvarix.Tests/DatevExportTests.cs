@@ -68,6 +68,11 @@ namespace Torvarix.Tests
             Assert.Equal(new[] { "\"Hauptstraße 5\"", "\"\"", "\"80331\"", "\"München\"" }, fabrikam.Skip(15).Take(4));
             Assert.StartsWith("10002;\"Tailspin Toys AG\";", lines[3]);
             Assert.Equal(2, Export(result)["donau_record_count_int"]);
+
+            // A quote inside a text is doubled, so the field does not end early.
+            var scenario = Scenario.Load("008-gp-stamm.json");
+            scenario["records"].AsArray().Single(record => (string)record["attributes"]["name"] == "Fabrikam GmbH")["attributes"]["name"] = "Fabrikam \"Nord\" GmbH";
+            Assert.StartsWith("10001;\"Fabrikam \"\"Nord\"\" GmbH\";", File(Scenario.Run(scenario), "EXTF_GP_Stamm_")[2]);
         }
 
         [Fact]
@@ -132,21 +137,31 @@ namespace Torvarix.Tests
         }
 
         [Fact]
-        public void Mapping_DefaultRegexComposedAndFormula()
+        public void Mapping_DefaultRegexComposedFormulaAndCondition()
         {
             var scenario = Scenario.Load("008-buchungsstapel.json");
             // The account number only has a default, Belegfeld 1 keeps nine characters, the text
-            // joins name and line number (all seen in the plain export); the amount becomes a formula.
+            // joins name and line number (all seen in the plain export); the amount becomes a
+            // formula, and the text a NotNull condition on the line number that gives the name
+            // (now component 2), with no first operand.
             var amount = Mapping(scenario, 946450001);
             amount["attributes"]["donau_calculation_bit"] = true;
             amount["attributes"]["donau_formula_str"] = "{0}*{1}";
             var id = (string)amount["id"];
             scenario["records"].AsArray().Add(JsonNode.Parse($$"""{ "logicalName": "donau_datevattribute", "attributes": { "donau_parent_datevattributeid": { "ref": { "entity": "donau_datevattribute", "id": "{{id}}" } }, "donau_index_int": 0, "donau_crm_attribute_name_str": "Detail.extendedamount" } }"""));
             scenario["records"].AsArray().Add(JsonNode.Parse($$"""{ "logicalName": "donau_datevattribute", "attributes": { "donau_parent_datevattributeid": { "ref": { "entity": "donau_datevattribute", "id": "{{id}}" } }, "donau_index_int": 1, "donau_default_value_str": "1.19" } }"""));
+            var text = Mapping(scenario, 946450013)["attributes"].AsObject();
+            text["donau_string_format_bit"] = false;
+            text["donau_condition_bit"] = true;
+            text["donau_condition_operator_opt"] = JsonNode.Parse("""{ "option": 946410012 }""");
+            text["donau_condition_operand2_int"] = 1;
+            text["donau_condition_then_int"] = 2;
+            scenario["records"].AsArray().Single(record => (string)record["id"] == "6a7b8c9d-0000-4000-8000-000000000009")["attributes"]["donau_index_int"] = 2;
 
             var lines = File(Scenario.Run(scenario), "EXTF_Buchungsstapel");
 
             Assert.StartsWith("1428,00;\"S\";", lines[2]);
+            Assert.Contains(";\"Beratung\";", lines[2]);
             Assert.StartsWith("95,80;\"S\";", lines[3]);
             Assert.StartsWith("178,50;\"H\";", lines[4]);
         }

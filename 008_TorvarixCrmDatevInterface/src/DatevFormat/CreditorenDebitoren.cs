@@ -95,7 +95,7 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
         /// <summary>
         ///     Kurzbezeichnung
         /// </summary>
-        [DatevField(Index = 8, Header = "Kurzbezeichnung", DatevFieldType = DatevFieldType.Text, Length = 1)]
+        [DatevField(Index = 8, Header = "Kurzbezeichnung", DatevFieldType = DatevFieldType.Text, Length = 15)]
         [DatevQuery(DatevAttributeType = DatevAttributeType.DebitorCreditor_Kurzbezeichnung)]
         public string Kurzbezeichnung { get; set; }
         

@@ -180,8 +180,8 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
 
                         break;
                     case DatevFieldType.Text:
-                        // Quotes inside the value are not escaped here.
-                        valueResult = string.Format("\"{0}\"", value);
+                        // Quotes inside the value are doubled, so they do not end the field.
+                        valueResult = string.Format("\"{0}\"", value.ToString().Replace("\"", "\"\""));
                         break;
                     case DatevFieldType.Date:
                         // Throws on a non-DateTime value; an empty DateFormat falls back to the

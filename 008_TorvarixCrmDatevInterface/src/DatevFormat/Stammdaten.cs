@@ -32,8 +32,8 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine(Header.ToString());
-            // First throws when there are no entries.
-            stringBuilder.AppendLine(CreditorenDebitoren.First().GetTitles());
+            // The titles come from the record type, so a file without entries still has them.
+            stringBuilder.AppendLine(new CreditorenDebitoren(_tools).GetTitles());
 
             return CreditorenDebitoren.Aggregate(
                 stringBuilder,

@@ -270,7 +270,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 {
                     return null;
                 }
-                var condition = EvaluateCondition(_components[Operand1Index], _components[Operand2Index], record);
+                var condition = EvaluateCondition(_components.GetValueOrDefault(Operand1Index), _components[Operand2Index], record);
                 // A null result (an operand that could not be evaluated) is treated like false and
                 // goes to the else branch.
                 if (condition.HasValue && condition.Value)
@@ -371,7 +371,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                     _tools.Trace("DatevAttribute.GetTextValue - End - Parameters missing: [null]");
                     return null;
                 }
-                var condition = EvaluateCondition(_components[Operand1Index], _components[Operand2Index], record);
+                var condition = EvaluateCondition(_components.GetValueOrDefault(Operand1Index), _components[Operand2Index], record);
                 if (condition.HasValue && condition.Value)
                 {
                     var value = _components[ThenIndex].GetTextValue(record);
@@ -686,7 +686,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                     _tools.Trace("DatevAttribute.GetNumberValue - End - Parameters missing: [null]");
                     return null;
                 }
-                var condition = EvaluateCondition(_components[Operand1Index], _components[Operand2Index], record);
+                var condition = EvaluateCondition(_components.GetValueOrDefault(Operand1Index), _components[Operand2Index], record);
                 if (condition.HasValue && condition.Value)
                 {
                     var value = _components[ThenIndex].GetNumberValue(record);
@@ -804,7 +804,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                     _tools.Trace("DatevAttribute.GetBooleanValue - End - Parameters missing: [null]");
                     return null;
                 }
-                var condition = EvaluateCondition(_components[Operand1Index], _components[Operand2Index], record);
+                var condition = EvaluateCondition(_components.GetValueOrDefault(Operand1Index), _components[Operand2Index], record);
                 if (condition.HasValue && condition.Value)
                 {
                     // A true condition with no Then component returns true.
