@@ -94,6 +94,49 @@ namespace Torvarix.Tests
         }
 
         [Fact]
+        public void Online_LeavesOutWhatIsNotMapped()
+        {
+            var scenario = Scenario.Load("008-online.json");
+            var records = scenario["records"].AsArray();
+            // No price query, no recipient name, and neither item description nor currency values.
+            records.Remove(records.Single(record => (string)record["id"] == "5f6a7b8c-0000-4000-8000-000000000050"));
+            records.Remove(Mapping(scenario, 946410202));
+            Mapping(scenario, 946411003)["attributes"]["donau_crm_attribute_name_str"] = null;
+            Mapping(scenario, 946414006)["attributes"]["donau_crm_attribute_name_str"] = null;
+
+            var result = Scenario.Run(scenario);
+
+            Assert.Equal(2, Export(result)["donau_record_count_int"]);
+            using var archive = Archive(result);
+            var invoice = Entry(archive, "RE-2025-000123.xml");
+            Assert.Null(invoice.Element(Invoice + "invoice_party"));
+            Assert.Equal(2, invoice.Elements(Invoice + "invoice_item_list").Count(item => item.Attribute("description_short") == null));
+            Assert.Null(invoice.Element(Invoice + "total_amount").Attribute("currency"));
+        }
+
+        [Fact]
+        public void Online_DocumentsWithTheSameNameGetEntriesOfTheirOwn()
+        {
+            var scenario = Scenario.Load("008-online.json");
+            var records = scenario["records"].AsArray();
+            var interfaceId = (string)records.Single(record => (string)record["logicalName"] == "donau_datevinterface")["id"];
+            records.Add(JsonNode.Parse($$"""{ "logicalName": "donau_datevquery", "id": "5f6a7b8c-0000-4000-8000-000000000090", "attributes": { "statecode": { "option": 0 }, "donau_datevinterfaceid": { "ref": { "entity": "donau_datevinterface", "id": "{{interfaceId}}" } }, "donau_query_type_opt": { "option": 946420000 }, "donau_name_str": "Belege", "donau_correlation_attribute_str": "annotationid", "donau_fetchxml_str": "<fetch><entity name='annotation'><attribute name='annotationid' /><attribute name='filename' /><attribute name='documentbody' /><attribute name='objectid' /></entity></fetch>" } }"""));
+            foreach (var (field, column) in new[] { (946420001, "objectid"), (946420002, "filename"), (946420003, "documentbody") })
+            {
+                records.Add(JsonNode.Parse($$"""{ "logicalName": "donau_datevattribute", "attributes": { "donau_datevqueryid": { "ref": { "entity": "donau_datevquery", "id": "5f6a7b8c-0000-4000-8000-000000000090" } }, "donau_datev_attribute_opt": { "option": {{field}} }, "donau_crm_attribute_name_str": "{{column}}" } }"""));
+            }
+            foreach (var invoiceId in new[] { "7b8c9d0e-0000-4000-8000-000000000001", "7b8c9d0e-0000-4000-8000-000000000002" })
+            {
+                records.Add(JsonNode.Parse($$"""{ "logicalName": "annotation", "attributes": { "filename": "Beleg.pdf", "documentbody": "{{Convert.ToBase64String(Guid.Parse(invoiceId).ToByteArray())}}", "objectid": { "ref": { "entity": "invoice", "id": "{{invoiceId}}" } } } }"""));
+            }
+
+            using var archive = Archive(Scenario.Run(scenario));
+
+            Assert.Equal(new[] { "RE-2025-000123.xml", "Beleg.pdf", "RE-2025-000124.xml", "Beleg_2.pdf", "document.xml" }, archive.Entries.Select(entry => entry.FullName));
+            Assert.Equal(new[] { "Beleg.pdf", "Beleg_2.pdf" }, Entry(archive, "document.xml").Descendants(Document + "extension").Select(extension => (string)extension.Attribute("name")).Where(name => name != null));
+        }
+
+        [Fact]
         public void Online_DuplicateInvoiceRowsGiveOneInvoice()
         {
             var scenario = Scenario.Load("008-online.json");

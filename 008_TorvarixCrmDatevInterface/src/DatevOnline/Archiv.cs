@@ -81,6 +81,8 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 // written.
                 using (ZipArchive archive = new ZipArchive(memStream, ZipArchiveMode.Create, true))
                 {
+                    // The names in the archive so far; the index is added under its name last.
+                    var entryNames = new HashSet<string> { "document.xml" };
                     foreach (Rechnung rechnung in Rechnungen)
                     {
                         XElement document = new XElement(ns + "document",
@@ -97,6 +99,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                         // The entry name comes from InvoiceId; two invoices with the same id
                         // produce two zip entries with the same name.
                         ZipArchiveEntry invoiceFileEntry = archive.CreateEntry(rechnung.InvoiceId + ".xml");
+                        entryNames.Add(rechnung.InvoiceId + ".xml");
 
                         using (Stream filestream = invoiceFileEntry.Open())
                         {
@@ -109,9 +112,14 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                             Regex regex = new Regex("[^a-zA-Z0-9-_ \\.]");
                             // Every character outside letters, digits, hyphen, underscore, space
                             // and dot becomes an underscore, so "Beleg/1ä.pdf" becomes
-                            // "Beleg_1_.pdf". Distinct names can collapse into the same entry
-                            // name.
-                            string newFilename = regex.Replace(file.Key, "_");
+                            // "Beleg_1_.pdf". A name already in the archive, from another invoice
+                            // or collapsed so, gets a number before its extension: "Beleg_2.pdf".
+                            string cleanFilename = regex.Replace(file.Key, "_");
+                            string newFilename = cleanFilename;
+                            for (int occurrence = 2; !entryNames.Add(newFilename); occurrence++)
+                            {
+                                newFilename = Path.GetFileNameWithoutExtension(cleanFilename) + "_" + occurrence + Path.GetExtension(cleanFilename);
+                            }
 
                             document.Add(new XElement(ns + "extension",
                                 new XAttribute(xsins + "type", "File"),
@@ -245,9 +253,8 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 }
 
                 _tools.Trace("Archiv.Fill - Invoice Items Price");
-                // Price queries are read directly, not through TryGetValue, so when invoice items
-                // exist but no Price query does, this throws KeyNotFoundException.
-                foreach (DatevQuery query in datevQueriesSortedByType[DatevQueryType.Price])
+                // Price queries are optional: without one the invoice items keep no price.
+                foreach (DatevQuery query in datevQueriesSortedByType.GetValueOrDefault(DatevQueryType.Price, new List<DatevQuery>()))
                 {
                     foreach (Entity entity in query.CrmResults.Entities)
                     {

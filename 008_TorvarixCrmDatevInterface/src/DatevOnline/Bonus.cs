@@ -86,10 +86,9 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 new XAttribute("bonus_tax", this.BonusTax.Value.ToString("0.00", CultureInfo.InvariantCulture)));
             if (this.PaymentDate.HasValue)
             {
-                // Unlike the amount attributes, the date is formatted with the current culture;
-                // the fixed "yyyy-MM-dd" pattern gives ISO-style output like 2024-03-31 only where
-                // that culture uses the Gregorian calendar.
-                bonus.Add(new XAttribute("payment_date", this.PaymentDate.Value.ToString("yyyy-MM-dd")));
+                // Like the amount attributes, the date is formatted with the invariant culture, so
+                // the "yyyy-MM-dd" pattern gives ISO-style output like 2024-03-31 in any culture.
+                bonus.Add(new XAttribute("payment_date", this.PaymentDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
 
             if (this.BonusPercentage.HasValue)

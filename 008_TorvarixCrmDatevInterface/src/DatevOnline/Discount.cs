@@ -109,7 +109,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             {
                 // The date is written as year-month-day without a time part; the time of day is
                 // dropped.
-                result.Add(new XAttribute("payment_date", this.PaymentDate.Value.ToString("yyyy-MM-dd")));
+                result.Add(new XAttribute("payment_date", this.PaymentDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
 
             if (this.DiscountPercentage != null)

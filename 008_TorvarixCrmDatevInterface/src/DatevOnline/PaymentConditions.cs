@@ -147,22 +147,22 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
         {
             XNamespace ns = "http://xml.datev.de/bedi/tps/invoice/v030";
 
-            // payment_conditions_text is the only attribute added unconditionally, ahead of all
-            // optional ones.
+            // payment_conditions_text comes ahead of all other attributes; like them, it is left out
+            // without a value.
             var result = new XElement(
                 ns + "payment_conditions",
-                new XAttribute("payment_conditions_text", this.PaymentConditionsText));
+                this.PaymentConditionsText != null ? new XAttribute("payment_conditions_text", this.PaymentConditionsText) : null);
 
             if (this.DueDate != null)
             {
                 // Dates are written as year-month-day without a time part, for example
                 // "2020-01-31".
-                result.Add(new XAttribute("due_date", this.DueDate.Value.ToString("yyyy-MM-dd", CultureInfo.InstalledUICulture)));
+                result.Add(new XAttribute("due_date", this.DueDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
 
             if (this.TimeOfPayment != null)
             {
-                result.Add(new XAttribute("time_of_payment", this.TimeOfPayment.Value.ToString("yyyy-MM-dd", CultureInfo.InstalledUICulture)));
+                result.Add(new XAttribute("time_of_payment", this.TimeOfPayment.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
 
             if (this.AmountOfPayment != null)
@@ -174,7 +174,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
 
             if (this.TimeOfPartPayment != null)
             {
-                result.Add(new XAttribute("time_of_part_payment", this.TimeOfPartPayment.Value.ToString("yyyy-MM-dd", CultureInfo.InstalledUICulture)));
+                result.Add(new XAttribute("time_of_part_payment", this.TimeOfPartPayment.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
 
             if (this.AmountOfPartPayment != null)

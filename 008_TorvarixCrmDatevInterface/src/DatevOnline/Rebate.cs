@@ -1,5 +1,6 @@
 using Microsoft.Xrm.Sdk;
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace Torvarix.Crm.DatevInterface.DatevOnline
@@ -52,7 +53,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             // Optional values that are null are left out entirely rather than written as zero or
             // empty.
             if (PaymentDate.HasValue)
-                xRebate.Add(new XAttribute("payment_date", PaymentDate.Value.ToString("yyyy-MM-dd")));
+                xRebate.Add(new XAttribute("payment_date", PaymentDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
 
             if (RebatePercentage.HasValue)
                 xRebate.Add(new XAttribute("rebate_percentage", RebatePercentage.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.Xrm.Sdk;
 using System.Xml.Linq;
 
@@ -445,14 +446,14 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                                     new XAttribute(XNamespace.Xmlns + "xsi", "http://www.w3.org/2001/XMLSchema-instance"),
                                     new XAttribute(xsi + "schemaLocation", "http://xml.datev.de/bedi/tps/invoice/v030 Belegverwaltung_online_invoice_v030.xsd"),
                                     new XElement(xmlns + "invoice_info",
-                                        new XAttribute("invoice_date", this.InvoiceDate.Value.ToString("yyyy-MM-dd")),
+                                        new XAttribute("invoice_date", this.InvoiceDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
                                         new XAttribute("invoice_type", this.InvoiceType.ToString()),
-                                        new XAttribute("delivery_date", this.Deliverydate.Value.ToString("yyyy-MM-dd")),
+                                        new XAttribute("delivery_date", this.Deliverydate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
                                         new XAttribute("invoice_id", this.InvoiceId)
                                 ),
 
-                                this.InvoiceParty.ToXml("invoice_party"),
-                                this.SupplierParty.ToXml("supplier_party")
+                                this.InvoiceParty?.ToXml("invoice_party"),
+                                this.SupplierParty?.ToXml("supplier_party")
                                 );
 
 
@@ -468,8 +469,8 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             if (this.DeliveryDateStart.HasValue && this.DeliveryDateEnd.HasValue)
             {
                 invoice.Add(new XElement(xmlns + "delivery_period",
-                                        new XAttribute("delivery_date_start", this.DeliveryDateStart.Value.ToString("yyyy-MM-dd")),
-                                        new XAttribute("delivery_date_end", this.DeliveryDateEnd.Value.ToString("yyyy-MM-dd"))
+                                        new XAttribute("delivery_date_start", this.DeliveryDateStart.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
+                                        new XAttribute("delivery_date_end", this.DeliveryDateEnd.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
                                         ));
             }
 

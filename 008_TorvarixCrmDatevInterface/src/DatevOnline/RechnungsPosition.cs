@@ -65,7 +65,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             // The invariant culture keeps the decimal point regardless of server locale, and
             // "0.00" rounds to two places, e.g. 2.345 becomes "2.35" and 3 becomes "3.00".
             XElement ele = new XElement(ns + "invoice_item_list",
-                    new XAttribute("description_short", this.DescriptionShort),
+                    this.DescriptionShort != null ? new XAttribute("description_short", this.DescriptionShort) : null,
                     new XAttribute("quantity", this.Quantity.Value.ToString("0.00", CultureInfo.InvariantCulture)));
             // Optional text attributes are added only when they hold visible characters, so blank
             // or whitespace values never reach the document.
@@ -77,7 +77,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             {
                 // Only the date part is written; the time of day and any time zone offset are
                 // dropped.
-                ele.Add(new XAttribute("delivery_date", this.DeliveryDate.Value.ToString("yyyy-MM-dd")));
+                ele.Add(new XAttribute("delivery_date", this.DeliveryDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
             if(! string.IsNullOrWhiteSpace(this.ProductId))
             {

@@ -72,10 +72,10 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             //<total_amount>
             XNamespace ns = "http://xml.datev.de/bedi/tps/invoice/v030";
             // Currency is placed here without a blank check, unlike in TaxLine, so it is written
-            // even when empty; a null value is dropped by LINQ to XML, which skips null content.
+            // even when empty; without a value it is left out.
             XElement ele = new XElement(ns + "total_amount",
                     new XAttribute("total_gross_amount_excluding_third-party_collection", this.TotalGrossAmountExcludingThirdPartyCollection.Value.ToString("0.00", CultureInfo.InvariantCulture)),
-                    new XAttribute("currency", this.Currency));
+                    this.Currency != null ? new XAttribute("currency", this.Currency) : null);
             // Optional totals are written whenever they have a value, zero included, as opposed to
             // TaxLine, which leaves out zeros.
             if(this.NetTotalAmount.HasValue)
