@@ -317,7 +317,7 @@ namespace Torvarix.Crm.DatevInterface
                 // Start new block
                 var blocksplit = new List<byte>();
                 // A posting that does not fit is split: bytes fill the block up to 250 and the
-                // rest starts the next block.
+                // rest starts the next block, after as many full blocks as it fills.
                 foreach (var b in buchungssätze)
                 {
                     if (this._currentBlock.Count < 250)
@@ -336,6 +336,11 @@ namespace Torvarix.Crm.DatevInterface
                 }
                 this._datenblöcke.Add(this._currentBlock.ToArray());
                 this._currentBlock.Clear();
+                while (blocksplit.Count > 250)
+                {
+                    this._datenblöcke.Add(blocksplit.Take(250).Concat(new byte[6]).ToArray());
+                    blocksplit.RemoveRange(0, 250);
+                }
                 this._currentBlock.AddRange(blocksplit);
             }
         }

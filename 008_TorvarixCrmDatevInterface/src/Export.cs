@@ -86,13 +86,12 @@ namespace Torvarix.Crm.DatevInterface
                 switch (datendatei.Typ)
                 {
                     case DatendateiTyp.DebitorKreditor:
-                        // Substring(4, 2) needs Abrechnungsnummer to have at least six characters.
-                        // A shorter value throws here, even though Validate only rejects values
-                        // that are too long.
-                        bytes.AddRange(Utility.PadString("0189" + Abrechnungsnummer.Substring(4, 2), 6));
+                        // Characters 5 and 6 of Abrechnungsnummer, padded with spaces to its six
+                        // places as in the default case.
+                        bytes.AddRange(Utility.PadString("0189" + Abrechnungsnummer.PadRight(6).Substring(4, 2), 6));
                         break;
                     case DatendateiTyp.Konten:
-                        bytes.AddRange(Utility.PadString("0099" + Abrechnungsnummer.Substring(4, 2), 6));
+                        bytes.AddRange(Utility.PadString("0099" + Abrechnungsnummer.PadRight(6).Substring(4, 2), 6));
                         break;
                     default:
                         bytes.AddRange(Utility.PadString(Abrechnungsnummer, 6));
@@ -209,8 +208,9 @@ namespace Torvarix.Crm.DatevInterface
         }
 
         /// <summary>
-        /// Checks only the header fields. It throws if Beratername, Namenskürzel, Abrechnungsnummer
-        /// or Passwort is null, because none of them is initialized in the constructor.
+        /// Checks only the header fields. It throws if Beratername, Namenskürzel or
+        /// Abrechnungsnummer is null, because none of them is initialized in the constructor; a
+        /// missing Passwort is left out of the file and passes.
         /// </summary>
         public ValidationResult Validate()
         {
@@ -249,11 +249,11 @@ namespace Torvarix.Crm.DatevInterface
             {
                 validationResult.Errors.Add("Abrechnungsnummer zu lang.");
             }
-            if (Passwort.Length > 4)
+            if (Passwort?.Length > 4)
             {
                 validationResult.Errors.Add("Passwort zu lang.");
             }
-            if (!Utility.CheckString(Passwort))
+            if (Passwort != null && !Utility.CheckString(Passwort))
             {
                 validationResult.Warnings.Add("Passwort enthält unzulässige Zeichen.");
             }

@@ -156,15 +156,16 @@ namespace Torvarix.Crm.DatevInterface
             {
                 validationResult.Warnings.Add("KOST 1 enthält unzulässige Zeichen.");
             }
-            // Unlike the fields above, Kostenträger records an error even when truncate shortens
-            // it.
             if (Kostenträger.Length > 8)
             {
                 if (truncate)
                 {
                     Kostenträger = Kostenträger.Substring(0, 8).TrimEnd();
                 }
-                validationResult.Errors.Add("KOST 2 zu lang.");
+                else
+                {
+                    validationResult.Errors.Add("KOST 2 zu lang.");
+                }
             }
             if (!Utility.CheckString(Kostenträger))
             {
@@ -342,8 +343,7 @@ namespace Torvarix.Crm.DatevInterface
         }
 
         /// <summary>
-        /// The length errors are added whether or not truncation happens, so truncate shortens the
-        /// text but still reports an error.
+        /// A text that is too long is an error, unless truncate shortens it.
         /// </summary>
         public ValidationResult Validate(bool truncate)
         {
@@ -354,7 +354,10 @@ namespace Torvarix.Crm.DatevInterface
                 {
                     Art = Art.Substring(0, 20).TrimEnd();
                 }
-                validationResult.Errors.Add("Zusatzinfoart zu lang.");
+                else
+                {
+                    validationResult.Errors.Add("Zusatzinfoart zu lang.");
+                }
             }
             if (!Utility.CheckString(Art))
             {
@@ -366,7 +369,10 @@ namespace Torvarix.Crm.DatevInterface
                 {
                     Inhalt = Inhalt.Substring(0, 210).TrimEnd();
                 }
-                validationResult.Errors.Add("Zusatzinfoinhalt zu lang.");
+                else
+                {
+                    validationResult.Errors.Add("Zusatzinfoinhalt zu lang.");
+                }
             }
             if (!Utility.CheckString(Inhalt))
             {
@@ -426,7 +432,10 @@ namespace Torvarix.Crm.DatevInterface
                 {
                     Text = Text.Substring(0, 40).TrimEnd();
                 }
-                validationResult.Errors.Add("Text zu lang.");
+                else
+                {
+                    validationResult.Errors.Add("Text zu lang.");
+                }
             }
             if (!Utility.CheckString(Text))
             {

@@ -315,23 +315,21 @@ namespace Torvarix.Crm.DatevInterface
             }
 
             /// <summary>
-            /// Checks only that every field in this result exists in other with an equal value.
-            /// Fields that only other has are not compared, so the check is one-directional.
+            /// Both results hold the same fields, each with an equal value.
             /// </summary>
             public bool Equals(FetchResult other)
             {
                 if (other == null) return false;
 
-                return ReferenceEquals(this, other) || _content.All(field => other.Contains(field.Key) && other[field.Key].Equals(field.Value));
+                return ReferenceEquals(this, other) || (_content.Count == other._content.Count && _content.All(field => other.Contains(field.Key) && other[field.Key].Equals(field.Value)));
             }
 
             public override int GetHashCode()
             {
                 unchecked
                 {
-                    // Uses the dictionary's reference hash, so two results that Equals treats as
-                    // equal can still have different hash codes.
-                    return _content != null ? _content.GetHashCode() : 0;
+                    // Built from the field names, which results that Equals treats as equal share.
+                    return _content != null ? _content.Keys.Aggregate(0, (hash, key) => hash ^ key.GetHashCode()) : 0;
                 }
             }
 

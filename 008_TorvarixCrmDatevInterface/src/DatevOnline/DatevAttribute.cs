@@ -708,7 +708,7 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 _tools.Trace("DatevAttribute.GetNumberValue - IsStringFormat");
                 value2 = string.Format(Pattern, Tools.GenerateStringFormatParamsArray(_components, record));
             }
-            else if (IsRegEx)
+            else if (IsRegEx && !string.IsNullOrWhiteSpace(RegularExpression))
             {
                 _tools.Trace("DatevAttribute.GetNumberValue - IsRegEx");
                 // A regex result is then parsed as a number. No match gives null.

@@ -203,9 +203,10 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 {
                     this.Kostenträger = this.Kostenträger.Substring(0, 8).TrimEnd();
                 }
-                // Unlike the other text fields, this error is added even when truncate is true, so
-                // the record is reported invalid although the value was shortened.
-                result.Errors.Add("KOST 2 zu lang.");
+                else
+                {
+                    result.Errors.Add("KOST 2 zu lang.");
+                }
             }
             if (Utility.CheckString(this.Kostenträger) == false)
             {

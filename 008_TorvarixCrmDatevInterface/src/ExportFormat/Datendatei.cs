@@ -374,8 +374,8 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 foreach (byte bytecode in buffer)
                 {
                     // The current block fills up to exactly 250 bytes, and the rest of the record
-                    // carries over. The carried part can itself be longer than 250 bytes. No
-                    // further block is cut from it here.
+                    // carries over. A carried part longer than 250 bytes fills further blocks
+                    // below.
                     if (_currentBlock.Count < 250)
                     {
                         _currentBlock.Add(bytecode);
@@ -393,6 +393,11 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 }
                 _datenblöcke.Add(_currentBlock.ToArray());
                 _currentBlock.Clear();
+                while (next.Count > 250)
+                {
+                    _datenblöcke.Add(next.Take(250).Concat(new byte[6]).ToArray());
+                    next.RemoveRange(0, 250);
+                }
                 _currentBlock.AddRange(next);
             }
         }

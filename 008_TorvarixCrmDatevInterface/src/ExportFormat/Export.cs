@@ -108,12 +108,12 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 {
                     case DatendateiTyp.DebitorKreditor:
                         // Master data files take a fixed prefix plus characters 5 and 6 of
-                        // Abrechnungsnummer, so that number must be at least 6 characters long or
-                        // Substring throws. For example, "123456" gives "018956".
-                        bytes.AddRange(Utility.PadString("0189" + Abrechnungsnummer.Substring(4, 2), 6));
+                        // Abrechnungsnummer, padded with spaces to its 6 places as in the default
+                        // case. For example, "123456" gives "018956".
+                        bytes.AddRange(Utility.PadString("0189" + Abrechnungsnummer.PadRight(6).Substring(4, 2), 6));
                         break;
                     case DatendateiTyp.Konten:
-                        bytes.AddRange(Utility.PadString("0099" + Abrechnungsnummer.Substring(4, 2), 6));
+                        bytes.AddRange(Utility.PadString("0099" + Abrechnungsnummer.PadRight(6).Substring(4, 2), 6));
                         break;
                     default:
                         bytes.AddRange(Utility.PadString(Abrechnungsnummer, 6));
@@ -287,11 +287,11 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
             {
                 result.Errors.Add("Abrechnungsnummer zu lang.");
             }
-            if (Passwort.Length > 4)
+            if (Passwort?.Length > 4)
             {
                 result.Errors.Add("Passwort zu lang.");
             }
-            if (Utility.CheckString(Passwort) == false)
+            if (Passwort != null && Utility.CheckString(Passwort) == false)
             {
                 result.Warnings.Add("Passwort enthält unzulässige Zeichen.");
             }

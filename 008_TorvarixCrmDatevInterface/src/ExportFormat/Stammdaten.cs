@@ -57,9 +57,10 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 {
                     this.Text = this.Text.Substring(0, 40).TrimEnd();
                 }
-                // This error is added even when truncate is true, so an entry whose text was
-                // shortened still fails validation.
-                result.Errors.Add("Text zu lang.");
+                else
+                {
+                    result.Errors.Add("Text zu lang.");
+                }
             }
             if (Utility.CheckString(this.Text) == false)
             {

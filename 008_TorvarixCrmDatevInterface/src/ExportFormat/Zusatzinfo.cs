@@ -33,9 +33,10 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 {
                     this.Art = this.Art.Substring(0, 20).TrimEnd();
                 }
-                // The error is added even after truncating, so a line that was too long stays
-                // invalid whichever way truncate is set.
-                result.Errors.Add("Zusatzinfoart zu lang.");
+                else
+                {
+                    result.Errors.Add("Zusatzinfoart zu lang.");
+                }
             }
             if (Utility.CheckString(this.Art) == false)
             {
@@ -48,9 +49,10 @@ namespace Torvarix.Crm.DatevInterface.ExportFormat
                 {
                     this.Inhalt = this.Inhalt.Substring(0, 210).TrimEnd();
                 }
-                // The same applies to the content: truncate shortens it to 210 characters and the
-                // error is still recorded.
-                result.Errors.Add("Zusatzinfoinhalt zu lang.");
+                else
+                {
+                    result.Errors.Add("Zusatzinfoinhalt zu lang.");
+                }
             }
             if (Utility.CheckString(this.Inhalt) == false)
             {
