@@ -58,7 +58,8 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
 
                 case FetchExpression fetchExpression:
                     var fetch = XElement.Parse(fetchExpression.Query);
-                    if (!fetch.Descendants("attribute").Any() || fetch.Descendants("attribute").Any(item => item.Attribute("name")?.Value != "donau_automation"))
+                    var attributes = fetch.Descendants("attribute").ToList();
+                    if (!attributes.Any() || attributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
                     {
                         return;
                     }
