@@ -1,6 +1,5 @@
 using Microsoft.Xrm.Sdk;
 using System;
-using System.Diagnostics;
 using System.Reflection;
 
 namespace Torvarix.Crm.Common
@@ -26,7 +25,7 @@ namespace Torvarix.Crm.Common
                 return;
             }
 
-            Entity inputParameter = (Entity)context.InputParameters["Target"];
+            Entity target = (Entity)context.InputParameters["Target"];
 
             Entity preImage = null;
 
@@ -37,7 +36,7 @@ namespace Torvarix.Crm.Common
 
             // Without a data type there is no field to copy from, so the display field is left as
             // it is.
-            OptionSetValue dataType = GetAttributeValue("donau_datatype_opt", inputParameter, preImage) as OptionSetValue;
+            OptionSetValue dataType = GetAttributeValue("donau_datatype_opt", target, preImage) as OptionSetValue;
 
             if (dataType == null)
             {
@@ -51,31 +50,31 @@ namespace Torvarix.Crm.Common
             switch (dataType.Value)
             {
                 case 946410000:
-                    rawData = GetAttributeValue("donau_value_str", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_str", target, preImage);
                     break;
 
                 case 946410001:
-                    rawData = GetAttributeValue("donau_value_int", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_int", target, preImage);
                     break;
 
                 case 946410002:
-                    rawData = GetAttributeValue("donau_value_dbl", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_dbl", target, preImage);
                     break;
 
                 case 946410003:
-                    rawData = GetAttributeValue("donau_value_dec", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_dec", target, preImage);
                     break;
 
                 case 946410004:
-                    rawData = GetAttributeValue("donau_value_bit", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_bit", target, preImage);
                     break;
 
                 case 946410005:
-                    rawData = GetAttributeValue("donau_value_dat", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_dat", target, preImage);
                     break;
 
                 case 946410006:
-                    rawData = GetAttributeValue("donau_value_lookup_id_str", inputParameter, preImage);
+                    rawData = GetAttributeValue("donau_value_lookup_id_str", target, preImage);
                     break;
             }
 
@@ -102,8 +101,8 @@ namespace Torvarix.Crm.Common
 
             // Writing into the target is what lets the platform save the text with the same
             // operation.
-            inputParameter["donau_displayfield_str"] = result;
-            context.InputParameters["Target"] = inputParameter;
+            target["donau_displayfield_str"] = result;
+            context.InputParameters["Target"] = target;
         }
 
         /// <summary>
@@ -111,12 +110,12 @@ namespace Torvarix.Crm.Common
         /// changes only the data type still finds the stored value. Returns null when neither holds
         /// the attribute.
         /// </summary>
-        private object GetAttributeValue(string attributeName, Entity inputParameter, Entity preImage)
+        private object GetAttributeValue(string attributeName, Entity target, Entity preImage)
         {
 
-            if (inputParameter.Contains(attributeName))
+            if (target.Contains(attributeName))
             {
-                return inputParameter[attributeName];
+                return target[attributeName];
             }
             else if (preImage != null && preImage.Contains(attributeName))
             {

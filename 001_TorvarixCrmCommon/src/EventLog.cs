@@ -1,6 +1,5 @@
 using Microsoft.Xrm.Sdk;
 using System;
-using System.Diagnostics;
 using System.Reflection;
 
 namespace Torvarix.Crm.Common
@@ -27,41 +26,41 @@ namespace Torvarix.Crm.Common
                 return;
             }
 
-            Entity inputParameter = (Entity)context.InputParameters["Target"];
-            string localLogName = string.Empty;
+            Entity target = (Entity)context.InputParameters["Target"];
+            string logName = string.Empty;
 
             // The error code prefix is left out when the entry type is the 946410002 option; a
             // record without an entry type still gets the code.
             if ((
                     !(
-                        inputParameter.Contains("donau_entrytype") &&
-                        ((OptionSetValue)inputParameter["donau_entrytype"]).Value == 946410002
+                        target.Contains("donau_entrytype") &&
+                        ((OptionSetValue)target["donau_entrytype"]).Value == 946410002
                     )
                 )
                 &&
-                inputParameter.Contains("donau_errorcode_int")
+                target.Contains("donau_errorcode_int")
             )
             {
                 // A null code still adds the " - " separator, giving " - message".
-                localLogName =
-                    localLogName +
-                    inputParameter["donau_errorcode_int"]?.ToString() + " - ";
+                logName =
+                    logName +
+                    target["donau_errorcode_int"]?.ToString() + " - ";
             }
 
-            if (inputParameter.Contains("donau_message_str"))
+            if (target.Contains("donau_message_str"))
             {
-                localLogName =
-                    localLogName +
-                    inputParameter["donau_message_str"]?.ToString();
+                logName =
+                    logName +
+                    target["donau_message_str"]?.ToString();
             }
 
             // Same 200-character cap as the configuration text: 197 characters plus "...".
-            if (localLogName.Length > 200)
-                localLogName =
-                    localLogName.Substring(0, 197) + "...";
+            if (logName.Length > 200)
+                logName =
+                    logName.Substring(0, 197) + "...";
 
-            inputParameter["donau_name"] = localLogName;
-            context.InputParameters["Target"] = inputParameter;
+            target["donau_name"] = logName;
+            context.InputParameters["Target"] = target;
         }
     }
 }
