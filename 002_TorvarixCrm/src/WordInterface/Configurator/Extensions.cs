@@ -26,7 +26,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
                     var aliasedValue = raw as AliasedValue;
                     if (aliasedValue.Value is T targetValue)
                     {
-                        value = (T)targetValue;
+                        value = targetValue;
                         return true;
                     }
                     break;

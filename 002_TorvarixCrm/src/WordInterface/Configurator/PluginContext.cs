@@ -332,13 +332,13 @@ namespace Torvarix.Crm.WordInterface.Configurator
                     }
                 }
 
-                CreateFileAttatchment(memoryStream.ToArray(), "TraceFile" + fileName,
+                CreateFileAttachment(memoryStream.ToArray(), "TraceFile" + fileName,
                     DateTime.Now + " - TraceFile", createResponse.Fault?.Message ?? string.Empty,
                     logId != Guid.Empty ? new EntityReference("donau_eventlog", logId) : null);
             }
         }
 
-        private void CreateFileAttatchment(byte[] file, string fileName, string subject, string body, EntityReference regarding)
+        private void CreateFileAttachment(byte[] file, string fileName, string subject, string body, EntityReference regarding)
         {
             var attachment = new Entity("annotation")
             {
@@ -383,7 +383,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
         /// Every non-null value is wrapped in the delimiter, with inner delimiters doubled: a"b
         /// becomes "a""b". A null leaves an empty field between separators.
         /// </summary>
-        private static string CsvFormat(char seperator, char delimiter, params string[] values)
+        private static string CsvFormat(char separator, char delimiter, params string[] values)
         {
             var stringBuilder = new StringBuilder();
             for (var i = 0; i < values.Length; i++)
@@ -396,7 +396,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
 
                 if (i < values.Length - 1)
                 {
-                    stringBuilder.Append(seperator);
+                    stringBuilder.Append(separator);
                 }
             }
 

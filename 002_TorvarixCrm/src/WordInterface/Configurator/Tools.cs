@@ -11,6 +11,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
     using System.Security;
     using System.Text.RegularExpressions;
     using System.Xml.Linq;
+    using Torvarix.Crm.WordInterface.Configurator.Library;
 
     static internal class Tools
     {
@@ -18,7 +19,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
         /// Entities are checked in argument order and the first one holding the attribute wins;
         /// null entities are skipped, and default(T) is returned when none match.
         /// </summary>
-        public static T GetAttributevalue<T>(string attributeName, params Entity[] entities)
+        public static T GetAttributeValue<T>(string attributeName, params Entity[] entities)
         {
             foreach (Entity entity in entities)
             {
@@ -61,7 +62,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
         public static List<Guid> GetCustomizationEntityMetaIds(PluginContext context, Guid customizationSolutionId)
         {
             EntityCollection components = context.OrganizationServiceSystem.RetrieveMultiple(
-                new FetchExpression($"<fetch mapping='logical' version='1.0' ><entity name='solutioncomponent'><filter ><condition value='{customizationSolutionId.ToString()}' attribute='solutionid' operator='eq' /><condition value='1' attribute='componenttype' operator='eq' /></filter><attribute name='objectid' /></entity></fetch>"));
+                new FetchExpression($"<fetch mapping='logical' version='1.0' ><entity name='solutioncomponent'><filter ><condition value='{customizationSolutionId.ToString()}' attribute='solutionid' operator='eq' /><condition value='{(int)SolutionComponent.ComponentTypes.Entity}' attribute='componenttype' operator='eq' /></filter><attribute name='objectid' /></entity></fetch>"));
 
             // Every component row is expected to contain objectid; a row without it would make
             // this line throw.
@@ -163,9 +164,9 @@ namespace Torvarix.Crm.WordInterface.Configurator
         {
             var forms = new Dictionary<Guid, SystemForm>();
 
-            // The fetch filter only requests type 2, so in practice only Main forms are returned,
+            // The fetch filter only requests Main forms, so in practice only those are returned,
             // even though the check below would also accept Mobile.
-            string fetch = $"<fetch mapping='logical' version='1.0' ><entity name='systemform'><all-attributes /><filter ><condition value='{objectTypeCode.ToString()}' attribute='objecttypecode' operator='eq' /><condition attribute='type' operator='in' ><value >2</value></condition></filter></entity></fetch>";
+            string fetch = $"<fetch mapping='logical' version='1.0' ><entity name='systemform'><all-attributes /><filter ><condition value='{objectTypeCode.ToString()}' attribute='objecttypecode' operator='eq' /><condition attribute='type' operator='in' ><value >{(int)FormType.Main}</value></condition></filter></entity></fetch>";
             EntityCollection allForms = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression(fetch));
 
             foreach (Entity form in allForms.Entities)
@@ -225,7 +226,7 @@ namespace Torvarix.Crm.WordInterface.Configurator
             {
                 // An isolation mode value of 1 (none) means on-premises; any other value (2,
                 // sandbox), and a missing assembly record, count as Online.
-                return ((OptionSetValue)pluginAssemblies.Entities.First().Attributes["isolationmode"]).Value == 1 ? DeploymentType.OnPremises : DeploymentType.Online;
+                return ((OptionSetValue)pluginAssemblies.Entities.First().Attributes["isolationmode"]).Value == (int)PluginIsolationMode.None ? DeploymentType.OnPremises : DeploymentType.Online;
             }
             else
             {

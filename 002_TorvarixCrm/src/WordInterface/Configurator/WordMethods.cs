@@ -14,8 +14,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
 
-using QueryExpression = Microsoft.Xrm.Sdk.Query.QueryExpression;
-
 #endregion Using Directives
 
 namespace Torvarix.Crm.WordInterface.Configurator
