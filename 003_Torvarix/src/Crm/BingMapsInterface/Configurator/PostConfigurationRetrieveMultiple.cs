@@ -59,26 +59,26 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
                 return;
             }
 
-            var configurationName = string.Empty;
+            var parameterString = string.Empty;
 
-            var inputParameters = localContext.PluginExecutionContext.InputParameters["Query"];
+            var query = localContext.PluginExecutionContext.InputParameters["Query"];
 
-            if (inputParameters is QueryExpression qe)
+            if (query is QueryExpression qe)
             {
                 if (qe.ColumnSet.AllColumns || qe.ColumnSet.Columns.Count != 1 || qe.ColumnSet.Columns[0] != "donau_automation")
                 {
                     return;
                 }
 
-                var configNameConditions = qe.Criteria.Conditions.Where(condition => condition.AttributeName == "donau_automation" && condition.Values.Count > 0 && condition.Values[0] is string);
+                var parameterConditions = qe.Criteria.Conditions.Where(condition => condition.AttributeName == "donau_automation" && condition.Values.Count > 0 && condition.Values[0] is string);
 
-                if (configNameConditions.Any())
+                if (parameterConditions.Any())
                 {
-                    configurationName = ((string) ((ConditionExpression) configNameConditions.ElementAt(0)).Values[0]);
+                    parameterString = (string)parameterConditions.ElementAt(0).Values[0];
                 }
             }
 
-            else if (inputParameters is FetchExpression fe)
+            else if (query is FetchExpression fe)
             {
                 var xml = XElement.Parse(fe.Query);
                 var attributes = xml.Descendants("attribute").ToList();
@@ -91,19 +91,19 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
                 {
                     return;
                 }
-                configurationName = conditions.Select(item => item.Attribute("value")?.Value).FirstOrDefault();
+                parameterString = conditions.Select(item => item.Attribute("value")?.Value).FirstOrDefault();
             }
             else
             {
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(configurationName))
+            if (string.IsNullOrWhiteSpace(parameterString))
             {
                 throw new ArgumentException("Parameter fehlen.");
             }
 
-            var parsedXml = XElement.Parse(configurationName);
+            var parsedXml = XElement.Parse(parameterString);
             if (parsedXml.Name.LocalName.ToUpperInvariant() != "EXECUTE")
             {
                 return;

@@ -68,12 +68,12 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
         /// </summary>
         public static List<string> GetNavbarEntityNames(LocalPluginContext context)
         {
-            var fetch = @"<fetch mapping='logical' version='1.0' >
+            var fetch = $@"<fetch mapping='logical' version='1.0' >
 	                                <entity name='systemform'>
 		                                <attribute name='objecttypecode' />
 		                                <attribute name='formxml' />
 		                                <filter type='and' >
-			                                <condition value='2' attribute='type' operator='eq' />
+			                                <condition value='{(int)FormType.Main}' attribute='type' operator='eq' />
 		                                </filter>
 	                                </entity>
                                 </fetch>";
@@ -89,12 +89,10 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
                 // normalised to the numeric code below.
                 var entityName = entity.Attributes["objecttypecode"].ToString();
 
-                var temp = 0;
-                if (!int.TryParse(entityName, out temp))
+                if (!int.TryParse(entityName, out _))
                 {
                     // An unknown logical name yields 0, so "0" can end up in the result.
-                    temp = GetObjectTypeCodeByLogicalName(context, entityName);
-                    entityName = temp.ToString();
+                    entityName = GetObjectTypeCodeByLogicalName(context, entityName).ToString();
                 }
 
                 // Plain substring match on the raw form XML; any form that references the map page
@@ -143,11 +141,9 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
                 // wrapped in an AliasedValue.
                 var entityName = ((AliasedValue)entity.Attributes["objecttypecode"]).Value.ToString();
 
-                var temp = 0;
-                if (!int.TryParse(entityName, out temp))
+                if (!int.TryParse(entityName, out _))
                 {
-                    temp = GetObjectTypeCodeByLogicalName(context, entityName);
-                    entityName = temp.ToString();
+                    entityName = GetObjectTypeCodeByLogicalName(context, entityName).ToString();
                 }
 
                 ret.Add(entityName);
@@ -199,11 +195,9 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
 
             try
             {
-                var entityMetadataResponse = ((RetrieveEntityResponse)context.OrganizationServiceSystem.Execute(req));
+                var entityMetadataResponse = (RetrieveEntityResponse)context.OrganizationServiceSystem.Execute(req);
 
-                var ret = entityMetadataResponse.EntityMetadata.ObjectTypeCode;
-
-                return ret.Value;
+                return entityMetadataResponse.EntityMetadata.ObjectTypeCode.Value;
             }
             catch (Exception)
             {
@@ -294,7 +288,7 @@ namespace Torvarix.Crm.BingMapsInterface.Configurator
 
             // The "in" condition lists only type 2, so mobile forms (type 5) never reach the
             // filter below despite being accepted there.
-            var fetch = $@"<fetch mapping='logical' version='1.0' ><entity name='systemform'><all-attributes /><filter ><condition value='{objectTypeCode}' attribute='objecttypecode' operator='eq' /><condition attribute='type' operator='in' ><value >2</value></condition></filter></entity></fetch>";
+            var fetch = $@"<fetch mapping='logical' version='1.0' ><entity name='systemform'><all-attributes /><filter ><condition value='{objectTypeCode}' attribute='objecttypecode' operator='eq' /><condition attribute='type' operator='in' ><value >{(int)FormType.Main}</value></condition></filter></entity></fetch>";
             var forms = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression(fetch));
 
             foreach (var entity in forms.Entities)
