@@ -961,29 +961,29 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
             List<string> strEntity = new List<string>();
 
-            foreach (XmlNode ecd in xDoc.SelectNodes("//entity"))
+            foreach (XmlNode entityNode in xDoc.SelectNodes("//entity"))
             {
-                tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> xDoc.SelectNodes(//entity) " + ecd.InnerXml);
+                tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> xDoc.SelectNodes(//entity) " + entityNode.InnerXml);
                
-                if (!strEntity.Contains(ecd.InnerXml))
+                if (!strEntity.Contains(entityNode.InnerXml))
                 {
-                    strEntity.Add(ecd.InnerXml);
+                    strEntity.Add(entityNode.InnerXml);
                 }
             }
 
-            List<string> ecl = GetEnityLogicalNames(strEntity, service);
-            tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> " + ecl.Count + " LogicalNames übersetzt");
+            List<string> logicalNames = GetEntityLogicalNames(strEntity, service);
+            tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> " + logicalNames.Count + " LogicalNames übersetzt");
 
-            foreach (string ec in ecl)
+            foreach (string logicalName in logicalNames)
             {
-                if (ec.StartsWith("#"))
+                if (logicalName.StartsWith("#"))
                 {
-                    tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> Fehler beim auslesen von LogicalName: "+ ec);
+                    tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> Fehler beim auslesen von LogicalName: "+ logicalName);
                 }
             }
 
-            List<string> ecela = GetExNavbarEntityCodes(strEntity, service);
-            tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> " + ecela.Count + " ObjectTypeCodes abgerufen");
+            List<string> navbarEntityCodes = GetExNavbarEntityCodes(strEntity, service);
+            tracingService.Trace("Torvarix.Crm.BingMapsInterface.PlugIn.Helper --> " + navbarEntityCodes.Count + " ObjectTypeCodes abgerufen");
 
             #region RetrieveForms
 
@@ -1061,12 +1061,9 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                     var objTypeCodeAliasedValue =
                         (AliasedValue) existingStep.Attributes["objecttypecode"];
                     var objTypeCode = objTypeCodeAliasedValue.Value.ToString();
-                    int result = 0;
-
-                    if (!int.TryParse(objTypeCode, out result))
+                    if (!int.TryParse(objTypeCode, out _))
                     {
-                        result = GetObjectTypeCode(objTypeCode, service);
-                        objTypeCode = result.ToString();
+                        objTypeCode = GetObjectTypeCode(objTypeCode, service).ToString();
                     }
 
 					if (strEntity.Where(code => code == objTypeCode || delStepTypeCodes.Contains(objTypeCode)).Any())
@@ -1525,7 +1522,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
         #region CreatingCollection
 
-        public void CreateBingSteps(List<string> objectTypeCodes, EntityCollection extistingSteps, IOrganizationService service)
+        public void CreateBingSteps(List<string> objectTypeCodes, EntityCollection existingSteps, IOrganizationService service)
         {
             List<Guid> returnGuids = new List<Guid>();
 
@@ -1581,7 +1578,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
                 foreach (Entity sdkFilterMessage in sdkFilterMessages.Entities)
                 {
-                    if (extistingSteps.Entities.Where(entity =>
+                    if (existingSteps.Entities.Where(entity =>
                         {
                             var bingStepTypeCodeValue = (AliasedValue)entity.Attributes["objecttypecode"];
                             var bingStepClassNameValue = (AliasedValue)entity.Attributes["class"];
@@ -1682,11 +1679,9 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
                 if (step.Attributes.Contains("objecttypecode"))
                 {
                     string objTypeCode = ((AliasedValue) step.Attributes["objecttypecode"]).Value.ToString();
-                    int result = 0;
-                    if (!int.TryParse(objTypeCode, out result))
+                    if (!int.TryParse(objTypeCode, out _))
                     {
-                        result = GetObjectTypeCode(objTypeCode, service);
-                        objTypeCode = result.ToString();
+                        objTypeCode = GetObjectTypeCode(objTypeCode, service).ToString();
                     }
                     if (objectTypeCodes.Contains(objTypeCode))
                     {
@@ -2510,7 +2505,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
         #region GetEntityLogicalName
 
-        public static List<string> GetEnityLogicalNames(List<string> objectTypeCodes, IOrganizationService service)
+        public static List<string> GetEntityLogicalNames(List<string> objectTypeCodes, IOrganizationService service)
         {
             List<string> logicalNames = new List<string>();
 

@@ -520,7 +520,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
         /// The note is created with the user's service. Without a regarding record the note is not
         /// attached to anything.
         /// </summary>
-        public Guid CreateFileAttatchment(byte[] file, string fileName, string subject, string body, EntityReference regarding)
+        public Guid CreateFileAttachment(byte[] file, string fileName, string subject, string body, EntityReference regarding)
         {
             var e = new Microsoft.Xrm.Sdk.Entity("annotation");
             e["documentbody"] = Convert.ToBase64String(file);
@@ -537,21 +537,21 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
             return _serviceContext.CrmOrganizationServiceUser.Create(e);
         }
 
-        public Guid CreateFileAttatchment(byte[] file, string fileName, string subject, EntityReference regarding)
+        public Guid CreateFileAttachment(byte[] file, string fileName, string subject, EntityReference regarding)
         {
-            return CreateFileAttatchment(file, fileName, subject, string.Empty, regarding);
+            return CreateFileAttachment(file, fileName, subject, string.Empty, regarding);
         }
 
-        public Guid CreateFileAttatchment(byte[] file, string fileName, EntityReference regarding)
+        public Guid CreateFileAttachment(byte[] file, string fileName, EntityReference regarding)
         {
             // The default subject is the local time in the current culture, followed by the file
             // name.
-            return CreateFileAttatchment(file, fileName, DateTime.Now + " - " + fileName, regarding);
+            return CreateFileAttachment(file, fileName, DateTime.Now + " - " + fileName, regarding);
         }
 
-        public Guid CreateFileAttatchment(byte[] file, string fileName)
+        public Guid CreateFileAttachment(byte[] file, string fileName)
         {
-            return CreateFileAttatchment(file, fileName, null);
+            return CreateFileAttachment(file, fileName, null);
         }
 
         #endregion
@@ -1000,7 +1000,7 @@ namespace Torvarix.Crm.BingMapsInterface.PlugIn
 
                 var file = memStream.ToArray();
 
-                CreateFileAttatchment(file, "TraceFile.txt", new EntityReference("donau_eventlog", logEntryId));
+                CreateFileAttachment(file, "TraceFile.txt", new EntityReference("donau_eventlog", logEntryId));
             }
         }
 
