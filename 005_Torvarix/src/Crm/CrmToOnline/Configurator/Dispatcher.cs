@@ -1,11 +1,6 @@
 using System;
 using System.Xml.Linq;
 
-using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Messages;
-using Microsoft.Xrm.Sdk.Metadata;
-using Microsoft.Xrm.Sdk.Metadata.Query;
-using Microsoft.Xrm.Sdk.Query;
 using static Torvarix.Crm.DatevInterface.Configurator.Plugin;
 
 namespace Torvarix.Crm.CrmToOnline.Configurator
@@ -52,8 +47,7 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
                 case @"GETVERSION":
                     // Missing version information is reported as a default InterfaceVersion, never
                     // as null.
-                    var tmp = Methods.GetInstalledVersion(localContext) ?? new InterfaceVersion();
-                    result = tmp.ToString();
+                    result = (Methods.GetInstalledVersion(localContext) ?? new InterfaceVersion()).ToString();
                     break;
 
                 case @"GETENTITYLIST":

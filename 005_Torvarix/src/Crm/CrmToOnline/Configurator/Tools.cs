@@ -200,7 +200,7 @@ namespace Torvarix.Crm.CrmToOnline.Configurator
             Dictionary<Guid, SystemForm> output = new Dictionary<Guid, SystemForm>();
 
             string fetchXml =
-                $"<fetch mapping='logical' version='1.0' ><entity name='systemform'><all-attributes /><filter ><condition value='{objectTypeCode}' attribute='objecttypecode' operator='eq' /><condition attribute='type' operator='in' ><value >2</value></condition></filter></entity></fetch>";
+                $"<fetch mapping='logical' version='1.0' ><entity name='systemform'><all-attributes /><filter ><condition value='{objectTypeCode}' attribute='objecttypecode' operator='eq' /><condition attribute='type' operator='in' ><value >{(int)FormType.Main}</value></condition></filter></entity></fetch>";
 
             EntityCollection records = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression(fetchXml));
 
