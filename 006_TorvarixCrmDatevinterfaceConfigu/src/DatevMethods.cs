@@ -137,11 +137,11 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 ["donau_string_format_bit"] = true,
                 ["donau_pattern_str"] = "{0} {1}-{2}"
             };
-            var paremtAttributeId = context.OrganizationServiceSystem.Create(composedAttribute);
+            var parentAttributeId = context.OrganizationServiceSystem.Create(composedAttribute);
 
             var invoiceSubAttribute1 = new Entity("donau_datevattribute")
             {
-                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", paremtAttributeId),
+                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", parentAttributeId),
                 ["donau_datev_attribute_name_str"] = "Buchungssatz - Buchungstext#Component-0",
                 ["donau_index_int"] = 0,
                
@@ -151,7 +151,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
 
             var invoiceSubAttribute2 = new Entity("donau_datevattribute")
             {
-                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", paremtAttributeId),
+                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", parentAttributeId),
                 ["donau_datev_attribute_name_str"] = "Buchungssatz - Buchungstext#Component-1",
                 ["donau_index_int"] = 1,
                 
@@ -167,7 +167,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
             // ".{0,2}$" keeps the last two characters.
             var invoiceSubAttribute3 = new Entity("donau_datevattribute")
             {
-                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", paremtAttributeId),
+                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", parentAttributeId),
                 ["donau_datev_attribute_name_str"] = "Buchungssatz - Buchungstext#Component-2",
                 ["donau_index_int"] = 2,
                 
@@ -187,11 +187,11 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 ["donau_string_format_bit"] = true,
                 ["donau_pattern_str"] = "0{0}"
             };
-            var componentcomponent = context.OrganizationServiceSystem.Create(composedComponent);
+            var composedComponentId = context.OrganizationServiceSystem.Create(composedComponent);
             
             Entity childComponent = new Entity("donau_datevattribute")
             {
-                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", componentcomponent),
+                ["donau_parent_datevattributeid"] = new EntityReference("donau_datevattribute", composedComponentId),
                 ["donau_datev_attribute_name_str"] = "Buchungssatz - Buchungstext#Component-2#Component-0#Component-0",
                 ["donau_index_int"] = 0,
                 

@@ -137,16 +137,16 @@ namespace Torvarix.Crm.Datevinterface.Configuration
         public void Log(Exception exception)
         {
             var memberName = string.Empty;
-            var stackTrace2 = new StackTrace();
-            if (stackTrace2.FrameCount > 1)
+            var stackTrace = new StackTrace();
+            if (stackTrace.FrameCount > 1)
             {
-                var methodBase = stackTrace2.GetFrame(1).GetMethod();
+                var methodBase = stackTrace.GetFrame(1).GetMethod();
                 memberName = methodBase.Name;
                 if (methodBase.DeclaringType != null) memberName = methodBase.DeclaringType.FullName + "." + methodBase.Name;
             }
             // The exception is traced at level 1 in the Error category, so it reaches the trace
             // log unless TraceLevel is below 1 or the Error flag is turned off.
-            Trace(exception.Message, 1, TracingCategories.Error, memberName, stackTrace2.FrameCount, exception);
+            Trace(exception.Message, 1, TracingCategories.Error, memberName, stackTrace.FrameCount, exception);
             // An error code is taken only when Data["ErrorCode"] holds an int. Anything else is
             // logged as 0.
             var errorCode = exception.Data.Contains("ErrorCode") && exception.Data["ErrorCode"] is int code ? code : 0;
@@ -242,11 +242,11 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                         writer.Write(traceLog);
                     }
                 }
-                CreateFileAttatchment(stream.ToArray(), "TraceFile" + extension, DateTime.Now + " - TraceFile", logItem.Fault?.Message ?? string.Empty, eventLogId != Guid.Empty ? new EntityReference("donau_eventlog", eventLogId) : null);
+                CreateFileAttachment(stream.ToArray(), "TraceFile" + extension, DateTime.Now + " - TraceFile", logItem.Fault?.Message ?? string.Empty, eventLogId != Guid.Empty ? new EntityReference("donau_eventlog", eventLogId) : null);
             }
         }
 
-        private void CreateFileAttatchment(byte[] file, string fileName, string subject, string body, EntityReference regarding)
+        private void CreateFileAttachment(byte[] file, string fileName, string subject, string body, EntityReference regarding)
         {
             var entity = new Entity("annotation")
             {
@@ -284,7 +284,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
         /// For example, a"b becomes "a""b". A null value leaves an empty field, but the separator
         /// is still written.
         /// </summary>
-        private static string CsvFormat(char seperator, char delimiter, params string[] values)
+        private static string CsvFormat(char separator, char delimiter, params string[] values)
         {
             var result = new StringBuilder();
             for (var i = 0; i < values.Length; i++)
@@ -296,7 +296,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                 }
                 if (i < values.Length - 1)
                 {
-                    result.Append(seperator);
+                    result.Append(separator);
                 }
             }
             return result.ToString();

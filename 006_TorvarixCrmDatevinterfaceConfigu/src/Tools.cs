@@ -141,7 +141,7 @@ namespace Torvarix.Crm.Datevinterface.Configuration
                     "<attribute name='isolationmode' /></entity></fetch>"));
             if (assemblies.Entities.Count > 0 && assemblies.Entities.First().Contains("isolationmode"))
             {
-                return ((OptionSetValue) assemblies.Entities.First()["isolationmode"]).Value == 1
+                return ((OptionSetValue) assemblies.Entities.First()["isolationmode"]).Value == (int)PluginIsolationMode.None
                     ? DeploymentType.OnPremises
                     : DeploymentType.Online;
             }
