@@ -109,9 +109,9 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 
                 // The inverted comparer sorts versions newest first, so the FirstOrDefault below
                 // picks the highest compatible version.
-                var ar = new System.Collections.Generic.SortedDictionary<InterfaceVersion, VersionInfo>(versions, new Tools.InvertedInterfaceVersionComparer());
+                var sortedVersions = new SortedDictionary<InterfaceVersion, VersionInfo>(versions, new Tools.InvertedInterfaceVersionComparer());
 
-                var targetVersion = ar.Values.FirstOrDefault(version => version.MinCrmVersion <= currentVersion && version.MaxCrmVersion >= currentVersion);
+                var targetVersion = sortedVersions.Values.FirstOrDefault(version => version.MinCrmVersion <= currentVersion && version.MaxCrmVersion >= currentVersion);
 
                 // If no version fits the CRM version, targetVersion is null, and the exception it
                 // throws is caught below and turned into an empty string.
@@ -143,7 +143,7 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 
             var versions = licenseClient.GetVersionList(organizationid, interfaceCode, userLcid);
 
-            var ar = new System.Collections.Generic.SortedDictionary<InterfaceVersion, VersionInfo>(versions, new Tools.InvertedInterfaceVersionComparer());
+            var sortedVersions = new SortedDictionary<InterfaceVersion, VersionInfo>(versions, new Tools.InvertedInterfaceVersionComparer());
             var crmVersion = Tools.GetCrmVersion(context);
 
             // A missing current version is replaced by a default InterfaceVersion, so the filter
@@ -160,7 +160,7 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 
             // The ">=" keeps currentVersion itself in the list when it is still compatible, so the
             // installed version also appears.
-            foreach (var version in ar.Values.Where(version => version.Version >= currentVersion && version.MinCrmVersion <= crmVersion && version.MaxCrmVersion >= crmVersion))
+            foreach (var version in sortedVersions.Values.Where(version => version.Version >= currentVersion && version.MinCrmVersion <= crmVersion && version.MaxCrmVersion >= crmVersion))
             {
                 resultVersions.Add(new XElement("version", new XAttribute("name", version.Version.ToString()), new XAttribute("IsCoveredBySA", version.IsCoveredBySA.ToString())));
 
@@ -189,9 +189,7 @@ namespace Torvarix.Crm.DatevInterface.Configurator
             result.Add(new XElement("changelog", changeLog));
             result.Add(resultVersions);
 
-            var retJson = result.ToString();
-
-            return retJson;
+            return result.ToString();
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using Torvarix.Crm.DatevInterface.Configurator;
 using System;
 using System.ServiceModel;
 using System.Xml.Linq;

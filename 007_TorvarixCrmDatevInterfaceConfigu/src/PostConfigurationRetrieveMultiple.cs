@@ -54,15 +54,15 @@ namespace Torvarix.Crm.DatevInterface.Configurator
 
 					break;
 				case FetchExpression fetchExpression:
-					var parameters = XElement.Parse(fetchExpression.Query);
-					var attributes = parameters.Descendants("attribute").ToList();
+					var fetch = XElement.Parse(fetchExpression.Query);
+					var attributes = fetch.Descendants("attribute").ToList();
 
 					if (!attributes.Any() || attributes.Any(item => item.Attribute("name")?.Value != "donau_automation"))
 					{
 						return;
 					}
 
-					parameterString = parameters.Descendants("condition").Where(item => item.Attribute("attribute")?.Value == "donau_automation").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
+					parameterString = fetch.Descendants("condition").Where(item => item.Attribute("attribute")?.Value == "donau_automation").Select(item => item.Attribute("value")?.Value).FirstOrDefault();
 
 					break;
 				default:

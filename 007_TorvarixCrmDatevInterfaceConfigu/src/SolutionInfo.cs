@@ -2,8 +2,7 @@
 
 namespace Torvarix.Crm.DatevInterface.Configurator
 {
-	using System
-		;
+	using System;
 	using System.Runtime.Serialization;
 	using System.ServiceModel;
 
