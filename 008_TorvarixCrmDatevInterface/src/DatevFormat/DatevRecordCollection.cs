@@ -3,68 +3,46 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Torvarix.Crm.DatevInterface.DatevOnline;
-using Microsoft.Xrm.Sdk;
 
 namespace Torvarix.Crm.DatevInterface.DatevFormat
 {
-    public class DatevRecordCollection<T> : ICollection<T> where T : DatevRecord
+    public class DatevRecordCollection : ICollection<DatevRecord>
     {
-        protected readonly Tools Tools;
-
-        private readonly List<T> _records = new List<T>();
-
-        public Header Header { get; }
-
-        public DatevRecordCollection(Tools tools, Header header)
-        {
-            this.Tools = tools;
-            Header = header;
-        }
-
-        public override string ToString()
-        {
-            StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine(Header.ToString());
-            // First throws on an empty collection; GetExportFile returns null before that.
-            stringBuilder.AppendLine(_records.First().GetTitles());
-
-            return _records.Aggregate(stringBuilder, (sb, s) => sb.AppendLine(s.GetDataLine())).ToString();
-        }
+        readonly List<DatevRecord> _records = new List<DatevRecord>();
 
         /// <summary>
-        /// Merges all query results into one record per correlation value, in the order of first
-        /// appearance.
+        /// Tools and header are stored as given, without null checks.
         /// </summary>
-        public void Fill(IEnumerable<DatevQuery> queries)
+        public DatevRecordCollection(Tools tools, Header header)
         {
-            var recordDictionary = new Dictionary<object, T>();
+            Tools = tools;
+            Header = header;
 
-            foreach (DatevQuery datevQuery in queries)
-            {
-                foreach (Entity record in datevQuery.CrmResults.Entities)
-                {
-                    object correlationValue = datevQuery.GetValue(DatevAttributeType.CorrelationValue, record);
-                    if (!recordDictionary.ContainsKey(correlationValue))
-                    {
-                        // Each record type is built from its first query row, as the booking batch does.
-                        T item = (T)Activator.CreateInstance(typeof(T), datevQuery, record, Tools);
-                        _records.Add(item);
-                        recordDictionary.Add(correlationValue, item);
-                    }
-                    else
-                    {
-                        recordDictionary[correlationValue].Update(datevQuery, record);
-                    }
-                }
-            }
         }
+
+        protected readonly Tools Tools;
+
+        public Header Header { get; }
 
         public int Count => _records.Count;
 
         public bool IsReadOnly => false;
 
-        public IEnumerator<T> GetEnumerator()
+        /// <summary>
+        /// Throws when the collection is empty, since titles come from the first record; every
+        /// record is assumed to share its column layout.
+        /// </summary>
+        public override string ToString()
+        {
+            var builder = new StringBuilder();
+            builder.AppendLine(Header.ToString());
+            builder.AppendLine(_records.First().GetTitles());
+
+            // Output order is header, title line, then data lines in insertion order.
+            return _records.Aggregate(builder, (sb, s) => sb.AppendLine(s.GetDataLine())).ToString();
+        }
+
+        public IEnumerator<DatevRecord> GetEnumerator()
         {
             return _records.GetEnumerator();
         }
@@ -74,7 +52,8 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
             return GetEnumerator();
         }
 
-        public void Add(T item)
+
+        public void Add(DatevRecord item)
         {
             _records.Add(item);
         }
@@ -84,47 +63,19 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
             _records.Clear();
         }
 
-        public bool Contains(T item)
+        public bool Contains(DatevRecord item)
         {
             return _records.Contains(item);
         }
 
-        public void CopyTo(T[] array, int arrayIndex)
+        public void CopyTo(DatevRecord[] array, int arrayIndex)
         {
             _records.CopyTo(array, arrayIndex);
         }
 
-        public bool Remove(T item)
+        public bool Remove(DatevRecord item)
         {
             return _records.Remove(item);
-        }
-
-        public ExportFile GetExportFile(string fileName)
-        {
-            if (this.Count == 0)
-            {
-                return null;
-            }
-
-            ExportFile result = new ExportFile
-                                    {
-                                        Filename = fileName,
-                                        RecordCount = this.Count,
-                                        Bytes = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(this.ToString()),
-                                    };
-            return result;
-        }
-
-        public void GetProtokollRecords(Queue<Entity> protokollQueue, string protokollName, EntityReference datevExportReference)
-        {
-            foreach (var queue in _records.Select(
-                         record => record.GetProtocolRecords(protokollName, datevExportReference)))
-            {
-                while (queue.Any())
-                {
-                    protokollQueue.Enqueue(queue.Dequeue());
-                }
-            }
         }
     }
 }
