@@ -88,7 +88,7 @@ namespace Torvarix.Crm.DatevInterface
                 _tools.Trace($"ExportManager.Process - Create Note");
                 foreach (var item in files)
                 {
-                    _tools.CreateFileAttatchment(item.Bytes, item.Filename, parameters.DatevExportReference);
+                    _tools.CreateFileAttachment(item.Bytes, item.Filename, parameters.DatevExportReference);
                 }
             }
 
@@ -514,7 +514,7 @@ namespace Torvarix.Crm.DatevInterface
             foreach (var file in files)
             {
                 _tools.Trace($"ExportManager.CreateEmail - FileName: {file.Filename}");
-                _tools.CreateEmailAttatchment(file.Bytes, file.Filename, emailId);
+                _tools.CreateEmailAttachment(file.Bytes, file.Filename, emailId);
             }
             _tools.Trace($"ExportManager.CreateEmail - Ende");
         }

@@ -97,12 +97,12 @@ namespace Torvarix.Crm.DatevInterface
 
                 tools.Trace("PlugIn.Execute - Initializing Export");
                 var parameter = tools.ParseParameters(parameterString, tools.ServiceContext.PlugInContext);
-                var dv = new ExportManager(tools);
+                var exportManager = new ExportManager(tools);
 
                 tools.Trace("PlugIn.Execute - Process Export");
                 // The number of exported records is handed back to the caller through the query
                 // result.
-                tools.ReturnText(dv.Process(parameter).ToString(), tools.ServiceContext.PlugInContext);
+                tools.ReturnText(exportManager.Process(parameter).ToString(), tools.ServiceContext.PlugInContext);
 
                 tools.Trace("PlugIn.Execute - Ende");
                 tools.WriteLogEntry(0, "TraceLog", string.Empty, Types.EventLogEntryType.Information);

@@ -486,7 +486,7 @@ namespace Torvarix.Crm.DatevInterface
                 {
                     writer.Write(_trace.ToString());
                 }
-                CreateFileAttatchment(memstream.ToArray(), "TraceFile.txt", regardingReference);
+                CreateFileAttachment(memstream.ToArray(), "TraceFile.txt", regardingReference);
             }
         }
 
@@ -503,7 +503,7 @@ namespace Torvarix.Crm.DatevInterface
         /// <param name="fileName"></param>
         /// <param name="regarding"></param>
         /// <returns></returns>
-        public Guid CreateFileAttatchment(byte[] file, String fileName, EntityReference regarding)
+        public Guid CreateFileAttachment(byte[] file, String fileName, EntityReference regarding)
         {
             Entity attachment = new Entity("annotation")
             {
@@ -529,7 +529,7 @@ namespace Torvarix.Crm.DatevInterface
         /// <param name="fileName"></param>
         /// <param name="emailId"></param>
         /// <returns></returns>
-        public Guid CreateEmailAttatchment(byte[] file, String fileName, Guid emailId)
+        public Guid CreateEmailAttachment(byte[] file, String fileName, Guid emailId)
         {
             Entity attachment = new Entity("activitymimeattachment")
             {

@@ -189,7 +189,7 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
                         valueResult = ((DateTime)value).ToString(attribute.DateFormat);
                         break;
                     case DatevFieldType.AbsoluteValue:
-                        decimal absoulteval = (value switch
+                        decimal absoluteValue = (value switch
                                            {
                                                int i => i,
                                                double d => (decimal)d,
@@ -198,7 +198,7 @@ namespace Torvarix.Crm.DatevInterface.DatevFormat
                                            });
                         // Only the amount without its sign; the sign is written by a separate Sign
                         // column.
-                        valueResult = Math.Abs(absoulteval)
+                        valueResult = Math.Abs(absoluteValue)
                             .ToString(
                                 "F" + attribute.DecimalPlaces.ToString(), new CultureInfo(1031));
 

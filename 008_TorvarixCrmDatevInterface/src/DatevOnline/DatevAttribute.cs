@@ -421,20 +421,20 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 case Money money:
                     // The Money amount is written with invariant culture, e.g. 1234.50 gives
                     // "1234.50", without a currency symbol.
-                    var value0 = money.Value.ToString(CultureInfo.InvariantCulture);
-                    _tools.Trace("DatevAttribute.GetTextValue - End: " + value0);
-                    return value0;
+                    var amountText = money.Value.ToString(CultureInfo.InvariantCulture);
+                    _tools.Trace("DatevAttribute.GetTextValue - End: " + amountText);
+                    return amountText;
                 case OptionSetValue optionSet:
                     // An option set is exported as its integer value, not its label.
-                    var value1 = optionSet.Value.ToString(CultureInfo.InvariantCulture);
-                    _tools.Trace("DatevAttribute.GetTextValue - End: " + value1);
-                    return value1;
+                    var optionText = optionSet.Value.ToString(CultureInfo.InvariantCulture);
+                    _tools.Trace("DatevAttribute.GetTextValue - End: " + optionText);
+                    return optionText;
                 default:
                     // All other types, such as dates, numbers and bools, use their own ToString,
                     // which depends on the current culture.
-                    var value2 = val.ToString();
-                    _tools.Trace("DatevAttribute.GetTextValue - End: " + value2);
-                    return value2;
+                    var text = val.ToString();
+                    _tools.Trace("DatevAttribute.GetTextValue - End: " + text);
+                    return text;
             }
         }
 
@@ -702,17 +702,17 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 }
             }
 
-            var value2 = DefaultValue;
+            var text = DefaultValue;
             if (IsStringFormat)
             {
                 _tools.Trace("DatevAttribute.GetNumberValue - IsStringFormat");
-                value2 = string.Format(Pattern, Tools.GenerateStringFormatParamsArray(_components, record));
+                text = string.Format(Pattern, Tools.GenerateStringFormatParamsArray(_components, record));
             }
             else if (IsRegEx && !string.IsNullOrWhiteSpace(RegularExpression))
             {
                 _tools.Trace("DatevAttribute.GetNumberValue - IsRegEx");
                 // A regex result is then parsed as a number. No match gives null.
-                value2 = EvaluateRegEx(record);
+                text = EvaluateRegEx(record);
             }
             else if (!string.IsNullOrWhiteSpace(CrmAttributeName) && record.Contains(CrmAttributeName))
             {
@@ -737,28 +737,28 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                         case "Int64":
                             // Integer types are widened to long and then to decimal, so no digits
                             // are lost.
-                            var value3 = Convert.ToInt64(val, CultureInfo.InvariantCulture);
-                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {value3}");
-                            return value3;
+                            var integerValue = Convert.ToInt64(val, CultureInfo.InvariantCulture);
+                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {integerValue}");
+                            return integerValue;
                         case "Double":
                             // The cast from double throws OverflowException for NaN, infinity or
                             // values outside decimal's range.
-                            var value5 = (decimal)(double)val;
-                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {value5}");
-                            return value5;
+                            var doubleValue = (decimal)(double)val;
+                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {doubleValue}");
+                            return doubleValue;
                         case "Decimal":
-                            var value4 = (decimal)val;
-                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {value4}");
-                            return value4;
+                            var decimalValue = (decimal)val;
+                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {decimalValue}");
+                            return decimalValue;
                         case "Money":
-                            var value6 = ((Money)val).Value;
-                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {value6}");
-                            return value6;
+                            var moneyValue = ((Money)val).Value;
+                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {moneyValue}");
+                            return moneyValue;
                         case "OptionSetValue":
-                            var value7 = ((OptionSetValue)val).Value;
-                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {value7}");
+                            var optionValue = ((OptionSetValue)val).Value;
+                            _tools.Trace($"DatevAttribute.GetNumberValue - End: {optionValue}");
                             // An option set gives its integer value, like GetTextValue.
-                            return value7;
+                            return optionValue;
                         default:
                             _tools.Trace("DatevAttribute.GetNumberValue - End: [null]");
                             // Any other type, e.g. a lookup, date or bool, cannot be a number and
@@ -766,17 +766,17 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                             return null;
                     }
                 }
-                value2 = s;
+                text = s;
             }
             // NumberStyles.Any with invariant culture accepts thousands separators, signs and
             // exponents, e.g. "1,234.50" gives 1234.50. A decimal comma such as "12,5" is read as
             // a group separator and gives 125.
-            if (decimal.TryParse(value2, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
+            if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
             {
                 _tools.Trace("DatevAttribute.GetNumberValue - End");
                 return result;
             }
-            _tools.Trace("DatevAttribute.GetNumberValue - Could not parse Value: " + value2);
+            _tools.Trace("DatevAttribute.GetNumberValue - Could not parse Value: " + text);
             _tools.Trace("DatevAttribute.GetNumberValue - End: [null]");
             return null;
         }
@@ -822,11 +822,11 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 }
             }
 
-            var value2 = DefaultValue;
+            var text = DefaultValue;
             if (IsStringFormat)
             {
                 _tools.Trace("DatevAttribute.GetBooleanValue - IsStringFormat");
-                value2 = string.Format(Pattern, Tools.GenerateStringFormatParamsArray(_components, record));
+                text = string.Format(Pattern, Tools.GenerateStringFormatParamsArray(_components, record));
             }
             else if (!string.IsNullOrWhiteSpace(CrmAttributeName) && record.Contains(CrmAttributeName))
             {
@@ -838,10 +838,10 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
                 {
                     val = alias.Value;
                 }
-                value2 = val as string;
+                text = val as string;
                 // A native bool is returned directly. Other non-string types become null and fail
                 // the parse below.
-                if (value2 == null && val is bool b)
+                if (text == null && val is bool b)
                 {
                     _tools.Trace($"DatevAttribute.GetBooleanValue - End: {b}");
                     return b;
@@ -849,12 +849,12 @@ namespace Torvarix.Crm.DatevInterface.DatevOnline
             }
             // bool.TryParse accepts only "true" or "false" in any letter case, with surrounding
             // whitespace allowed. "1", "yes" or "0" give null.
-            if (bool.TryParse(value2, out var result))
+            if (bool.TryParse(text, out var result))
             {
                 _tools.Trace($"DatevAttribute.GetBooleanValue - End: {result}");
                 return result;
             }
-            _tools.Trace("DatevAttribute.GetBooleanValue - Could not parse Value: " + value2);
+            _tools.Trace("DatevAttribute.GetBooleanValue - Could not parse Value: " + text);
             _tools.Trace("DatevAttribute.GetBooleanValue - End: [null]");
             return null;
         }
