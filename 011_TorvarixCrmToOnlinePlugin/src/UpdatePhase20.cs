@@ -21,26 +21,26 @@ namespace Torvarix.CrmToOnline.Plugin
         {
             try
             {
-                var parentContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-                var targetEntity = (Entity)parentContext.InputParameters["Target"];
+                var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+                var targetEntity = (Entity)context.InputParameters["Target"];
 
                 // The marker may have been stored by the outer pipeline step, so the parent
                 // context is checked before this context.
-                if (parentContext.ParentContext.SharedVariables.ContainsKey("donau_createdonEntity") && parentContext.ParentContext.SharedVariables.ContainsKey("donau_createdOnTarget"))
+                if (context.ParentContext.SharedVariables.ContainsKey("donau_createdonEntity") && context.ParentContext.SharedVariables.ContainsKey("donau_createdOnTarget"))
                 {
-                    var target = parentContext.ParentContext.SharedVariables["donau_createdOnTarget"] as EntityReference;
+                    var target = context.ParentContext.SharedVariables["donau_createdOnTarget"] as EntityReference;
 
                     // Values apply only to the same record the marker was taken from.
                     if (target != null && targetEntity.LogicalName == target.LogicalName && targetEntity.Id == target.Id)
                     {
-                        if (parentContext.MessageName.ToLower() == "update")
+                        if (context.MessageName.ToLower() == "update")
                         {
                             // State and status are dropped from an update so only the copied
                             // values and other fields are written.
                             new[] { "statecode", "statuscode" }.Where(targetEntity.Contains).ToList().ForEach(s => targetEntity.Attributes.Remove(s));
                         }
 
-                        var createdonentity = (Entity)parentContext.ParentContext.SharedVariables["donau_createdonEntity"];
+                        var createdonentity = (Entity)context.ParentContext.SharedVariables["donau_createdonEntity"];
 
                         foreach (var item in createdonentity.Attributes)
                         {
@@ -54,18 +54,18 @@ namespace Torvarix.CrmToOnline.Plugin
                     }
                 }
 
-                if (parentContext.SharedVariables.ContainsKey("donau_createdonEntity") && parentContext.SharedVariables.ContainsKey("donau_createdOnTarget"))
+                if (context.SharedVariables.ContainsKey("donau_createdonEntity") && context.SharedVariables.ContainsKey("donau_createdOnTarget"))
                 {
-                    var target = parentContext.SharedVariables["donau_createdOnTarget"] as EntityReference;
+                    var target = context.SharedVariables["donau_createdOnTarget"] as EntityReference;
 
                     if (target != null && targetEntity.LogicalName == target.LogicalName && targetEntity.Id == target.Id)
                     {
-                        if (parentContext.MessageName.ToLower() == "update")
+                        if (context.MessageName.ToLower() == "update")
                         {
                             new[] { "statecode", "statuscode" }.Where(targetEntity.Contains).ToList().ForEach(s => targetEntity.Attributes.Remove(s));
                         }
 
-                        var createdonentity = (Entity)parentContext.SharedVariables["donau_createdonEntity"];
+                        var createdonentity = (Entity)context.SharedVariables["donau_createdonEntity"];
 
                         foreach (var item in createdonentity.Attributes)
                         {
@@ -80,7 +80,7 @@ namespace Torvarix.CrmToOnline.Plugin
 
                 // Exact, case-sensitive match against the split list; spaces around commas would
                 // prevent a match.
-                if (_allowedEntities.Split(',').Contains(parentContext.PrimaryEntityName))
+                if (_allowedEntities.Split(',').Contains(context.PrimaryEntityName))
                 {
                     // A null user id creates the service as the system user, so the retrieve is
                     // not limited by the caller's privileges.
